@@ -1,0 +1,41 @@
+using System.Text.Json.Serialization;
+
+namespace FenneRia.Models;
+
+/// <summary>
+/// Stored by name through the string converter, so renaming a member invalidates persisted index
+/// rows.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum IndexState
+{
+    Never,
+    Queued,
+    Scanning,
+    Fresh,
+    Aging,
+    Stale,
+    Failed
+}
+
+/// <summary>
+/// Same names as IndexState but in a different order, so converting between the two by numeric cast
+/// gives wrong values; convert by name.
+/// </summary>
+public enum IndexStateLabel
+{
+    Never,
+    Queued,
+    Scanning,
+    Aging,
+    Stale,
+    Fresh,
+    Failed
+}
+
+public enum IndexSyncState
+{
+    Unknown,
+    Current,
+    Behind
+}

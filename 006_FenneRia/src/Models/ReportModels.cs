@@ -1,0 +1,33 @@
+using System.ComponentModel;
+using System.Text.Json.Serialization;
+
+namespace FenneRia.Models;
+
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum OperationType
+{
+    Cleanup,
+    Analysis
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum IssueSeverity
+{
+    Info,
+    Warning,
+    Critical
+}
+
+/// <summary>
+/// Stored by name, so adding Quick after Full does not disturb saved Incremental or Full values.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum ScanDepth
+{
+    [Description("Incremental")]
+    Incremental,
+    [Description("Full")]
+    Full,
+    [Description("Quick")]
+    Quick
+}

@@ -1,0 +1,11 @@
+namespace FenneRia.Connect.Common.Catalog;
+/// <summary>
+/// Index health, starting with never indexed, then healthy, stale or failed.
+/// </summary>
+public enum IndexHealth
+{
+    NotIndexed,
+    Healthy,
+    Stale,
+    Failed
+}

@@ -1,0 +1,6 @@
+namespace FenneRia.Persistence.Data
+{
+    public partial class AnalysisRepository : IAnalysisRepository
+    {
+    }
+}

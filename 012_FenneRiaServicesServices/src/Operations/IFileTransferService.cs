@@ -1,0 +1,66 @@
+using FenneRia.Common.Models;
+using FenneRia.Models;
+
+namespace FenneRia.Services.Services.Operations;
+
+/// <summary>
+/// Concurrency-bounded transfer orchestration for downloads and uploads.
+/// </summary>
+public interface IFileTransferService
+{
+    /// <summary>Single download (<paramref name="singleFile"/>, exact local
+    /// file name from <paramref name="singleDestPath"/>) or folder/multi
+    /// download (one local file per item under
+    /// <paramref name="destDir"/>).</summary>
+    void StartDownload(
+        string driveId,
+        IReadOnlyList<DriveItemInfo> targets,
+        bool singleFile,
+        string singleDestPath,
+        string destDir,
+        Action<int, int> onComplete = null,
+        DownloadConflictResolution conflictResolution =
+            DownloadConflictResolution.Prompt);
+
+    /// <summary>
+    /// Download drain loop for a persisted job.
+    /// </summary>
+    Task DownloadAsync(
+        string jobId,
+        string driveId,
+        IReadOnlyList<DownloadWorkItem> items,
+        DownloadSinkOptions options,
+        Action<int, int> onComplete,
+        CancellationToken ct);
+
+    /// <summary>Multi-file upload.</summary>
+    void StartUpload(
+        string driveId,
+        string parentId,
+        IReadOnlyList<string> localPaths,
+        string stagingDir = null,
+        Action<int, int> onComplete = null);
+
+    /// <summary>Recursive folder upload of <paramref name="folderPath"/>
+    /// under <paramref name="parentId"/>.</summary>
+    void StartUploadFolder(
+        string driveId,
+        string parentId,
+        string folderPath,
+        Action<int, int> onComplete = null);
+
+    /// <summary>
+    /// Shared upload drain loop. <paramref name="resumeCheckpointJson"/>
+    /// seeds the already-completed items of a resumed job.
+    /// <paramref name="onItemFailed"/> is invoked per terminally-failed
+    /// item.
+    /// </summary>
+    Task RunUploadAsync(
+        string jobId,
+        string driveId,
+        UploadRequest request,
+        string resumeCheckpointJson,
+        Action<int, int> onComplete,
+        CancellationToken ct,
+        Action<TransferItemFailure> onItemFailed = null);
+}

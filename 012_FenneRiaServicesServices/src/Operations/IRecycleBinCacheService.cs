@@ -1,0 +1,27 @@
+using FenneRia.Common.Models;
+
+namespace FenneRia.Services.Services.Operations;
+
+/// <summary>
+/// Local-only per-site recycle-bin snapshot.
+/// </summary>
+public interface IRecycleBinCacheService
+{
+    /// <summary>
+    /// totalCount is stored separately from flatItems so the badge count stays correct even when
+    /// the item list is shorter than the total.
+    /// </summary>
+    void PersistSiteResult(
+        string siteId, int totalCount,
+        IEnumerable<RecycleBinItem> flatItems);
+
+    /// <summary>
+    /// Looked up by site URL, not siteId; ttlMinutes sets how old a snapshot may be before it is no
+    /// longer served.
+    /// </summary>
+    CachedRecycleBin GetCachedSiteBin(string siteUrl, int ttlMinutes);
+
+    /// <summary>siteId → totalCount for every snapshot with a resolved
+    /// siteId (badge counts).</summary>
+    IReadOnlyDictionary<string, int> GetAllCounts();
+}

@@ -1,0 +1,17 @@
+using FenneRia.Common.Models;
+
+namespace FenneRia.Services.Services.Operations;
+
+/// <summary>
+/// Queues recycle-bin restores for a site.
+/// </summary>
+public interface IRecycleBinRestoreService
+{
+    /// <summary>Enqueues one restore job for <paramref name="targets"/> on
+    /// <paramref name="siteId"/>. Returns the jobId.</summary>
+    string QueueRestore(
+        string siteId,
+        string siteUrl,
+        string siteName,
+        IReadOnlyList<RecycleRestoreTarget> targets);
+}

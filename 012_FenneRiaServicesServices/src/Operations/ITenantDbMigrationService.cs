@@ -1,0 +1,20 @@
+namespace FenneRia.Services.Services.Operations;
+
+/// <summary>
+/// Plans and executes the relocation of the tenant database folder.
+/// </summary>
+public interface ITenantDbMigrationService
+{
+    /// <summary>Preflight source scan only — validates the destination path,
+    /// computes item count + total bytes for the relocation plan.</summary>
+    MigrationPlan BuildPlan(string destinationPath);
+
+    /// <summary>
+    /// Runs the full relocation.
+    /// </summary>
+    Task<MigrationResult> ExecuteAsync(
+        string destinationPath,
+        string connectionId,
+        CancellationToken ct,
+        IProgress<TenantDbMoveProgress> progress = null);
+}

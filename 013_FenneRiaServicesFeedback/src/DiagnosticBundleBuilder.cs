@@ -1,0 +1,28 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace FenneRia.Services.Feedback;
+
+public sealed record BuiltDiagnosticBundle
+{
+    public required string LocalReportId { get; init; }
+    public required string ProductKey { get; init; }
+    public required DiagnosticBundleMode Mode { get; init; }
+    public required IReadOnlyList<DiagnosticBundleFile> Files { get; init; }
+    public required bool HasDiagnostics { get; init; }
+    /// <summary>
+    /// Empty map when not set, so it is not null by default.
+    /// </summary>
+    public IReadOnlyDictionary<string, int> RedactionCountsByCategory { get; init; } = new Dictionary<string, int>();
+    /// <summary>
+    /// Both values go in unchanged, so ProductKey "a" and LocalReportId "7" give
+    /// "mimetix-feedback-a-7.zip".
+    /// </summary>
+    public string ZipFileName => $"mimetix-feedback-{ProductKey}-{LocalReportId}.zip";
+}
+
+public sealed record DiagnosticBundleFile
+{
+    public required string Name { get; init; }
+    public required string Content { get; init; }
+}
