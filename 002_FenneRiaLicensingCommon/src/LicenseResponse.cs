@@ -1,18 +1,6 @@
 namespace FenneRia.Licensing.Common;
 
 /// <summary>
-/// Per-module license claim returned within a <see cref="LicenseResponse"/>.
-/// Carries the tier and optional date cap for a single module.
-/// </summary>
-/// <param name="Module">
-/// Module identifier. One of: "core", "converter", "xlsx", "regex", "signature",
-/// or a plugin id starting with "plugin.".
-/// </param>
-/// <param name="Tier">"beta", "pro", or "all".</param>
-/// <param name="ExpiresAt">UTC cutoff for Beta content. Null = no date limit.</param>
-public record ModuleClaim(string Module, string Tier, DateTime? ExpiresAt);
-
-/// <summary>
 /// Response DTO returned by the license service for validate and activate requests.
 /// </summary>
 public record LicenseResponse

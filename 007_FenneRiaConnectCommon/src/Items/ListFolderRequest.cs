@@ -13,5 +13,5 @@ public sealed record ListFolderRequest
     /// <summary>
     /// Page defaults to a fresh PageRequest, so callers who omit it never leave it null.
     /// </summary>
-    public PageRequest Page { get; init; } = new();
+    public PageRequest Page { get; init; } = new(Limits.DefaultFolderPageLimit);
 }

@@ -3,7 +3,7 @@ namespace FenneRia.Connect.Common.Search;
 public sealed record SearchRequest
 {
     public string Query { get; init; } = string.Empty;
-    public SearchScope Scope { get; init; } = SearchScope.Global;
+    public SearchScope Scope { get; init; } = SearchScope.AllIndexed;
     /// <summary>
     /// The list filters start as empty arrays rather than null, so readers can enumerate them
     /// without a null check.

@@ -9,7 +9,7 @@ public sealed record SearchContentRequest
     public required string Query { get; init; }
 
     /// <summary>Workspace caps are clamped server-side.</summary>
-    public ContentSearchScope Scope { get; init; } = ContentSearchScope.Workspace;
+    public ContentSearchScope Scope { get; init; } = ContentSearchScope.Local;
 
     /// <summary>Required for <see cref="ContentSearchScope.PerSync"/>; must refer to a visible sync.</summary>
     public string? SyncId { get; init; }
