@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using FenneRia.Feedback.Common;
 using FenneRia.Services.Feedback;
 
 namespace FenneRia.UI.Feedback.Components;

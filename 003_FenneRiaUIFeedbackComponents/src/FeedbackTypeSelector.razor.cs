@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using FenneRia.Feedback.Common;
 using FenneRia.Services.Feedback;
 
 namespace FenneRia.UI.Feedback.Components;
@@ -15,7 +16,7 @@ public class FeedbackTypeSelector : ComponentBase
 
     /// <summary>
     /// A card is identified by the pair (Type, FeatureArea), not by Type alone, because three
-    /// options share FeedbackReportType.Bug and differ only in FeatureArea.
+    /// options share FeedbackReportType.Issue and differ only in FeatureArea.
     /// </summary>
     private sealed record FeedbackTypeOption(
         string Title,
@@ -25,11 +26,11 @@ public class FeedbackTypeSelector : ComponentBase
 
     private static readonly IReadOnlyList<FeedbackTypeOption> Options =
     [
-        new("Something isn't working", "Report a bug or unexpected behavior", FeedbackReportType.Bug, null),
-        new("Performance or error", "App is slow, crashes, or errors", FeedbackReportType.PerformanceBottleneck, null),
-        new("File operation problem", "Copy, move, delete, upload, etc.", FeedbackReportType.Bug, "FileOperations"),
-        new("Connection or authentication", "Issues connecting to SharePoint/OneDrive", FeedbackReportType.Bug, "Connectivity"),
-        new("Other", "Something else", FeedbackReportType.Other, null),
+        new("Something isn't working", "Report a bug or unexpected behavior", FeedbackReportType.Issue, null),
+        new("Performance or error", "App is slow, crashes, or errors", FeedbackReportType.Performance, null),
+        new("File operation problem", "Copy, move, delete, upload, etc.", FeedbackReportType.Issue, "FileOperations"),
+        new("Connection or authentication", "Issues connecting to SharePoint/OneDrive", FeedbackReportType.Issue, "Connectivity"),
+        new("Other", "Something else", FeedbackReportType.General, null),
     ];
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
@@ -108,7 +109,7 @@ public class FeedbackTypeSelector : ComponentBase
     [Parameter] public string? OtherNote { get; set; }
     [Parameter] public EventCallback<string?> OtherNoteChanged { get; set; }
 
-    private bool ShowOtherNote => SelectedType == FeedbackReportType.Other && string.IsNullOrEmpty(FeatureArea);
+    private bool ShowOtherNote => SelectedType == FeedbackReportType.General && string.IsNullOrEmpty(FeatureArea);
 
     /// <summary>
     /// Selection needs both fields to match exactly, so Bug with a null area lights only the first

@@ -8,6 +8,7 @@ using FenneRia.Components.Chrome;
 using FenneRia.Components.Common;
 using FenneRia.Components.FileManager.Search;
 using FenneRia.Components.Jobs;
+using FenneRia.Feedback.Common;
 using FenneRia.Services;
 using FenneRia.Services.Feedback;
 using FenneRia.Services.Services;
@@ -739,7 +740,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         FenneRia.Services.Services.Feedback.PendingCrashPrompt prompt,
         bool reviewed) => new()
     {
-        Type = FeedbackReportType.Crash,
+        Type = FeedbackReportType.CrashReport,
         Severity = FeedbackSeverity.Critical,
         Title = "Crash: " + prompt.Summary.ExceptionType,
         Description = prompt.Summary.MessageSanitized,

@@ -14,7 +14,7 @@ namespace FenneRia.Services.Feedback;
 /// happens. Every free-text field is sanitized, and the resulting files are exactly
 /// what a user can review before anything is shared.
 /// </summary>
-public sealed class DiagnosticBundleBuilder
+public sealed partial class DiagnosticBundleBuilder
 {
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
@@ -47,7 +47,7 @@ public sealed class DiagnosticBundleBuilder
         SanitizationPolicy policy = PolicyFor(request.Strictness);
         // Minimal skips provider collection, the log excerpt and every diagnostics file; all other
         // modes include them.
-        bool includeDiagnostics = request.Mode != FeedbackBundleMode.Minimal;
+        bool includeDiagnostics = request.Mode != DiagnosticBundleMode.Minimal;
 
         IReadOnlyList<DiagnosticContextContribution> contributions = includeDiagnostics
             ? await CollectContributionsAsync(request, cancellationToken).ConfigureAwait(false)
@@ -296,7 +296,7 @@ public sealed class DiagnosticBundleBuilder
         builder.AppendLine("keys, and connection strings) are replaced with [REDACTED_*] markers.");
         builder.AppendLine();
 
-        if (request.Mode == FeedbackBundleMode.Minimal)
+        if (request.Mode == DiagnosticBundleMode.Minimal)
         {
             builder.AppendLine("Mode is Minimal: no diagnostic-provider output and no log excerpt are included —");
             builder.AppendLine("only your report text and non-identifying product/environment facts.");

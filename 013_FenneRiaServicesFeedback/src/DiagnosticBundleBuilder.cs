@@ -3,6 +3,24 @@ using System.Text.Json;
 
 namespace FenneRia.Services.Feedback;
 
+/// <summary>
+/// The bundle builder's contract; the class body stands in DiagnosticBundleBuilder.2.cs.
+/// </summary>
+public sealed partial class DiagnosticBundleBuilder : IDiagnosticBundleBuilder;
+
+/// <summary>
+/// Which diagnostics a bundle carries. Minimal holds only the report text and product facts;
+/// every other mode adds provider output, the log excerpt and the job summary.
+/// </summary>
+public enum DiagnosticBundleMode
+{
+    Minimal,
+    Standard,
+
+    /// <summary>Built only to list what a bundle would hold, for the review step.</summary>
+    ListingOnly,
+}
+
 public sealed record BuiltDiagnosticBundle
 {
     public required string LocalReportId { get; init; }

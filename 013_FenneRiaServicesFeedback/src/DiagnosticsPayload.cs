@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Diagnostics.CodeAnalysis;
-using FenneRia.Feedback.Common.Security;
 
 namespace FenneRia.Services.Feedback;
 

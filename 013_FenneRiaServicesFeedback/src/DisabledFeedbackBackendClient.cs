@@ -1,4 +1,4 @@
-using FenneRia.Feedback.Common.Feedback;
+using FenneRia.Feedback.Common;
 
 namespace FenneRia.Services.Feedback;
 

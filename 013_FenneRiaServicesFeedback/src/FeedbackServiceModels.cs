@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using FenneRia.Feedback.Common;
 
 /// <summary>
 /// Outcome modes supported by the product feedback submission service.
@@ -45,7 +46,23 @@ public enum FeedbackSubmitOutcome
     /// <summary>
     /// The caller or environment was not authorized to use the requested mode.
     /// </summary>
-    Unauthorized
+    Unauthorized,
+
+    /// <summary>
+    /// The backend accepted the report, but at least one attachment could not be uploaded.
+    /// </summary>
+    AcceptedWithAttachmentErrors,
+
+    /// <summary>
+    /// The backend accepted the report and every attachment; the name the feedback views use.
+    /// </summary>
+    Accepted = SentManaged,
+
+    /// <summary>The name the crash prompt uses for <see cref="Accepted"/>.</summary>
+    Sent = SentManaged,
+
+    /// <summary>The name the crash prompt uses for <see cref="AcceptedWithAttachmentErrors"/>.</summary>
+    PartiallySent = AcceptedWithAttachmentErrors
 }
 
 /// <summary>
@@ -128,7 +145,27 @@ public enum FeedbackRefusalReason
     /// <summary>
     /// Policy denied the specific operation.
     /// </summary>
-    PolicyDenied
+    PolicyDenied,
+
+    /// <summary>
+    /// High-assurance mode keeps reports off the network.
+    /// </summary>
+    HighAssuranceEnforced,
+
+    /// <summary>
+    /// Feedback is turned off in the options.
+    /// </summary>
+    ModuleDisabled,
+
+    /// <summary>
+    /// The user has not confirmed the review of the payload.
+    /// </summary>
+    ReviewNotConfirmed,
+
+    /// <summary>
+    /// The name the feedback views use for <see cref="ManagedEndpointDisabled"/>.
+    /// </summary>
+    NoDestinationConfigured = ManagedEndpointDisabled
 }
 
 /// <summary>
@@ -241,6 +278,28 @@ public sealed record FeedbackDraft
     /// This data potentially includes screenshots, logs, and other highly sensitive data, and must be handled by the storing product appropriately.
     /// </remarks>
     public string? AdditionalContext { get; init; }
+
+    /// <summary>
+    /// Gets the local identifier that names the saved bundle and the backend's client report id.
+    /// </summary>
+    public required string LocalReportId { get; init; }
+
+    /// <summary>
+    /// Gets the product facts captured when the draft was created.
+    /// </summary>
+    public required ProductFeedbackContext Product { get; init; }
+
+    public required FeedbackReportType Type { get; init; }
+    public required FeedbackSeverity Severity { get; init; }
+    public required string Title { get; init; }
+    public string? FeatureArea { get; init; }
+    public string? UserProvidedReproSteps { get; init; }
+    public string? ExpectedBehavior { get; init; }
+    public string? ActualBehavior { get; init; }
+    public string? ContactEmail { get; init; }
+    public FeedbackConsent Consent { get; init; } = new();
+    public IReadOnlyDictionary<string, string> Tags { get; init; } = new Dictionary<string, string>();
+    public IReadOnlyList<FeedbackAttachmentDraft> Attachments { get; init; } = [];
 }
 
 /// <summary>

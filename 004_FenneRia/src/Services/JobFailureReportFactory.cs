@@ -1,3 +1,5 @@
+using FenneRia.Feedback.Common;
+
 namespace FenneRia.Services;
 
 /// <summary>
@@ -105,8 +107,8 @@ public static class JobFailureReportFactory
 
         return new()
         {
-            Type = Feedback.FeedbackReportType.Issue,
-            Severity = Feedback.FeedbackSeverity.Normal,
+            Type = FeedbackReportType.Issue,
+            Severity = FeedbackSeverity.Medium,
             Title = title,
             Description = description,
             FeatureArea = FeatureAreaFor(jobType),

@@ -1,6 +1,7 @@
 namespace FenneRia.State;
 
 using Microsoft.AspNetCore.Components;
+using FenneRia.Feedback.Common;
 using FenneRia.Services.Feedback;
 
 /// <summary>

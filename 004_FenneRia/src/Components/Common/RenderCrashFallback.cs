@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using FenneRia.Feedback.Common;
 using FenneRia.Services.Feedback;
 using FenneRia.State;
 
@@ -95,7 +96,7 @@ public class RenderCrashFallback : ComponentBase
         // keeps this path free of paths or tokens.
         var draft = new FeedbackDraftRequest
         {
-            Type = FeedbackReportType.Bug,
+            Type = FeedbackReportType.Issue,
             Severity = FeedbackSeverity.High,
             Title = "Application error",
             Description = "The app hit an unexpected error on this screen and recovered. Please describe what you were doing when it happened.",
@@ -103,7 +104,7 @@ public class RenderCrashFallback : ComponentBase
         };
         // TryOpen returning false means another report is already open; the new draft is dropped
         // instead of replacing the user's work.
-        if (!Feedback.TryOpen(FeedbackReportType.Bug, draft))
+        if (!Feedback.TryOpen(FeedbackReportType.Issue, draft))
             Toasts.Info("A feedback report is already in progress — finish or discard it first.");
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using FenneRia.Components.Common;
+using FenneRia.Feedback.Common;
 using FenneRia.Models;
 using FenneRia.Services;
 using FenneRia.Services.Feedback;
@@ -1194,7 +1195,7 @@ public class JobsPanel : ComponentBase, IDisposable
         ElementReference? returnFocusTo = _reportButtons.TryGetValue(done.JobId, out var el) ? el.Element : null;
         // TryOpen returns false while another report session is open. The new request is dropped,
         // not queued.
-        if (!Feedback.TryOpen(FeedbackReportType.BugReport, request, returnFocusTo))
+        if (!Feedback.TryOpen(FeedbackReportType.Issue, request, returnFocusTo))
             Toasts.Info("A feedback report is already in progress — finish or discard it first.");
     }
 
