@@ -19,7 +19,7 @@ public sealed record CreateFeedbackReportRequest
     public bool AllowFollowUp { get; init; }
     public string? FeatureArea { get; init; }
     public required FeedbackProductContext Product { get; init; }
-    public required FeedbackConsentPayload Consent { get; init; }
+    public required FeedbackConsent Consent { get; init; }
     public FeedbackDiagnostics? Diagnostics { get; init; }
     /// <summary>
     /// Defaults to empty, so an omitted Tags field deserializes as an empty map rather than null.

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using FenneRia.Feedback.Common;
 using FenneRia.Services.Feedback;
 
 namespace FenneRia.UI.Feedback.Components;

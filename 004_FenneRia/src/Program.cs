@@ -715,7 +715,7 @@ class Program
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IDiagnosticContextProvider, RecentJobsDiagnosticProvider>());
         services.AddSingleton<IRecentLogSource>(sp =>
             new LogServiceRecentLogSource(sp.GetRequiredService<LogService>()));
-        services.TryAddEnumerable(ServiceDescriptor.Singleton<IDiagnosticContextProvider>(
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<IDiagnosticContextProvider, LogExcerptDiagnosticProvider>(
             sp => new LogExcerptDiagnosticProvider(
                 sp.GetRequiredService<FenneRia.Services.Feedback.IPrivacySanitizer>(),
                 sp.GetRequiredService<IRecentLogSource>())));

@@ -50,21 +50,6 @@ public sealed record FeedbackDraftRequest
 }
 
 /// <summary>
-/// The user's choices about what a report carries; mirrors <see cref="FeedbackConsentPayload"/>.
-/// </summary>
-public sealed record FeedbackConsent
-{
-    /// <summary>Sending requires this; saving locally does not.</summary>
-    public bool UserReviewedPayload { get; init; }
-    public bool IncludeScreenshot { get; init; }
-    public bool IncludeDiagnostics { get; init; }
-    public bool IncludeCrashDetails { get; init; }
-    public bool IncludeContactEmail { get; init; }
-    public bool AllowFollowUp { get; init; }
-    public DateTimeOffset ConsentedAtUtc { get; init; }
-}
-
-/// <summary>
 /// A user-chosen file (such as a screenshot) to upload with a report. The stream may be opened
 /// more than once.
 /// </summary>

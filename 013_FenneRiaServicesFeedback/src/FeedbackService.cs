@@ -230,16 +230,7 @@ public sealed class FeedbackService : IFeedbackService
                 CurrentRoute = p.CurrentRoute,
                 FeatureArea = p.FeatureArea,
             },
-            Consent = new FeedbackConsentPayload
-            {
-                UserReviewedPayload = c.UserReviewedPayload,
-                IncludeScreenshot = c.IncludeScreenshot,
-                IncludeDiagnostics = c.IncludeDiagnostics,
-                IncludeCrashDetails = c.IncludeCrashDetails,
-                IncludeContactEmail = c.IncludeContactEmail,
-                AllowFollowUp = c.AllowFollowUp,
-                ConsentedAtUtc = c.ConsentedAtUtc,
-            },
+            Consent = c,
             Tags = draft.Tags,
             AttachmentManifest = attachments.Select(a => new FeedbackAttachmentManifestEntry
             {

@@ -5,7 +5,7 @@ namespace FenneRia.Feedback.Common;
 /// <summary>
 /// Captures the user choices that drove the feedback client's payload shape.
 /// </summary>
-public sealed record FeedbackConsentPayload
+public sealed record FeedbackConsent
 {
     /// <summary>True when the user explicitly reviewed the included data before submitting.</summary>
     public bool UserReviewedPayload { get; init; }
