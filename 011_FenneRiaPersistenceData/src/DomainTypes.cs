@@ -61,16 +61,6 @@ public class DimensionScoresData
     public int NoiseScore { get; set; }
 }
 
-public class TopIssueData
-{
-    public string Category { get; set; } = "";
-    public int Score { get; set; }
-    public string Unit { get; set; } = "";
-    public int PotentialPointGain { get; set; }
-    public long AffectedFileCount { get; set; }
-    public string Severity { get; set; } = "info";
-}
-
 public class ScoreHistoryPointData
 {
     public DateTime ScanDate { get; set; }

@@ -39,4 +39,9 @@ public interface IMessagingService
     /// Unsubscribe using subscription handle
     /// </summary>
     void Unsubscribe(ISubscription subscription);
+
+    /// <summary>
+    /// Completes once every message published before the call has been handed to its subscribers.
+    /// </summary>
+    Task DrainAsync(CancellationToken ct = default);
 }

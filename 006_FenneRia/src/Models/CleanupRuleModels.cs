@@ -39,5 +39,11 @@ public enum CleanupRuleAction
     [Description("Delete")]
     Delete,
     [Description("Review")]
-    Review
+    Review,
+    [Description("None")]
+    None,
+    [Description("Tag")]
+    Tag,
+    [Description("Rename file")]
+    RenameFile
 }

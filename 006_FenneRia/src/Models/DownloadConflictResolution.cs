@@ -6,5 +6,7 @@ namespace FenneRia.Models;
 public enum DownloadConflictResolution
 {
     Overwrite,
-    Skip
+    Skip,
+    Rename,
+    Prompt
 }

@@ -52,6 +52,9 @@ public class DriveAnalyticsRow
     public long FolderEmptyCount { get; set; }
     public long QuotaUsedBytes { get; set; }
     public long QuotaDeletedBytes { get; set; }
+    /// <summary>Drive capacity and free space as Graph reports them (M0049 columns).</summary>
+    public long QuotaTotalBytes { get; set; }
+    public long QuotaRemainingBytes { get; set; }
     /// <summary>
     /// Long here, while LibrarySummaryRowData.ItemCount is a nullable long. Code that maps from
     /// this row decides what zero or a missing value means.

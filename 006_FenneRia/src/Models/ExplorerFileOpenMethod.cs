@@ -7,5 +7,14 @@ public enum ExplorerFileOpenMethod
     Web = 0,
 
     /// <summary>With a local application.</summary>
-    Local = 1
+    Local = 1,
+
+    /// <summary>With a local application (settings page name).</summary>
+    Application = Local,
+
+    /// <summary>In the app's preview area.</summary>
+    PreviewArea = 2,
+
+    /// <summary>Chosen per file type.</summary>
+    Auto = 3
 }

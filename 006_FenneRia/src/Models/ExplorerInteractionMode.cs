@@ -7,5 +7,13 @@ public enum ExplorerInteractionMode
     DoubleClick = 0,
 
     /// <summary>Single-click to open.</summary>
-    SingleClick = 1
+    SingleClick = 1,
+
+    /// <summary>Double-click to open (settings page names).</summary>
+    Explorer = DoubleClick,
+    DoubleClickActivates = DoubleClick,
+
+    /// <summary>Single-click to open (settings page names).</summary>
+    Guided = SingleClick,
+    SingleClickActivates = SingleClick
 }

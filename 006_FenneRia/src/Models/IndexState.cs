@@ -15,7 +15,11 @@ public enum IndexState
     Fresh,
     Aging,
     Stale,
-    Failed
+    Failed,
+    // Older names of the same states.
+    Checking = Scanning,
+    NotCached = Never,
+    Fine = Fresh
 }
 
 /// <summary>
@@ -30,12 +34,21 @@ public enum IndexStateLabel
     Aging,
     Stale,
     Fresh,
-    Failed
+    Failed,
+    // Older names of the same labels.
+    Assessing = Scanning,
+    NotScanned = Never,
+    Indexed = 7
 }
 
 public enum IndexSyncState
 {
     Unknown,
     Current,
-    Behind
+    Behind,
+    // Older names: every drift state is Behind, a complete index is Current.
+    Drift = Behind,
+    Drifting = Behind,
+    ResyncRequired = Behind,
+    Complete = Current
 }

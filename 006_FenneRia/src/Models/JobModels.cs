@@ -54,7 +54,19 @@ public enum JobType
     [Description("Index Noise Cleanup")]
     CleanupNoise,
     [Description("Search")]
-    BroadSearch
+    BroadSearch,
+    [Description("Sync")]
+    Sync,
+    [Description("Transfer")]
+    TransferFiles,
+    [Description("Site Report")]
+    SiteReport,
+    [Description("Comparison")]
+    ComparisonScan,
+    [Description("Authoring")]
+    AuthoringWorker,
+    [Description("Remeasure Baseline")]
+    RemeasureBaseline
 }
 
 // String form of JobType as persisted in the Jobs.Type column (named constants keep
@@ -113,7 +125,17 @@ public enum JobStatus
 public enum JobProgressKind
 {
     Determinate,
-    Indeterminate
+    Indeterminate,
+    // Names the jobs use; the job service only tells Indeterminate from the rest.
+    Percent = Determinate,
+    Count = Determinate,
+    ProcessedOverTotal = Determinate,
+    Scan = Determinate,
+    Sequential = Determinate,
+    Items = Determinate,
+    ItemCount = Determinate,
+    Streaming = Determinate,
+    Bar = Determinate
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
@@ -132,7 +154,13 @@ public enum JobFailureReason
     [Description("Cancelled")]
     Cancelled,
     [Description("Unknown")]
-    Unknown
+    Unknown,
+    [Description("Application exited")]
+    ApplicationExit,
+    [Description("Error")]
+    ErrorCaught,
+    [Description("Error")]
+    Exception = ErrorCaught
 }
 
 // String form of JobStatus as persisted in the Jobs.Status column (named constants keep

@@ -29,5 +29,11 @@ public enum ScanDepth
     [Description("Full")]
     Full,
     [Description("Quick")]
-    Quick
+    Quick,
+    // Names the scan services use for the same depths.
+    IndexOnly = Incremental,
+    Standard = Incremental,
+    Everything = Full,
+    MetadataOnly = Quick,
+    Shallow = Quick
 }

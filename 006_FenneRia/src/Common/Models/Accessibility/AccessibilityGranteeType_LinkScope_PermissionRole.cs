@@ -38,7 +38,13 @@ public enum GranteeType
     External = 2,
 
     /// <summary>Anyone-with-link or equivalent unauthenticated principal.</summary>
-    Anonymous = 3
+    Anonymous = 3,
+
+    /// <summary>An external user (longer name).</summary>
+    ExternalUser = External,
+
+    /// <summary>Everyone in an organization, as search permissions report it.</summary>
+    Organization = 4
 }
 
 /// <summary>

@@ -1,5 +1,3 @@
-using FenneRia.Common.Models.Permissions;
-
 namespace FenneRia.Common.Models.Accessibility;
 
 /// <summary>

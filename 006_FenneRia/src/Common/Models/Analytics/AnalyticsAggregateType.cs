@@ -21,5 +21,14 @@ public enum AnalyticsAggregateType
     Max = 4,
 
     /// <summary>Percentage of the total.</summary>
-    Pct = 5
+    Pct = 5,
+
+    /// <summary>Average (long name).</summary>
+    Average = Avg,
+
+    /// <summary>A byte total.</summary>
+    Bytes = 6,
+
+    /// <summary>A 0–100 score.</summary>
+    Score = 7
 }

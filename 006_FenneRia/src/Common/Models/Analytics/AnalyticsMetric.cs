@@ -72,5 +72,25 @@ public enum AnalyticsMetric
     AvgExposureScore = 21,
 
     /// <summary>Count of stale shares.</summary>
-    StaleShareCount = 22
+    StaleShareCount = 22,
+
+    // Names the aggregate builder uses for the same stored metrics.
+    FileCount = TotalFileCount,
+    TotalItemCount = TotalFileCount,
+    StorageUsed = TotalSizeBytes,
+    WastedStorage = ReclaimableBytes,
+    StaleSize = StaleSizeBytes,
+    RecycleBinSize = RecycleBinBytes,
+    MissingMetadataCount = MetadataGapCount,
+    ReadinessIndex = CompositeScore,
+    ReadinessDup = DuplicateScore,
+    ReadinessMeta = MetadataScore,
+    ReadinessFresh = FreshnessScore,
+    ReadinessNaming = NamingScore,
+    ReadinessNoise = NoiseScore,
+    ProtectExposedItemCount = ExposedItemCount,
+    ProtectAnyoneFindingCount = AnyoneLinkCount,
+    ProtectOrgFindingCount = OrgLinkCount,
+    ProtectAvgExposureScore = AvgExposureScore,
+    ProtectStaleShareCount = StaleShareCount
 }

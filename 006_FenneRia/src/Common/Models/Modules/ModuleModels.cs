@@ -12,7 +12,9 @@ public enum ModuleDistributionKind
     Bundled,
     LocalPackage,
     RemotePackage,
-    PrivateCatalogPackage
+    PrivateCatalogPackage,
+    FirstPartyBundled,
+    BundledWithApp
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
@@ -22,11 +24,13 @@ public enum ModuleTrustLevel
     CertifiedPartner,
     CustomerAuthored,
     Experimental,
-    Untrusted
+    Untrusted,
+    Unspecified,
+    BundledSigned
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum ModuleAuthenticityStatus
+public enum ModuleAuthenticity
 {
     TrustedBundled,
     ValidSignedPackage,
@@ -44,7 +48,15 @@ public enum ModuleEntitlementLevel
     Enterprise,
     HighAssurance,
     Msp,
-    Preview
+    Preview,
+    None,
+    Standard,
+    Advanced,
+    Observe,
+    Attribute,
+    Write,
+    Administer,
+    Ephemeral
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
@@ -54,7 +66,11 @@ public enum ModuleEntitlementStatus
     Active,
     Expired,
     GracePeriod,
-    Suspended
+    Suspended,
+    Denied,
+    Revoked,
+    Trial,
+    Unavailable
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
@@ -68,11 +84,19 @@ public enum ModuleCategory
     Observe,
     Automate,
     IndustryPack,
-    Custom
+    Custom,
+    Default,
+    Finance,
+    Security,
+    AI,
+    Assessment,
+    Governance,
+    Reporting,
+    Explorer
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum ModuleAvailabilityStatus
+public enum ModuleAvailability
 {
     Available,
     IncompatiblePlatform,

@@ -56,7 +56,12 @@ public enum FindingStatus
     Remediated,
     [Description("Verification Failed")] VerificationFailed,
     Dismissed,
-    Stale
+    Stale,
+    // Names the Protect services use for the same states.
+    Acknowledged = AcceptedRisk,
+    Fixed = Remediated,
+    RemediationRequested = Remediating,
+    RemediationFailed = VerificationFailed
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
@@ -66,7 +71,10 @@ public enum RemediationSupport
     Unsupported,
     RequiresHigherPermission,
     Dangerous,
-    Unknown
+    Unknown,
+    // Names the Protect services use for Supported.
+    SafeDelete = Supported,
+    SupportedForGuidedRemediation = Supported
 }
 
 /// <summary>
@@ -92,7 +100,12 @@ public enum FindingAuditEventType
     StatusChange,
     OwnerChange,
     Note,
-    Remediation
+    Remediation,
+    // Names the Protect services use for the same categories.
+    StatusTransition = StatusChange,
+    OwnerAssigned = OwnerChange,
+    RemediationAttempted = Remediation,
+    SharingLinkRemoved = Remediation
 }
 
 /// <summary>

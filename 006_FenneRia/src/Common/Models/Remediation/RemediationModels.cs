@@ -14,7 +14,12 @@ public enum RemediationOutcomeKind
     [System.ComponentModel.Description("Noise files removed")] NoiseDeleted,
     [System.ComponentModel.Description("Recycle bin permanently purged")] RecycleBinPurged,
     [System.ComponentModel.Description("Licenses unassigned")] LicenseUnassigned,
-    [System.ComponentModel.Description("Files archived")] FilesArchived
+    [System.ComponentModel.Description("Files archived")] FilesArchived,
+    // Names the cleanup jobs use for the same kinds.
+    Performed = DuplicatesDeleted,
+    Simulated = StaleDeleted,
+    Noise = NoiseDeleted,
+    Licenses = LicenseUnassigned
 }
 
 /// <summary>

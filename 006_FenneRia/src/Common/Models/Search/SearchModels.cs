@@ -16,7 +16,13 @@ public enum SearchErrorCategory
 {
     None,
     Partial,
-    Failed
+    Failed,
+    // Longer names of the same categories.
+    Failure = Failed,
+    PartialResult = Partial,
+    GraphThrottled = 3,
+    SqlUnavailable = 4,
+    Unknown = 5
 }
 
 /// <summary>
@@ -38,18 +44,41 @@ public enum SearchScope
     CurrentLibrary,
     CurrentSite,
     SelectedSites,
-    AllLoadedSites
+    AllLoadedSites,
+    // Names the search UI and services use for the same scopes.
+    Folder = CurrentFolder,
+    ThisFolder = CurrentFolder,
+    Library = CurrentLibrary,
+    Site = CurrentSite,
+    Selected = SelectedSites,
+    CustomSelection = SelectedSites,
+    All = AllLoadedSites,
+    AllSites = AllLoadedSites,
+    AllIndexed = AllLoadedSites,
+    Tenant = AllLoadedSites,
+    RecycleBinOnly = 5,
+    StorageOnly = 6
 }
 
 public enum SearchSurface
 {
     Files,
     RecycleBin,
-    Storage
+    Storage,
+    // Names the search UI and Connect use for the same surfaces.
+    Explore = Files,
+    Explorer = Files,
+    FileBrowser = Files,
+    Search = Files,
+    Deleted = RecycleBin,
+    Analysis = Storage,
+    CollectionBrowse = Storage
 }
 
 public enum SearchTelemetryFeature
 {
     ContextSearch,
-    AdvancedSearch
+    AdvancedSearch,
+    Bar,
+    FileManagerResultsGrid
 }

@@ -7,5 +7,11 @@ public enum SyncConflictSide
     KeepLocal = 0,
 
     /// <summary>Keep the remote copy.</summary>
-    KeepRemote = 1
+    KeepRemote = 1,
+
+    /// <summary>Keep the local copy (short name).</summary>
+    Local = KeepLocal,
+
+    /// <summary>Keep the remote copy (short name).</summary>
+    Remote = KeepRemote
 }

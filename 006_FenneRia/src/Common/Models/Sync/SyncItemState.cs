@@ -19,5 +19,14 @@ public enum SyncItemState
     Failed = 3,
 
     /// <summary>The remote item is gone.</summary>
-    RemovedRemotely = 4
+    RemovedRemotely = 4,
+
+    /// <summary>Both sides match (older name).</summary>
+    InSync = Synced,
+
+    /// <summary>Currently being synced (older name).</summary>
+    InFlight = Syncing,
+
+    /// <summary>Both sides changed (older name).</summary>
+    Conflicted = Conflict
 }

@@ -13,5 +13,8 @@ public enum SyncRunStatus
     Partial = 2,
 
     /// <summary>The run failed.</summary>
-    Failed = 3
+    Failed = 3,
+
+    /// <summary>Every item synced (older name).</summary>
+    Success = Succeeded
 }
