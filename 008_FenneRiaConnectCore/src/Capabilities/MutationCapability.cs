@@ -7,7 +7,7 @@ using FenneRia.Services.Services;
 using FenneRia.Services.Services.Operations;
 using FenneRia.Services.Services.Orchestration;
 using Microsoft.Extensions.Logging;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 namespace FenneRia.Connect.Core.Capabilities;
 

@@ -1,7 +1,7 @@
 using Microsoft.Extensions.Logging;
-using Microsoft.Graph.Beta;
-using Microsoft.Graph.Beta.Drives.Item.Items.Item.Permissions;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph;
+using Microsoft.Graph.Drives.Item.Items.Item.Permissions;
+using Microsoft.Graph.Models;
 using FenneRia.Common;
 
 namespace FenneRia.Integration.Graph.SharePoint;
@@ -53,7 +53,7 @@ public sealed class GraphSharePointService : IGraphSharePointService
     {
         var client = _graphFactory.Create();
         var created = await client.Sites[siteId].Lists.PostAsync(
-            new Microsoft.Graph.Beta.Models.List
+            new Microsoft.Graph.Models.List
             {
                 DisplayName = displayName,
                 ListProp = new ListInfo { Template = "documentLibrary" },

@@ -1,4 +1,4 @@
-using Microsoft.Graph.Beta;
+using Microsoft.Graph;
 
 namespace FenneRia.Services.Services.Auth;
 

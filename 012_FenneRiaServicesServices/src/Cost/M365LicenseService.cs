@@ -4,7 +4,7 @@ using FenneRia.Services.Services;
 using FenneRia.Services.Services.Auth;
 using FenneRia.Persistence.Data;
 using Microsoft.Extensions.Logging;
-using GraphUser = Microsoft.Graph.Beta.Models.User;
+using GraphUser = Microsoft.Graph.Models.User;
 
 namespace FenneRia.Services.Services.Cost;
 
@@ -139,7 +139,7 @@ public sealed class M365LicenseService : IM365LicenseService
                 // A null response or null Value becomes an empty snapshot, not an exception. Rows
                 // whose SkuId is missing are dropped after mapping because the empty string is the
                 // mapping's fallback for a null SkuId.
-                var rows = (response?.Value ?? new List<Microsoft.Graph.Beta.Models.SubscribedSku>())
+                var rows = (response?.Value ?? new List<Microsoft.Graph.Models.SubscribedSku>())
                     .Select(s => new M365SubscribedSkuRecord(
                         s.SkuId?.ToString() ?? "",
                         s.SkuPartNumber ?? "(unknown)",
@@ -182,7 +182,7 @@ public sealed class M365LicenseService : IM365LicenseService
                 {
                     foreach (var u in page.Value ?? new())
                     {
-                        var skuIds = (u.AssignedLicenses ?? new System.Collections.Generic.List<Microsoft.Graph.Beta.Models.AssignedLicense>())
+                        var skuIds = (u.AssignedLicenses ?? new System.Collections.Generic.List<Microsoft.Graph.Models.AssignedLicense>())
                             .Where(a => a.SkuId != null).Select(a => a.SkuId!.Value.ToString()).ToList();
                         if (skuIds.Count == 0) continue;
                         list.Add(new M365UserLicenseRecord(

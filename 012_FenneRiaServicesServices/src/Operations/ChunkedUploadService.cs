@@ -46,10 +46,10 @@ public class ChunkedUploadService
         CancellationToken ct = default)
     {
         // Step 1: create the placeholder DriveItem
-        var placeholder = new Microsoft.Graph.Beta.Models.DriveItem
+        var placeholder = new Microsoft.Graph.Models.DriveItem
         {
             Name = fileName,
-            File = new Microsoft.Graph.Beta.Models.FileObject(),
+            File = new Microsoft.Graph.Models.FileObject(),
             AdditionalData = new Dictionary<string, object>
             {
                 ["@microsoft.graph.conflictBehavior"] = "replace"

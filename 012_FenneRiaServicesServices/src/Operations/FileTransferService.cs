@@ -604,10 +604,10 @@ public sealed class FileTransferService : IFileTransferService
                     $"Cannot create upload folder '{currentPath}' because a file named '{segment}' already exists.");
             }
 
-            var folder = new Microsoft.Graph.Beta.Models.DriveItem
+            var folder = new Microsoft.Graph.Models.DriveItem
             {
                 Name = segment,
-                Folder = new Microsoft.Graph.Beta.Models.Folder(),
+                Folder = new Microsoft.Graph.Models.Folder(),
                 AdditionalData = new Dictionary<string, object?>
                 {
                     ["@microsoft.graph.conflictBehavior"] = "fail"

@@ -16,7 +16,7 @@ using Microsoft.Extensions.Options;
 using FenneRia.Integration.Graph.Auth;
 using FenneRia.Models;
 using FenneRia.Persistence.Data;
-using DriveItem = Microsoft.Graph.Beta.Models.DriveItem;
+using DriveItem = Microsoft.Graph.Models.DriveItem;
 
 namespace FenneRia.Services.Services.Operations;
 

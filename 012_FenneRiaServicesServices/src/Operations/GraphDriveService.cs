@@ -1,8 +1,8 @@
 using System.Net.Http;
 using System.IO;
 using FenneRia.Integration.Graph;
-using Microsoft.Graph.Beta.Models;
-using Microsoft.Graph.Beta.Drives.Item.Items.Item.CreateUploadSession;
+using Microsoft.Graph.Models;
+using Microsoft.Graph.Drives.Item.Items.Item.CreateUploadSession;
 
 namespace FenneRia.Services.Services.Operations
 {

@@ -305,10 +305,10 @@ internal sealed class WorkspaceTransferJob : IJob
                 // cannot replace a file in place; this is the High-risk case the plan flags.
                 if (existing.HasValue && conflicts == WorkspaceConflictStrategy.Replace)
                     await _drive.DeleteItemAsync(targetDriveId, existing.Value.ItemId, ct).ConfigureAwait(false);
-                targetFolderId = (await _drive.CreateChildItemAsync(targetDriveId, targetParentId, new Microsoft.Graph.Beta.Models.DriveItem
+                targetFolderId = (await _drive.CreateChildItemAsync(targetDriveId, targetParentId, new Microsoft.Graph.Models.DriveItem
                 {
                     Name = targetName,
-                    Folder = new Microsoft.Graph.Beta.Models.Folder(),
+                    Folder = new Microsoft.Graph.Models.Folder(),
                     AdditionalData = new Dictionary<string, object> { ["@microsoft.graph.conflictBehavior"] = conflicts == WorkspaceConflictStrategy.KeepBoth ? "rename" : "replace" }
                 }, ct).ConfigureAwait(false)).ItemId
                     ?? throw new InvalidOperationException("Destination folder could not be created.");

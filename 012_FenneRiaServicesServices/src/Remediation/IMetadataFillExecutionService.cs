@@ -1,4 +1,4 @@
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 using FenneRia.Integration.GraphIntegration;
 using FenneRia.Logging;
 using FenneRia.Services;

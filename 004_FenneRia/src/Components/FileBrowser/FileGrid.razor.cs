@@ -1241,10 +1241,10 @@ public partial class FileGrid : ComponentBase, IAsyncDisposable
         var success = false;
         try
         {
-            var folder = new Microsoft.Graph.Beta.Models.DriveItem
+            var folder = new Microsoft.Graph.Models.DriveItem
             {
                 Name = folderName,
-                Folder = new Microsoft.Graph.Beta.Models.Folder(),
+                Folder = new Microsoft.Graph.Models.Folder(),
                 AdditionalData = new Dictionary<string, object>
                 {
                     ["@microsoft.graph.conflictBehavior"] = "rename"
