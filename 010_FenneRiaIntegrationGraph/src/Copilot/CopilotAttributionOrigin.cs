@@ -1,5 +1,3 @@
-using FenneRia.Common;
-
 namespace FenneRia.Integration.Graph.Copilot;
 
 /// Where an attribution's URL came from.

@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Graph;
 using Microsoft.Graph.Drives.Item.Items.Item.Permissions;
 using Microsoft.Graph.Models;
-using FenneRia.Common;
 
 namespace FenneRia.Integration.Graph.SharePoint;
 

@@ -2,25 +2,6 @@ using System.Collections.Generic;
 
 namespace FenneRia.Integration.Graph.SharePoint;
 
-/// <summary>The resolved kind of a sharing grant, for the finding ladder.</summary>
-public enum AudienceGrantKind
-{
-    /// <summary>An "anyone with the link" share — the top-severity exposure.</summary>
-    AnonymousLink,
-
-    /// <summary>An organization-wide link share.</summary>
-    OrganizationLink,
-
-    /// <summary>A direct user grant.</summary>
-    DirectUser,
-
-    /// <summary>A group grant.</summary>
-    DirectGroup,
-
-    /// <summary>Not recognized.</summary>
-    Unknown,
-}
-
 /// <summary>One sharing/permission grant on a drive root, in Graph-neutral form.</summary>
 public sealed record AudienceGrant
 {
