@@ -34,6 +34,7 @@ public sealed class StandIn : IAsyncDisposable
         _ca = ca;
         _log = log;
         _proxy = new TcpListener(IPAddress.Loopback, port);
+        _proxy.Start();
     }
 
     /// <summary>The CA certificate (PEM) the stand-in signs its host certificates with.</summary>
@@ -44,7 +45,7 @@ public sealed class StandIn : IAsyncDisposable
 
     public Tenant Tenant { get; private init; } = null!;
 
-    /// <summary>Writes ca.pem and ca-bundle.pem to <paramref name="certDir"/>, then listens on 127.0.0.1:<paramref name="port"/>.</summary>
+    /// <summary>Listens on 127.0.0.1:<paramref name="port"/> and writes ca.pem and ca-bundle.pem to <paramref name="certDir"/>.</summary>
     public static async Task<StandIn> StartAsync(int port, string tenantDir, string certDir, bool log = false)
     {
         using var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
@@ -54,13 +55,13 @@ public sealed class StandIn : IAsyncDisposable
         caRequest.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(caRequest.PublicKey, false));
         var ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
 
-        Directory.CreateDirectory(certDir);
-        var caPem = ca.ExportCertificatePem() + "\n";
-        var roots = MachineRoots.FirstOrDefault(File.Exists) is { } machine ? File.ReadAllText(machine) + "\n" : "";
         var standIn = new StandIn(port, ca, log)
         {
             CaPath = Path.Combine(certDir, "ca.pem"), BundlePath = Path.Combine(certDir, "ca-bundle.pem"), Tenant = new Tenant(tenantDir),
         };
+        Directory.CreateDirectory(certDir);
+        var caPem = ca.ExportCertificatePem() + "\n";
+        var roots = MachineRoots.FirstOrDefault(File.Exists) is { } machine ? File.ReadAllText(machine) + "\n" : "";
         File.WriteAllText(standIn.CaPath, caPem);
         File.WriteAllText(standIn.BundlePath, roots + caPem);
         await standIn.StartServersAsync();
@@ -84,7 +85,6 @@ public sealed class StandIn : IAsyncDisposable
         await _app.StartAsync();
         _httpsPort = new Uri(_app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
             .Features.Get<IServerAddressesFeature>()!.Addresses.First()).Port;
-        _proxy.Start();
         _ = AcceptAsync();
     }
 
