@@ -45,9 +45,10 @@ public sealed partial class DiagnosticBundleBuilder
 
         FeedbackDraft draft = request.Draft;
         SanitizationPolicy policy = PolicyFor(request.Strictness);
-        // Minimal skips provider collection, the log excerpt and every diagnostics file; all other
-        // modes include them.
-        bool includeDiagnostics = request.Mode != DiagnosticBundleMode.Minimal;
+        // Minimal skips provider collection, the log excerpt and every diagnostics file; a listing
+        // follows the draft's consent, as the report it lists would; all other modes include them.
+        bool includeDiagnostics = request.Mode != DiagnosticBundleMode.Minimal
+            && (request.Mode != DiagnosticBundleMode.ListingOnly || request.Draft.Consent.IncludeDiagnostics);
 
         IReadOnlyList<DiagnosticContextContribution> contributions = includeDiagnostics
             ? await CollectContributionsAsync(request, cancellationToken).ConfigureAwait(false)

@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 
 namespace FenneRia.Services.Feedback;
@@ -37,6 +38,41 @@ public sealed record BuiltDiagnosticBundle
     /// "mimetix-feedback-a-7.zip".
     /// </summary>
     public string ZipFileName => $"mimetix-feedback-{ProductKey}-{LocalReportId}.zip";
+
+    /// <summary>
+    /// The review step's itemized list: one entry per file, sized as UTF-8 text, then the user's
+    /// attachments; the redaction counts are the bundle's.
+    /// </summary>
+    public FeedbackPreview ToPreview(IEnumerable<FeedbackAttachmentDraft> attachments)
+    {
+        List<FeedbackPreviewEntry> entries =
+        [
+            .. Files.Select(f => new FeedbackPreviewEntry
+            {
+                Name = f.Name,
+                ContentKind = f.Name switch
+                {
+                    "feedback-report.json" => FeedbackPreviewContentKind.Text,
+                    "sanitized-recent-log.txt" => FeedbackPreviewContentKind.LogExcerpt,
+                    "product-context.json" or "README.txt" => FeedbackPreviewContentKind.Metadata,
+                    _ => FeedbackPreviewContentKind.Diagnostics,
+                },
+                SizeBytes = Encoding.UTF8.GetByteCount(f.Content),
+            }),
+            .. attachments.Select(a => new FeedbackPreviewEntry
+            {
+                Name = a.FileName,
+                ContentKind = FeedbackPreviewContentKind.Attachment,
+                SizeBytes = a.SizeBytes,
+            }),
+        ];
+        return new FeedbackPreview
+        {
+            Entries = entries,
+            TotalSizeBytes = entries.Sum(e => e.SizeBytes),
+            RedactionCountsByCategory = RedactionCountsByCategory,
+        };
+    }
 }
 
 public sealed record DiagnosticBundleFile

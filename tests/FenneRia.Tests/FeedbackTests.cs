@@ -68,6 +68,40 @@ public sealed class FeedbackTests : IDisposable
     }
 
     [Fact]
+    public async Task ReviewPreview_ListsTheSanitizedLogOnlyWithDiagnosticsConsent_AndTheScreenshot()
+    {
+        using var services = Services();
+        var builder = services.GetRequiredService<IDiagnosticBundleBuilder>();
+        var screenshot = new FeedbackAttachmentDraft
+        {
+            LocalAttachmentId = "s1", Kind = FeedbackAttachmentKind.Screenshot, FileName = "shot.png", ContentType = "image/png",
+            SizeBytes = 1000, OpenReadAsync = _ => ValueTask.FromResult(Stream.Null),
+        };
+        async Task<(BuiltDiagnosticBundle Bundle, FeedbackPreview Preview)> Listing(bool diagnostics)
+        {
+            var bundle = await builder.BuildAsync(new DiagnosticBundleRequest
+            {
+                Draft = await Draft(services, diagnostics),
+                Mode = DiagnosticBundleMode.ListingOnly,
+                RawRecentLogExcerpt = "[Error] upload for bob@contoso.com failed",
+            }, default);
+            return (bundle, bundle.ToPreview([screenshot]));
+        }
+
+        var (bundle, preview) = await Listing(diagnostics: true);
+        var log = preview.Entries.Single(e => e.ContentKind == FeedbackPreviewContentKind.LogExcerpt);
+        string logText = bundle.Files.Single(f => f.Name == log.Name).Content;
+        Assert.DoesNotContain("bob@", logText);
+        Assert.Equal(Encoding.UTF8.GetByteCount(logText), log.SizeBytes);
+        Assert.Equal(2, preview.RedactionCountsByCategory["Email"]);
+        Assert.Equal(("shot.png", FeedbackPreviewContentKind.Attachment), (preview.Entries[^1].Name, preview.Entries[^1].ContentKind));
+        Assert.Equal(preview.Entries.Sum(e => e.SizeBytes), preview.TotalSizeBytes);
+
+        var (_, withoutConsent) = await Listing(diagnostics: false);
+        Assert.DoesNotContain(withoutConsent.Entries, e => e.ContentKind is FeedbackPreviewContentKind.LogExcerpt or FeedbackPreviewContentKind.Diagnostics);
+    }
+
+    [Fact]
     public async Task WithoutBackend_SubmitIsRefusedAndSaveLocallyWritesWhereTheWriterPutsIt()
     {
         using var services = Services();
