@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using FenneRia.Models;
-using FenneRia.Persistence.Telemetry;
 using FenneRia.Persistence.Utility;
 
 /// <summary>
@@ -322,7 +321,7 @@ public partial class AnalysisRepository : IAnalysisRepository
     /// Queries summary statistics for the scoped dataset, optionally restricted to a subtree.
     /// Combines three previous queries into one using SUM(CASE...) (4.4.1.4).
     /// </summary>
-    public (long TotalSize, int FileCount, int FolderCount) QuerySummary(string driveId, string? scopePath = null)
+    public (long totalSize, int fileCount, int folderCount) QuerySummary(string driveId, string? scopePath = null)
     {
         using var activity = CacheDiagnostics.CacheActivitySource.StartActivity(
             "cache.query_summary", ActivityKind.Internal);

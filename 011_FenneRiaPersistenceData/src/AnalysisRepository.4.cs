@@ -294,7 +294,7 @@ public partial class AnalysisRepository : IAnalysisRepository
                     FROM ReadinessScores {driveFilter} GROUP BY DriveId, DATE(ScoredAt)
                 ) latest ON rs.DriveId = latest.DriveId AND rs.ScoredAt = latest.MaxScoredAt
             ) GROUP BY DATE(ScoredAt) ORDER BY DATE(ScoredAt) DESC LIMIT 10", driveFilterParams)
-            .Select(r => new ScoreHistoryPointData { Date = r.ScoredAt, Score = r.Composite }).Reverse().ToList();
+            .Select(r => new ScoreHistoryPointData { ScanDate = DateTime.Parse(r.ScoredAt, null, DateTimeStyles.RoundtripKind), Score = r.Composite }).Reverse().ToList();
 
         // Last scan
         DateTime? lastScanCompleted = null;

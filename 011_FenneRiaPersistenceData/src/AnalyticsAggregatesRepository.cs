@@ -540,7 +540,7 @@ public class AnalyticsAggregatesRepository : IAnalyticsAggregatesRepository
         public double Value         { get; set; }
     }
 
-    public List<(DateTime ScannedAtUtc, string DriveId, double Value)> GetTenantMetricSeries(
+    public List<(DateTime Date, string RefId, double Value)> GetTenantMetricSeries(
         AnalyticsMetric metric)
     {
         using var connection = _db.Open();

@@ -356,7 +356,7 @@ public class DbConnectionFactory : IDisposable
         // orders the write before the read. If func throws, the exception comes out of the await
         // and result is never returned.
         T result = default!;
-        await ExecuteWriteAsync(conn => result = func(conn)).ConfigureAwait(false);
+        await ExecuteWriteAsync(conn => { result = func(conn); }).ConfigureAwait(false);
         return result;
     }
 
@@ -426,7 +426,8 @@ public class DbConnectionFactory : IDisposable
     // ================================================================================
     // INSTALLATION DATABASE — always-on, shared across all tenants.
     // Created at app startup before any user session. Never tenant-sharded.
-    // Tables: InstallationSettings (cross-tenant KV), TermsAcceptance, LicenseState, Users.
+    // Tables: InstallationSettings (cross-tenant KV), TermsAcceptance, LicenseState, Users,
+    // FileManagerInstallationWorkspaceSessions (+Quarantine).
     // ================================================================================
 
     public SqliteConnection OpenInstallation()
@@ -524,8 +525,9 @@ public class DbConnectionFactory : IDisposable
     }
 
     /// <summary>
-    /// Creates installation-scoped tables: TermsAcceptance, InstallationSettings, LicenseState
-    /// and Users, seeds the 'system' user, upgrades legacy TermsAcceptance rows and performs the
+    /// Creates installation-scoped tables: TermsAcceptance, InstallationSettings, LicenseState,
+    /// Users and the workspace-session tables, seeds the 'system' user, upgrades legacy
+    /// TermsAcceptance rows and performs the
     /// one-time migration of LicenseState from the tenant DBs.
     /// </summary>
     private void InitializeInstallationSchema()
@@ -594,6 +596,32 @@ public class DbConnectionFactory : IDisposable
                 ON Users (LocalIdentity);
             CREATE INDEX IF NOT EXISTS IX_Users_Email
                 ON Users (Email) WHERE Email IS NOT NULL;
+        ");
+
+        // Workspace sessions (FileManagerWorkspaceSessionRepository): one per user and product,
+        // shared by every tenant, and the quarantine that keeps the ones that failed to load.
+        conn.Execute(@"
+            CREATE TABLE IF NOT EXISTS FileManagerInstallationWorkspaceSessions (
+                UserId TEXT NOT NULL,
+                ActiveTenantId TEXT NOT NULL,
+                ProductId TEXT NOT NULL,
+                SchemaVersion INTEGER NOT NULL,
+                PayloadJson TEXT NOT NULL,
+                UpdatedAtUtc TEXT NOT NULL,
+                PRIMARY KEY (UserId, ProductId)
+            );
+
+            CREATE TABLE IF NOT EXISTS FileManagerInstallationWorkspaceSessionQuarantine (
+                Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                UserId TEXT NOT NULL,
+                ActiveTenantId TEXT NOT NULL,
+                ProductId TEXT NOT NULL,
+                SchemaVersion INTEGER NOT NULL,
+                PayloadJson TEXT NOT NULL,
+                OriginalUpdatedAtUtc TEXT NOT NULL,
+                QuarantinedAtUtc TEXT NOT NULL,
+                Reason TEXT NOT NULL
+            );
         ");
 
         // Seed the 'system' Users sentinel.

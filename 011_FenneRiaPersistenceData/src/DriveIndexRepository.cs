@@ -293,7 +293,7 @@ public class DriveIndexRepository : IDriveIndexRepository
             new { DriveId = driveId, ScopeFolderId = scopeFolderId }));
     }
 
-    public (string Token, int ItemCount, DateTime? ResumeTimestamp)? GetResumeState(string driveId, string scopeFolderId)
+    public (string ResumeToken, int ItemCount, DateTime? ResumeTimestamp)? GetResumeState(string driveId, string scopeFolderId)
     {
         using var conn = Open();
         var row = conn.QueryFirstOrDefault<(string? ResumeToken, int ResumeItemCount, string? ResumeTimestamp)>(
@@ -637,17 +637,17 @@ public class DriveIndexRepository : IDriveIndexRepository
 
         // Per-drive active crawl Job.
         var jobsByDrive = conn.Query<(string DriveId, int Status, int Progress)>(
-            $"SELECT DriveId, Status, Progress FROM Jobs WHERE Status IN ({(int)JobStatus.Running}, {(int)JobStatus.Queued}, {(int)JobStatus.Paused}) AND JobType IN ({(int)JobType.IndexScope}, {(int)JobType.RemeasureBaseline}) {jobDriveFilter}",
+            $"SELECT DriveId, Status, Progress FROM Jobs WHERE Status IN ({(int)JobStatus.Running}, {(int)JobStatus.Queued}, {(int)JobStatus.Paused}) AND JobType IN ({(int)JobType.Scan}, {(int)JobType.RemeasureBaseline}) {jobDriveFilter}",
             driveFilterParams).ToDictionary(r => r.DriveId, r => (r.Status, r.Progress));
 
         // Drives whose latest crawl-scoped Job is terminally failed.
         var failedDriveIds = conn.Query<string>(
             $"""
             SELECT j.DriveId FROM Jobs j
-            WHERE j.JobType IN ({(int)JobType.IndexScope}, {(int)JobType.RemeasureBaseline}) AND j.Status = {(int)JobStatus.Failed} {jobDriveFilter}
+            WHERE j.JobType IN ({(int)JobType.Scan}, {(int)JobType.RemeasureBaseline}) AND j.Status = {(int)JobStatus.Failed} {jobDriveFilter}
             AND NOT EXISTS (
                 SELECT 1 FROM Jobs j2 WHERE j2.DriveId = j.DriveId
-                AND j2.JobType IN ({(int)JobType.IndexScope}, {(int)JobType.RemeasureBaseline}) AND j2.Status = {(int)JobStatus.Completed}
+                AND j2.JobType IN ({(int)JobType.Scan}, {(int)JobType.RemeasureBaseline}) AND j2.Status = {(int)JobStatus.Completed}
                 AND j2.CompletedAt > j.CompletedAt
             ) GROUP BY j.DriveId
             """, driveFilterParams).ToHashSet();
@@ -1319,4 +1319,59 @@ public class DriveIndexRepository : IDriveIndexRepository
     /// </summary>
     public static string NormalizeSpUniqueId(string? raw) =>
         string.IsNullOrWhiteSpace(raw) ? "" : raw.Trim().Trim('{', '}').ToLowerInvariant();
+
+    private const string ItemColumns = """
+        Id, DriveId, Name, Size, LastModified, LastModifiedBy, CreatedDateTime, CreatedBy, IsFolder, ChildCount,
+        MimeType, WebUrl, ParentPath, ParentId, QuickXorHash, SpUniqueId
+        """;
+
+    public DriveItemInfo? GetItem(string driveId, string itemId)
+    {
+        using var conn = Open();
+        return conn.QueryFirstOrDefault<DriveItemInfo>(
+            $"SELECT {ItemColumns} FROM DriveItems WHERE DriveId = @DriveId AND Id = @Id",
+            new { DriveId = driveId, Id = itemId });
+    }
+
+    /// <summary>
+    /// Read from the M0047 health columns of the drive's root scope, or of its latest scope when
+    /// the root was never indexed.
+    /// </summary>
+    public DriveScanHealth? GetDriveScanHealth(string driveId)
+    {
+        using var conn = Open();
+        return conn.QueryFirstOrDefault<DriveScanHealth>("""
+            SELECT DriveId, LastScanStatus, LastErrorCategory, LastErrorAt, LastSuccessfulScanAt
+            FROM IndexedScopes WHERE DriveId = @DriveId
+            ORDER BY ScopeFolderId = 'root' DESC, IndexedAt DESC LIMIT 1
+            """, new { DriveId = driveId });
+    }
+
+    public bool IsCachedFolder(string driveId, string folderId)
+    {
+        using var conn = Open();
+        return conn.ExecuteScalar<int>(
+            "SELECT EXISTS(SELECT 1 FROM DriveItems WHERE DriveId = @DriveId AND Id = @Id AND IsFolder = 1)",
+            new { DriveId = driveId, Id = folderId }) == 1;
+    }
+
+    public List<DriveItemInfo> QueryDescendants(string driveId, string folderId)
+    {
+        using var conn = Open();
+        return conn.Query<DriveItemInfo>($"""
+            WITH RECURSIVE Below(Id) AS (
+                SELECT Id FROM DriveItems WHERE DriveId = @DriveId AND ParentId = @FolderId
+                UNION
+                SELECT d.Id FROM DriveItems d INNER JOIN Below b ON d.ParentId = b.Id WHERE d.DriveId = @DriveId
+            )
+            SELECT {ItemColumns} FROM DriveItems WHERE DriveId = @DriveId AND Id IN (SELECT Id FROM Below)
+            """, new { DriveId = driveId, FolderId = folderId }).ToList();
+    }
+
+    public void UpdateItemParent(string driveId, string itemId, string newParentId, string newParentPath)
+    {
+        _db.ExecuteWrite(conn => conn.Execute(
+            "UPDATE DriveItems SET ParentId = @ParentId, ParentPath = @ParentPath WHERE DriveId = @DriveId AND Id = @Id",
+            new { DriveId = driveId, Id = itemId, ParentId = newParentId, ParentPath = newParentPath }));
+    }
 }

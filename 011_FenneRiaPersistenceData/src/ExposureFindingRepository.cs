@@ -399,7 +399,7 @@ public sealed class ExposureFindingRepository : IExposureFindingRepository
                 score: Score,
                 reliability: (EvidenceReliability)Reliability,
                 remediationSupport: (RemediationSupport)RemediationSupportCode,
-                evidenceRefs: evidence,
+                evidence: evidence,
                 firstObservedAt: ParseUtc(FirstObservedAt),
                 lastObservedAt: ParseUtc(LastObservedAt),
                 limitationText: LimitationText,

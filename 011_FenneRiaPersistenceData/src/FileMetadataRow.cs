@@ -11,6 +11,7 @@ public class FileMetadataRow
     public string LastModified { get; set; }
     public string ParentPath { get; set; } = "";
     public string CreatedBy { get; set; } = "";
+    public string LastModifiedBy { get; set; } = "";
     /// <summary>
     /// Field values keyed by field name; starts empty so lookups need no null check.
     /// </summary>

@@ -55,7 +55,7 @@ namespace FenneRia.Persistence.Data
         /// Null when no cached value exists or it is older than maxAge.
         /// </summary>
         long? GetCachedRecycleBinSize(string driveId, TimeSpan maxAge);
-        (int? ItemCount, long? RecycleBinSize) GetExportEstimateData(string driveId);
+        (int? FileCount, long? UsedBytes) GetExportEstimateData(string driveId);
         int? GetEstimatedItemCount(string driveId);
         bool NeedsMetadataRefresh(string driveId, TimeSpan maxAge);
         DriveAnalyticsRow? GetLatestAnalytics(string driveId);

@@ -62,9 +62,9 @@ namespace FenneRia.Persistence.Data
         void InvalidateDrive(string driveId);
         void ClearAll();
         void CleanupIncompleteIndexes();
-        System.Collections.Generic.List<FenneRia.Models.NavItemStateData> GetAllNavStates(
+        System.Collections.Generic.List<NavItemStateData> GetAllNavStates(
             System.Collections.Generic.List<string> allowedSiteIds = null);
-        System.Collections.Generic.List<FenneRia.Models.DriveIndexInfo> GetAllIndexes();
+        System.Collections.Generic.List<DriveIndexInfo> GetAllIndexes();
 
         /// <summary>
         /// Returns a lazy sequence, so enumerate it once rather than holding it open.
@@ -89,8 +89,17 @@ namespace FenneRia.Persistence.Data
         void SaveListColumns(string driveId, IReadOnlyList<ListColumnInfo> columns);
         System.Collections.Generic.List<ListColumnInfo> GetListColumns(string driveId);
         void SaveItemFieldValues(string driveId, System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, string>> itemFields);
-        System.Collections.Generic.List<FenneRia.Models.FileMetadataRow> GetMetadataDetail(string driveId, string scopePath = null);
+        System.Collections.Generic.List<FileMetadataRow> GetMetadataDetail(string driveId, string scopePath = null);
         System.Collections.Generic.List<FenneRia.Models.MetadataFieldRate> GetCustomFieldFillRates(string driveId);
         void DeleteScope(string driveId, string scopeFolderId);
+        /// <summary>One cached item, or null when the index does not hold it.</summary>
+        DriveItemInfo GetItem(string driveId, string itemId);
+        /// <summary>The drive's recorded scan health, or null when no scope of it was indexed.</summary>
+        DriveScanHealth GetDriveScanHealth(string driveId);
+        bool IsCachedFolder(string driveId, string folderId);
+        /// <summary>Every cached item below the folder, through ParentId links; not the folder itself.</summary>
+        List<DriveItemInfo> QueryDescendants(string driveId, string folderId);
+        /// <summary>Points one cached item at its new parent folder and that folder's path.</summary>
+        void UpdateItemParent(string driveId, string itemId, string newParentId, string newParentPath);
     }
 }

@@ -20,11 +20,11 @@ namespace FenneRia.Persistence.Data
             string createdByUserId = null);
         void UpdateJobStatus(string jobId, JobStatus status,
             int? progress = null, string progressMessage = null,
-            string errorMessage = null, string checkpointJson = null,
+            string error = null, string checkpointJson = null,
             string resultJson = null, JobFailureReason? failureReason = null);
         Task UpdateJobStatusAsync(string jobId, JobStatus status,
             int? progress = null, string progressMessage = null,
-            string errorMessage = null, string checkpointJson = null,
+            string error = null, string checkpointJson = null,
             string resultJson = null, JobFailureReason? failureReason = null);
         /// <summary>
         /// The Enqueue variants return void, unlike the Task-returning async forms, so there is
@@ -32,7 +32,7 @@ namespace FenneRia.Persistence.Data
         /// </summary>
         void EnqueueUpdateJobStatus(string jobId, JobStatus status,
             int? progress = null, string progressMessage = null,
-            string errorMessage = null, string checkpointJson = null,
+            string error = null, string checkpointJson = null,
             string resultJson = null, JobFailureReason? failureReason = null);
         JobRecord GetJobRecord(string jobId);
         List<JobRecord> GetJobHistory(string driveId,

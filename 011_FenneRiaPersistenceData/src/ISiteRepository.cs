@@ -17,7 +17,7 @@ namespace FenneRia.Persistence.Data
         List<string> GetAllSiteIds();
         string GetSiteUrl(string siteId);
         string GetSiteIdByUrl(string siteUrl);
-        (string Name, string Url)? GetSiteMeta(string siteId);
+        (string siteName, string siteUrl)? GetSiteMeta(string siteId);
         /// <summary>
         /// Compares cached sites with the site ids the current user can reach.
         /// </summary>
@@ -53,7 +53,7 @@ namespace FenneRia.Persistence.Data
         Dictionary<string, List<LibraryRef>> GetLibrariesBulk(
             IReadOnlyList<string> siteIds);
         LibraryRef GetLibrary(string driveId);
-        (string DriveName, string SiteName, string SiteId, string Url)
+        (string SiteId, string ListId, string SiteName, string LibraryName)
             GetSiteContext(string driveId);
 
         /// <summary>

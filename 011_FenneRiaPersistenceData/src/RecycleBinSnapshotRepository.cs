@@ -44,7 +44,7 @@ public class RecycleBinSnapshotRepository : IRecycleBinSnapshotRepository
     }
 
     /// <inheritdoc/>
-    public (int Count, DateTime UpdatedAt)? GetSnapshot(string siteId)
+    public (int ItemCount, DateTime RefreshedAtUtc)? GetSnapshot(string siteId)
     {
         if (string.IsNullOrWhiteSpace(siteId))
             return null;

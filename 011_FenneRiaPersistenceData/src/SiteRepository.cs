@@ -28,7 +28,7 @@ public class SiteRepository : ISiteRepository
 
 // ───── Discovery ─────
 
-public void UpsertSites(IReadOnlyList<(string siteId, string siteName, string siteUrl)> sites, string? currentUserEmail = null)
+public void UpsertSites(IReadOnlyList<(string SiteId, string Name, string Url)> sites, string? currentUserEmail = null)
 {
     if (sites.Count == 0) return;
 
@@ -296,7 +296,7 @@ public void ReorderPin(string sourceSiteId, string beforeSiteId)
             new { DriveId = driveId });
     }
 
-    public (string siteId, string libraryId, string library, string siteName) GetSiteContext(string driveId)
+    public (string SiteId, string ListId, string SiteName, string LibraryName) GetSiteContext(string driveId)
     {
         // When the drive id is empty, the result is four empty strings rather than null.
         if (string.IsNullOrEmpty(driveId))
@@ -339,7 +339,7 @@ public void ReorderPin(string sourceSiteId, string beforeSiteId)
     }
 
     /// <summary>Drive ID → (SiteId, SiteName) pairs through a single joined query.</summary>
-    public Dictionary<string, (string siteId, string siteName)> GetSitesByDriveIds(IEnumerable<string> driveIds)
+    public Dictionary<string, (string SiteId, string SiteName)> GetSitesByDriveIds(IEnumerable<string> driveIds)
     {
         // Drives without a cached library are left out of the result, unlike
         // GetDisplayNamesByDriveId.

@@ -2,7 +2,6 @@ using Dapper;
 using Microsoft.Data.Sqlite;
 using FenneRia.Common.Models.Accessibility;
 using FenneRia.Common.Models.Analytics;
-using FenneRia.Common.Models.Auth;
 using FenneRia.Common.Models.Protect;
 using FenneRia.Models;
 

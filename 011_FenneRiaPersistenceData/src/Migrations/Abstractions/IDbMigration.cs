@@ -56,7 +56,7 @@ namespace FenneRia.Persistence.Data.Migrations.Abstractions
         /// <summary>
         /// Applies migration changes.
         /// </summary>
-        Task UpAsync(MigrationContext context, CancellationToken ct);
+        Task UpAsync(MigrationContext context, CancellationToken ct = default);
 
         /// <summary>
         /// Rolls back migration changes.

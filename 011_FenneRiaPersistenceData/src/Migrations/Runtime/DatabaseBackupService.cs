@@ -26,7 +26,7 @@ public sealed class DatabaseBackupService : IDatabaseBackupService
     public async Task<string> CreateBackupAsync(
         SqliteConnection sourceConnection,
         int currentSchemaVersion,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         string dbPath = sourceConnection.DataSource
             ?? throw new InvalidOperationException("Cannot determine database path from connection.");

@@ -20,7 +20,7 @@ public sealed class MigrationHistoryRepository : IMigrationHistoryRepository
         _logger = logger;
     }
 
-    public async Task EnsureTablesExistAsync(SqliteConnection connection, CancellationToken ct)
+    public async Task EnsureTablesExistAsync(SqliteConnection connection, CancellationToken ct = default)
     {
         // All statements use IF NOT EXISTS, so this can run on every start-up.
         await connection.ExecuteAsync(@"
@@ -71,7 +71,7 @@ public sealed class MigrationHistoryRepository : IMigrationHistoryRepository
     /// ExecuteScalarAsync&lt;int&gt; returns 0 when no row exists, the same value as a freshly
     /// seeded database.
     /// </summary>
-    public async Task<int> GetCurrentSchemaVersionAsync(SqliteConnection connection, CancellationToken ct)
+    public async Task<int> GetCurrentSchemaVersionAsync(SqliteConnection connection, CancellationToken ct = default)
     {
         return await connection.ExecuteScalarAsync<int>(
             "SELECT schema_version FROM __mp_schema_info LIMIT 1;");
@@ -100,7 +100,7 @@ public sealed class MigrationHistoryRepository : IMigrationHistoryRepository
     /// Clearing dirty also nulls the lock id and backup path, so a clean row never points at a
     /// backup from an earlier attempt.
     /// </summary>
-    public async Task MarkCleanAsync(SqliteConnection connection, int schemaVersion, string appVersion, CancellationToken ct)
+    public async Task MarkCleanAsync(SqliteConnection connection, int schemaVersion, string appVersion, CancellationToken ct = default)
     {
         await connection.ExecuteAsync(
             @"UPDATE __mp_schema_info
@@ -115,7 +115,7 @@ public sealed class MigrationHistoryRepository : IMigrationHistoryRepository
     /// joins the caller's transaction so the version only moves if the step commits.
     /// </summary>
     public async Task SetCurrentSchemaVersionAsync(
-        SqliteConnection connection, SqliteTransaction transaction, int version, CancellationToken ct)
+        SqliteConnection connection, SqliteTransaction transaction, int version, CancellationToken ct = default)
     {
         await connection.ExecuteAsync(
             @"UPDATE __mp_schema_info SET schema_version = @version, updated_utc = @now;",
@@ -127,7 +127,7 @@ public sealed class MigrationHistoryRepository : IMigrationHistoryRepository
     /// the key that RecordSuccessAsync and RecordFailureAsync update.
     /// </summary>
     public async Task<long> RecordStartAsync(
-        SqliteConnection connection, SqliteTransaction transaction, MigrationStep step, string? backupPath, CancellationToken ct)
+        SqliteConnection connection, SqliteTransaction transaction, MigrationStep step, string? backupPath = null, CancellationToken ct = default)
     {
         return await connection.ExecuteScalarAsync<long>(
             @"INSERT INTO __mp_migration_history
@@ -147,7 +147,7 @@ public sealed class MigrationHistoryRepository : IMigrationHistoryRepository
             transaction: transaction);
     }
 
-    public async Task RecordSuccessAsync(SqliteConnection connection, SqliteTransaction transaction, long historyId, CancellationToken ct)
+    public async Task RecordSuccessAsync(SqliteConnection connection, SqliteTransaction transaction, long historyId, CancellationToken ct = default)
     {
         await connection.ExecuteAsync(
             @"UPDATE __mp_migration_history

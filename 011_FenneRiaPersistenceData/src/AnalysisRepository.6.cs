@@ -1,6 +1,0 @@
-namespace FenneRia.Persistence.Data
-{
-    public partial class AnalysisRepository : IAnalysisRepository
-    {
-    }
-}
