@@ -51,5 +51,25 @@ public enum CapabilityErrorCode
     /// <summary>A write disposition was invoked with <c>confirm=false</c>; the caller must acknowledge before the connector performs the side-effect (extends the contract vocabulary).</summary>
     ConfirmationRequired,
     /// <summary>The server host is shutting down; the planner refused to start work that would not drain cleanly inside the configured grace window (extends the contract vocabulary).</summary>
-    ServerShuttingDown
+    ServerShuttingDown,
+    /// <summary>Moving a folder is not offered; its files are moved one by one (extends the contract vocabulary).</summary>
+    FolderMoveUnsupported,
+
+    // Aliases: other names the capabilities and tools use for the same failures.
+    ValidationError = InvalidArgument,
+    ValidationFailed = InvalidArgument,
+    BadRequest = InvalidArgument,
+    Throttled = RateLimited,
+    TimedOut = Timeout,
+    ShuttingDown = ServerShuttingDown,
+    SignInRequired = NotAuthenticated,
+    LicenseRequired = FeatureNotLicensed,
+    LocationNotConfigured = OutOfScope,
+    TargetNotFound = NotFound,
+    NameConflict = Conflict,
+    Forbidden = LocalPathDenied,
+    ConstraintViolation = LocalPathDenied,
+    Unavailable = IndexUnavailable,
+    InternalError = Internal,
+    Unknown = Internal
 }

@@ -7,5 +7,8 @@ public enum IndexHealth
     NotIndexed,
     Healthy,
     Stale,
-    Failed
+    Failed,
+
+    /// <summary>Another name for <see cref="Healthy"/>: the index is current.</summary>
+    Fresh = Healthy
 }

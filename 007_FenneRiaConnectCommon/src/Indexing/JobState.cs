@@ -10,5 +10,8 @@ public enum JobState
     Completed,
     Failed,
     Paused,
-    Cancelled
+    Cancelled,
+
+    /// <summary>Another name for <see cref="Running"/>.</summary>
+    InProgress = Running
 }

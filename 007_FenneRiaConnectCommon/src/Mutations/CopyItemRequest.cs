@@ -16,4 +16,4 @@ public sealed record CopyItemRequest
     public bool DryRun { get; init; }
 }
 
-public sealed record CopyItemResponse(string JobId, bool Applied, string Summary, string TargetName);
+public sealed record CopyItemResponse(string? JobId, bool Applied, string Summary, string TargetName);

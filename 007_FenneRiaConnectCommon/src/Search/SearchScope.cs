@@ -7,5 +7,8 @@ public enum SearchScope
 {
     AllIndexed,
     Sites,
-    Libraries
+    Libraries,
+
+    /// <summary>Another name for <see cref="AllIndexed"/>, the scope a request starts with.</summary>
+    Default = AllIndexed
 }

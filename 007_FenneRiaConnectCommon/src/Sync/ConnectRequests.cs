@@ -20,7 +20,7 @@ public sealed record ResolveConflictRequest
 public sealed record ResolveConflictResponse(
     string SyncId,
     string ItemId,
-    string JobId,
+    string? JobId,
     bool Applied,
     string Summary);
 

@@ -20,11 +20,11 @@ public sealed record SearchContentRequest
 
 /// <summary>One ranked content row.</summary>
 public sealed record ContentMatch(
-    string Id,
+    string? Id,
     string Name,
     string RelativePath,
     string Provider,
-    string WebUrl);
+    string? WebUrl);
 
 /// <summary>Response wrapper for content search.</summary>
 public sealed record SearchContentResponse(

@@ -7,6 +7,8 @@ public enum ConflictResolution
     KeepLocal,
     /// <summary>Keep the remote version, overwriting the local.</summary>
     KeepRemote,
+    /// <summary>Another name for <see cref="KeepLocal"/>.</summary>
+    Local = KeepLocal,
 }
 
 /// <summary>Scope for content search.</summary>
@@ -25,4 +27,8 @@ public enum SyncDirectionChoice
     Down,
     /// <summary>Two-way bidirectional sync.</summary>
     Both,
+    /// <summary>Another name for <see cref="Down"/>.</summary>
+    Download = Down,
+    /// <summary>Another name for <see cref="Both"/>: the one direction that uploads local changes.</summary>
+    Upload = Both,
 }

@@ -17,7 +17,8 @@ public sealed record SyncSummary(
     string LastStatus,
     int SyncedCount,
     int ConflictCount,
-    int FailedCount);
+    int FailedCount,
+    int PendingCount);
 
 public sealed record CreateSyncRequest
 {

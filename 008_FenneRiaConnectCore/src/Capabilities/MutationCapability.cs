@@ -318,9 +318,9 @@ public sealed class MutationCapability : IMutationCapability
     if (request.DryRun)
     {
       return CapabilityResult<CopyItemResponse>.Ok(new CopyItemResponse(
-        jobId: null,
-        queued: false,
-        summary: $"Would copy \"{row.Name}\" to \"{targetPath}\" as \"{targetName}\".",
+        JobId: null,
+        Applied: false,
+        Summary: $"Would copy \"{row.Name}\" to \"{targetPath}\" as \"{targetName}\".",
         targetName));
     }
 
@@ -338,9 +338,9 @@ public sealed class MutationCapability : IMutationCapability
       jobId, context.CorrelationId, context.ClientName);
 
     return CapabilityResult<CopyItemResponse>.Ok(new CopyItemResponse(
-      jobId: jobId,
-      queued: true,
-      summary: $"Copying \"{row.Name}\" to \"{targetPath}\" as \"{targetName}\"; follow job {jobId}.",
+      JobId: jobId,
+      Applied: true,
+      Summary: $"Copying \"{row.Name}\" to \"{targetPath}\" as \"{targetName}\"; follow job {jobId}.",
       targetName));
   }
 

@@ -58,7 +58,7 @@ public sealed class SearchCapability : ISearchCapability
         if (IsUnfiltered(request))
             return CapabilityResult<SearchResponse>.Fail(CapabilityErrorCode.ValidationFailed,
                 "A search across every indexed library needs at least one filter.",
-                details: "Supply a query, or narrow with scope, fileTypes, a size or date range, owner, or pathContains.");
+                remediationHint: "Supply a query, or narrow with scope, fileTypes, a size or date range, owner, or pathContains.");
 
         var criteria = BuildCriteria(request, out var scopeError);
         if (scopeError != null) return CapabilityResult<SearchResponse>.Fail(scopeError);
@@ -97,7 +97,7 @@ public sealed class SearchCapability : ISearchCapability
             _logger.LogError(exception, "Connect search failed {CorrelationId}", context.CorrelationId);
             return CapabilityResult<SearchResponse>.Fail(CapabilityErrorCode.Unavailable,
                 "The local index could not be queried.", retryable: true,
-                details: "Check FenneRia is signed in and the library has been indexed.");
+                remediationHint: "Check FenneRia is signed in and the library has been indexed.");
         }
 
         IReadOnlyList<IndexJobRef> indexJobs = Array.Empty<IndexJobRef>();

@@ -110,7 +110,7 @@ public sealed class SyncCapability : ISyncCapability
             if (scopeFolderId is null)
                 return Task.FromResult(CapabilityResult<SyncSummary>.Fail(
                     CapabilityErrorCode.TargetNotFound, "No indexed folder at that path.",
-                    remediation: "Refresh the index for this library, then create the sync."));
+                    remediationHint: "Refresh the index for this library, then create the sync."));
 
             // Leading and trailing slashes are dropped so the stored scope is relative, e.g.
             // "/Reports/Q1/" becomes "Reports/Q1".
@@ -121,7 +121,7 @@ public sealed class SyncCapability : ISyncCapability
             if (!IndexFolderResolver.IsKnownFolder(_index, request.DriveId, request.ScopeFolderId))
                 return Task.FromResult(CapabilityResult<SyncSummary>.Fail(
                     CapabilityErrorCode.TargetNotFound, "No indexed folder with that id.",
-                    remediation: "List the folder first, or refresh the index for this library."));
+                    remediationHint: "List the folder first, or refresh the index for this library."));
 
             // When the folder is given by id, the path is looked up only so it can be shown in
             // messages. If no path is found it falls back to empty, the same as a whole-library
@@ -249,10 +249,10 @@ public sealed class SyncCapability : ISyncCapability
             return Task.FromResult(conflict is null
                 ? CapabilityResult<ResolveConflictResponse>.Fail(
                     CapabilityErrorCode.TargetNotFound, "That item is not in conflict under this sync.",
-                    remediation: "List the conflicts for this sync and use an item id from it.")
+                    remediationHint: "List the conflicts for this sync and use an item id from it.")
                 : CapabilityResult<ResolveConflictResponse>.Ok(new ResolveConflictResponse(
-                    request.SyncId, request.ItemId, CorrelationId: null, Requeued: false,
-                    Message: request.Resolution == ConflictResolution.Local
+                    request.SyncId, request.ItemId, JobId: null, Applied: false,
+                    Summary: request.Resolution == ConflictResolution.Local
                         ? $"Would send this machine's copy of {conflict.RelativePath} up, overwriting the SharePoint version."
                         : $"Would bring the SharePoint copy of {conflict.RelativePath} down, overwriting the local file.")));
         }
@@ -262,7 +262,7 @@ public sealed class SyncCapability : ISyncCapability
         if (!_sync.ResolveConflict(request.SyncId, request.ItemId, side))
             return Task.FromResult(CapabilityResult<ResolveConflictResponse>.Fail(
                 CapabilityErrorCode.TargetNotFound, "That item is not in conflict under this sync.",
-                remediation: "List the conflicts for this sync and use an item id from it."));
+                remediationHint: "List the conflicts for this sync and use an item id from it."));
 
         // Queued behind a sync already running, it moves the moment that one
         // finishes; nothing else has to notice.
@@ -270,8 +270,8 @@ public sealed class SyncCapability : ISyncCapability
         var kept = request.Resolution == ConflictResolution.Local ? "local" : "remote";
         return Task.FromResult(CapabilityResult<ResolveConflictResponse>.Ok(
             new ResolveConflictResponse(request.SyncId, request.ItemId, correlationId,
-                Requeued: true,
-                Message: correlationId is null
+                Applied: true,
+                Summary: correlationId is null
                     ? $"Kept the {kept} copy. It moves on this sync's next pass."
                     : $"Kept the {kept} copy; pass {correlationId} is carrying it out.")));
     }
@@ -390,7 +390,7 @@ public sealed class SyncCapability : ISyncCapability
         if (request.Scope == ContentSearchScope.Tenant)
             return CapabilityResult<SearchContentResponse>.Fail(
                 CapabilityErrorCode.InvalidArgument, "Tenant-wide content search is not available yet.",
-                remediation: "Search the files you have synced with scope 'local', or search by name.");
+                remediationHint: "Search the files you have synced with scope 'local', or search by name.");
 
         // The caller's limit is clamped before use, so the per-root arithmetic below always works
         // from a bounded value.
@@ -446,7 +446,7 @@ public sealed class SyncCapability : ISyncCapability
                 itemsByPath.TryGetValue(rel, out var item);
 
                 matches.Add(new ContentMatch(
-                    Item: item is null ? null : new ItemRef(definition.DriveId, item.ItemId).Key,
+                    Id: item is null ? null : new ItemRef(definition.DriveId, item.ItemId).Key,
                     Name: Path.GetFileName(hit.FullPath),
                     RelativePath: rel,
                     Provider: hit.Provider,
@@ -490,7 +490,7 @@ public sealed class SyncCapability : ISyncCapability
         return new SyncSummary(
             SyncId: definition.SyncId,
             DriveId: definition.DriveId,
-            SiteId: site?.Item1,
+            SiteName: site?.Item1,
             LibraryName: library?.LibraryName,
             ScopePath: definition.ScopePath,
             LocalPath: definition.LocalPath,
@@ -499,10 +499,10 @@ public sealed class SyncCapability : ISyncCapability
                 : SyncDirectionChoice.Download,
             Enabled: definition.Enabled,
             IntervalMinutes: definition.IntervalMinutes,
-            LastSyncUtc: definition.LastSyncUtc,
-            LastSyncStatus: definition.LastSyncStatus.ToString(),
-            PendingItems: counts.GetValueOrDefault(SyncItemState.Pending),
-            ConflictItems: counts.GetValueOrDefault(SyncItemState.Conflict),
-            FailedItems: counts.GetValueOrDefault(SyncItemState.Failed));
+            LastSyncAt: definition.LastSyncUtc,
+            LastStatus: definition.LastSyncStatus.ToString(),
+            PendingCount: counts.GetValueOrDefault(SyncItemState.Pending),
+            ConflictCount: counts.GetValueOrDefault(SyncItemState.Conflict),
+            FailedCount: counts.GetValueOrDefault(SyncItemState.Failed));
     }
 }
