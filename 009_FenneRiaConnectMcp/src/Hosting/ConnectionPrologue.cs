@@ -9,7 +9,7 @@ namespace FenneRia.Connect.Mcp.Hosting;
 public static class ConnectionPrologue
 {
     /// <summary>Line prefix identifying the Connect MCP IPC protocol.</summary>
-    public const string Magic = "MPFM-MCP";
+    public const string Magic = "GALNERIO-MCP";
 
     /// <summary>Current prologue protocol version.</summary>
     public const int Version = 1;
