@@ -1,4 +1,5 @@
 using System.Net.Sockets;
+using System.Runtime.Versioning;
 
 namespace FenneRia.Connect.Mcp.Hosting;
 
@@ -6,6 +7,7 @@ namespace FenneRia.Connect.Mcp.Hosting;
 /// <see cref="ILocalEndpointListener"/> over a Unix domain socket file, used on every platform but
 /// Windows.
 /// </summary>
+[UnsupportedOSPlatform("windows")]
 public sealed class UnixSocketEndpointListener : ILocalEndpointListener
 {
     private readonly string _path;
