@@ -34,13 +34,14 @@ public class McpEndpointTests
         };
         using var bridge = Process.Start(start)!;
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        using var kill = timeout.Token.Register(() => bridge.Kill());
 
         async Task<JsonNode> Call(int id, string method, string parameters)
         {
             await bridge.StandardInput.WriteLineAsync(
                 $$"""{"jsonrpc":"2.0","id":{{id}},"method":"{{method}}","params":{{parameters}}}""");
             await bridge.StandardInput.FlushAsync();
-            var line = await bridge.StandardOutput.ReadLineAsync(timeout.Token);
+            var line = await bridge.StandardOutput.ReadLineAsync();
             Assert.True(line is not null, line ?? await bridge.StandardError.ReadToEndAsync());
             var reply = JsonNode.Parse(line)!;
             Assert.Equal(id, (int)reply["id"]!);
