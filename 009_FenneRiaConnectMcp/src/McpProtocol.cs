@@ -7,7 +7,7 @@ namespace FenneRia.Connect.Mcp;
 /// Protocol-level metadata for the FenneRia Connect MCP server.
 /// </summary>
 /// <remarks>
-/// <para>Centralising these constants keeps <see cref="McpHost"/> and tests aligned without
+/// <para>Centralising these constants keeps <see cref="Hosting.McpEndpointListener"/> and tests aligned without
 /// duplicating implementation strings across the codebase.</para>
 /// <para><see cref="ServerName"/> is emitted as <c>serverInfo.name</c> during initialization;
 /// catalog-facing display strings use <see cref="ServerTitle"/>.</para>
@@ -21,7 +21,7 @@ internal static class McpProtocol
     internal const string ServerTitle = "FenneRia File Manager";
 
     /// <summary>
-    /// Builds the connector-local server options used by <see cref="McpHost"/>.
+    /// Builds the connector-local server options used by <see cref="Hosting.McpEndpointListener"/>.
     /// </summary>
     /// <remarks>
     /// Tool list-changed notifications are disabled.
