@@ -26,4 +26,21 @@ public enum LicenseStatus
     Expired,
     GracePeriod,
     Suspended,
+
+    // The names below are appended (never reordered): the licence service (Free, Trial, Grace),
+    // the module claims (Invalid, Unavailable, Revoked) and the pages (Licensed, FreeTier,
+    // InGrace, ActiveLocal, GraceExpired, None) read them. They are distinct values, not
+    // aliases, so the names above keep serialising as they always did.
+    Free,
+    Trial,
+    Grace,
+    Invalid,
+    Unavailable,
+    Revoked,
+    Licensed,
+    FreeTier,
+    InGrace,
+    ActiveLocal,
+    GraceExpired,
+    None,
 }

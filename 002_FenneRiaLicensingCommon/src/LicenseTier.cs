@@ -19,6 +19,11 @@ public enum LicenseTier
     Free,
     Pro,
     Enterprise,
+    /// <summary>
+    /// The paid tier as the Explorer capability rows name it; appended, so the order above (which
+    /// tier comparisons rank by) is unchanged.
+    /// </summary>
+    Unlocked,
 }
 
 /// <summary>
@@ -45,4 +50,12 @@ public enum ModuleClaimLevel
     HighAssurance,
     Msp,
     Preview,
+    // Appended for the module-claim mapping, in the order the product's
+    // ModuleEntitlementLevel carries them.
+    None,
+    Observe,
+    Attribute,
+    Write,
+    Administer,
+    Ephemeral,
 }

@@ -52,6 +52,8 @@ namespace FenneRia.Persistence.Data
         /// </summary>
         bool GetInstallationSettingBool(string key, bool fallback = false);
         void SetInstallationSetting(string key, string value);
+        /// <summary>Every key and value of the installation store.</summary>
+        Dictionary<string, string> GetAllInstallationSettings();
 
         /// <summary>
         /// Resolves the per-user tenant DB base directory from the PlatformDbBasePath

@@ -148,6 +148,14 @@ public class SettingsRepository : ISettingsRepository
     }
 
     /// <inheritdoc />
+    public Dictionary<string, string> GetAllInstallationSettings()
+    {
+        using var conn = _db.OpenInstallation();
+        return conn.Query<(string Key, string Value)>("SELECT Key, Value FROM InstallationSettings")
+            .ToDictionary(r => r.Key, r => r.Value);
+    }
+
+    /// <inheritdoc />
     public string? ResolveTenantDbBasePath()
     {
         return _db.ResolveTenantDbBasePath();

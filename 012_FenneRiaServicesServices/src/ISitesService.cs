@@ -51,8 +51,8 @@ public interface ISitesService
     /// <summary>Resolves display names for the given drive ids.</summary>
     Dictionary<string, string> GetDisplayNamesByDriveId(IEnumerable<string> driveIds);
 
-    /// <summary>Resolves (SiteName, SiteId) for the site that owns each given drive.</summary>
-    Dictionary<string, (string SiteName, string SiteId)> GetSitesByDriveIds(IEnumerable<string> driveIds);
+    /// <summary>Resolves (SiteId, SiteName) for the site that owns each given drive.</summary>
+    Dictionary<string, (string SiteId, string SiteName)> GetSitesByDriveIds(IEnumerable<string> driveIds);
 
     /// <summary>True when the given site is pinned.</summary>
     bool IsPinned(string siteId);
@@ -91,7 +91,7 @@ public interface ISitesService
     /// <summary>
     /// Stores the given sites for the user.
     /// </summary>
-    void SyncUserSites(IReadOnlyList<(string siteId, string siteName, string description)> sites, string userEmail);
+    void SyncUserSites(IReadOnlyList<(string siteId, string siteName, string siteUrl)> sites, string userEmail);
 
     /// <summary>
     /// Raised when the site or pin state changes. It takes no arguments, so handlers must re-read

@@ -17,7 +17,7 @@ public class PostLoginInitializer : IPostLoginInitializer
     private readonly DbConnectionFactory _db;
     private readonly StartupRecoveryService _recovery;
     private readonly DataRetentionService _retention;
-    private readonly SiteScanService _siteScan;
+    private readonly ISiteScanService _siteScan;
     private readonly ISiteRepository _siteRepo;
     private readonly ILogger<PostLoginInitializer> _logger;
     private readonly ModuleBootstrapper? _moduleBootstrapper;
@@ -28,12 +28,15 @@ public class PostLoginInitializer : IPostLoginInitializer
     private volatile bool _hasRun;
     private string? _lastTenantId;
     private readonly object _runLock = new();
+    /// <summary>The running metadata sweep and its cancellation, while one runs.</summary>
+    private CancellationTokenSource? _backgroundCts;
+    private Task _background = Task.CompletedTask;
 
     public PostLoginInitializer(
         DbConnectionFactory db,
         StartupRecoveryService recovery,
         DataRetentionService retention,
-        SiteScanService siteScan,
+        ISiteScanService siteScan,
         ISiteRepository siteRepo,
         ILogger<PostLoginInitializer> logger,
         ModuleBootstrapper? moduleBootstrapper = null)
@@ -111,23 +114,6 @@ public class PostLoginInitializer : IPostLoginInitializer
 
                 // Install module defaults (if a bootstrapper is registered).
                 _moduleBootstrapper?.Bootstrap();
-
-                // Opportunistic metadata sweep: refresh site metadata in the background.
-                _ = Task.Run(async () =>
-                {
-                    try { await _siteScan.ScanAllSitesAsync(ScanDepth.Standard).ConfigureAwait(false); }
-                    catch (Exception ex) { _logger.LogWarning(ex, "Tenant metadata sweep failed"); }
-
-                    // Kick off a background incremental analysis for every pinned
-                    // site in the per-tenant SQLite DB. Empty when the user has no pins yet.
-                    try
-                    {
-                        var pinnedSiteIds = _siteRepo.GetPinnedSiteIds();
-                        if (pinnedSiteIds.Count > 0)
-                            await _siteScan.ScanSitesAsync(pinnedSiteIds, ScanDepth.Shallow).ConfigureAwait(false);
-                    }
-                    catch (Exception ex) { _logger.LogWarning(ex, "Pinned-site incremental sweep failed"); }
-                });
             }
             catch (Exception ex)
             {
@@ -139,6 +125,72 @@ public class PostLoginInitializer : IPostLoginInitializer
             _hasRun = true;
             _lastTenantId = _db.TenantId;
         }
+    }
+
+    /// <summary>
+    /// Builds the tenant's SQLite file and runs the startup tasks for it. Unlike
+    /// <see cref="TryInitializeTenantAndRun"/> a missing tenant id throws, so activating a tenant
+    /// session without one fails instead of running on no database.
+    /// </summary>
+    public void InitializeTenantRequired(string tenantId)
+    {
+        if (string.IsNullOrWhiteSpace(tenantId))
+            throw new InvalidOperationException("The signed-in session has no tenant id, so its database cannot be opened.");
+        _db.InitializeForTenant(tenantId);
+        RunIfNeeded();
+    }
+
+    /// <summary>
+    /// Starts the tenant's background metadata sweep unless one is already running; does nothing
+    /// before a tenant database is attached.
+    /// </summary>
+    public void StartBackgroundTasks()
+    {
+        if (!_db.IsInitialized) return;
+        lock (_runLock)
+        {
+            if (_backgroundCts is not null) return;
+            var cts = new CancellationTokenSource();
+            _backgroundCts = cts;
+            _background = Task.Run(() => SweepAsync(cts.Token));
+        }
+    }
+
+    /// <summary>Cancels the background sweep and waits until it has stopped.</summary>
+    public async Task CancelAndWaitAsync()
+    {
+        CancellationTokenSource? cts;
+        Task running;
+        lock (_runLock)
+        {
+            cts = _backgroundCts;
+            _backgroundCts = null;
+            running = _background;
+        }
+        if (cts is null) return;
+        cts.Cancel();
+        await running.ConfigureAwait(false);
+        cts.Dispose();
+    }
+
+    /// <summary>
+    /// Opportunistic metadata sweep: refreshes site metadata, then an incremental analysis of
+    /// every pinned site in the per-tenant SQLite DB (none when the user has no pins yet).
+    /// </summary>
+    private async Task SweepAsync(CancellationToken ct)
+    {
+        try { await _siteScan.ScanAllSitesAsync(ScanDepth.Standard, ct).ConfigureAwait(false); }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
+        catch (Exception ex) { _logger.LogWarning(ex, "Tenant metadata sweep failed"); }
+
+        try
+        {
+            var pinnedSiteIds = _siteRepo.GetPinnedSiteIds();
+            if (pinnedSiteIds.Count > 0)
+                await _siteScan.ScanSitesAsync(pinnedSiteIds, ScanDepth.Shallow, ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        catch (Exception ex) { _logger.LogWarning(ex, "Pinned-site incremental sweep failed"); }
     }
 }
 #pragma warning restore CA1848

@@ -220,7 +220,7 @@ public sealed class SitesService : ISitesService
         {
             _siteRepo.UpsertSites(
                 new[] { (siteId, "", "") },
-                userEmail: null);
+                currentUserEmail: null);
         }
 
         // Missing names fall back to the list id, then to an empty string, so the upsert never
@@ -319,9 +319,9 @@ public sealed class SitesService : ISitesService
         return _siteRepo.GetDisplayNamesByDriveId(driveIds);
     }
 
-    /// <summary>Resolves driveId → (siteId, libraryName) using already-synced Libraries rows.
+    /// <summary>Resolves driveId → (siteId, siteName) using already-synced Libraries rows.
     /// Unknown driveIds are omitted from the result dictionary.</summary>
-    public Dictionary<string, (string SiteId, string LibraryName)> GetSitesByDriveIds(IEnumerable<string> driveIds)
+    public Dictionary<string, (string SiteId, string SiteName)> GetSitesByDriveIds(IEnumerable<string> driveIds)
     {
         return _siteRepo.GetSitesByDriveIds(driveIds);
     }

@@ -71,6 +71,8 @@ public class UserService : IUserService
         }
     }
 
+    public Task<string?> EnsureCurrentUserAsync() => Task.Run<string?>(EnsureCurrentUser);
+
     /// <summary>Updates email/displayName/objectId/graphTenantId on the current user's identity
     /// row from AAD claims (called after interactive or silent auth). Matches on LocalIdentity so the
     /// claims patch onto the same row as local identity tracking.</summary>

@@ -1,7 +1,7 @@
 using System;
 using FenneRia.Integration.Graph;
 using FenneRia.Integration.Graph.Auth;
-using FenneRia.Persistence.Configuration.CredentialStore;
+using static FenneRia.Persistence.Configuration.CredentialStore;
 
 namespace FenneRia.Services.Services.Auth;
 

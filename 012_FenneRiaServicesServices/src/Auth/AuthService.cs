@@ -11,6 +11,7 @@ using FenneRia.Integration.Graph;
 using FenneRia.Integration.Graph.Auth;
 using FenneRia.Persistence.Configuration;
 using FenneRia.Services.Services.Settings;
+using static FenneRia.Persistence.Configuration.CredentialStore;
 
 namespace FenneRia.Services.Services.Auth;
 
@@ -30,12 +31,17 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
     private readonly ICredentialStore _credentialStore;
     private readonly ISettingsService? _settings;
     private readonly IHttpClientFactory? _httpClientFactory;
+    private readonly ITenantProfileStore? _profiles;
 
     private TokenCredentialProvider? _serviceAccountProvider;
     private GraphOptions? _activeServiceAccountOptions;
     private IPublicClientApplication? _msalApp;
     private AuthenticationResult? _msalAuthResult;
     private AccessToken? _cachedInteractiveToken;
+    /// <summary>The active session's tenant and account; null while signed out.</summary>
+    private TenantAccountDescriptor? _currentTenant;
+    /// <summary>The credentials the active service-account session signed in with, saved on commit.</summary>
+    private ServiceAccountCredentials? _activeServiceCredentials;
 
     /// <summary>
     /// The currently active auth mode
@@ -122,8 +128,9 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
         return scopes.ToArray();
     }
 
-    public AuthService(IOptions<GraphOptions> graphOptions, ILoggerFactory loggerFactory, ICredentialStore credentialStore, ISettingsService? settings = null, IHttpClientFactory? httpClientFactory = null)
+    public AuthService(IOptions<GraphOptions> graphOptions, ILoggerFactory loggerFactory, ICredentialStore credentialStore, ISettingsService? settings = null, IHttpClientFactory? httpClientFactory = null, ITenantProfileStore? profiles = null)
     {
+        _profiles = profiles;
         _graphOptions = graphOptions;
         _loggerFactory = loggerFactory;
         _logger = loggerFactory.CreateLogger<AuthService>();
@@ -147,7 +154,8 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
         {
             var pca = await BuildMsalAppAsync();
             var accounts = await pca.GetAccountsAsync();
-            var account = accounts.FirstOrDefault();
+            // The last active tenant's account is restored when the cache holds several.
+            var account = accounts.FirstOrDefault(a => a.HomeAccountId?.Identifier == _profiles?.LastActive?.AccountLocator) ?? accounts.FirstOrDefault();
 
             if (account is not null)
             {
@@ -185,8 +193,9 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
                 _cachedInteractiveToken = new AccessToken(result.AccessToken, result.ExpiresOn);
 
                 // Fetch user profile
-                await FetchUserProfile(result.AccessToken, ct);
+                (UserDisplayName, UserEmail) = await FetchUserProfile(result.AccessToken, ct);
                 CurrentMode = AuthMode.Interactive;
+                _currentTenant = DescribeSession(TenantAuthKind.Interactive);
                 _logger.LogInformation("User authentication successful: {Email}", UserEmail);
                 return new SilentAuthResult(true, CurrentMode, UserDisplayName, UserEmail, null);
             }
@@ -276,6 +285,7 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
         // _activeServiceAccountOptions is not reset here, so any previously entered custom options
         // still win in _options.
         UserEmail = _options.ServiceAccountUsername;
+        _currentTenant = DescribeSession(TenantAuthKind.ServiceAccount);
 
         _logger.LogInformation("Service account login successful: {Email}", UserEmail);
     }
@@ -311,6 +321,8 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
         UserEmail = string.IsNullOrEmpty(serviceAccountUsername)
             ? $"{tenantId} (app-only)"
             : serviceAccountUsername;
+        _activeServiceCredentials = new ServiceAccountCredentials(tenantId, clientId, clientSecret, serviceAccountUsername, serviceAccountPassword);
+        _currentTenant = DescribeSession(TenantAuthKind.ServiceAccount);
 
         _logger.LogInformation("Custom service account login successful: {Email}", UserEmail);
     }
@@ -355,7 +367,7 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
 
         _logger.LogDebug("Interactive token acquired, fetching user profile...");
 
-        await FetchUserProfile(_msalAuthResult.AccessToken, ct);
+        (UserDisplayName, UserEmail) = await FetchUserProfile(_msalAuthResult.AccessToken, ct);
 
         // Probe for each OPTIONAL consent group in sequence. Each probe does a
         // silent token acquisition against the cache entry that was just populated
@@ -369,6 +381,7 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
         await ProbeUsageReportConsentAsync(ct);
 
         CurrentMode = AuthMode.Interactive;
+        _currentTenant = DescribeSession(TenantAuthKind.Interactive);
         _logger.LogInformation("Interactive login successful: {DisplayName} ({Email}), metadataConsent={MetadataConsent}, licenseConsent={LicenseConsent}, signInActivityConsent={SignInActivityConsent}, usageReportConsent={UsageReportConsent}",
             UserDisplayName, UserEmail,
             MetadataConsentAvailable, LicenseConsentAvailable, SignInActivityConsentAvailable, UsageReportConsentAvailable);
@@ -785,6 +798,176 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
         }
     }
 
+    // ── Tenant sessions ──
+    // A prepared session signs in and acquires its tokens without touching the active one, so a
+    // failed sign-in leaves the current tenant running; ActivatePreparedSession then swaps it in.
+
+    /// <summary>The tenant and account of the active session; null while signed out.</summary>
+    public TenantAccountDescriptor? CurrentTenant => _currentTenant;
+
+    /// <summary>Signs in through the system browser (optionally forcing the account picker).</summary>
+    public async Task<PreparedTenantSession> PrepareInteractiveLoginAsync(bool forcePrompt, CancellationToken ct)
+    {
+        var pca = await BuildMsalAppAsync();
+        var request = pca.AcquireTokenInteractive(BaseScopes.Select(s => $"https://graph.microsoft.com/{s}").ToArray())
+            .WithSystemWebViewOptions(new SystemWebViewOptions { HtmlMessageSuccess = SuccessHtml });
+        if (forcePrompt)
+            request = request.WithPrompt(Prompt.SelectAccount);
+        var result = await request.ExecuteAsync(ct);
+        OnInteractiveLoginComplete?.Invoke();
+        return await PrepareDelegatedSessionAsync(pca, result, ct);
+    }
+
+    /// <summary>Signs a service account in (app-only when no username is given) through <see cref="TokenCredentialProvider"/>.</summary>
+    public async Task<PreparedTenantSession> PrepareServiceAccountLoginAsync(
+        string tenantId, string clientId, string clientSecret, string username, string password, CancellationToken ct)
+    {
+        var options = new GraphOptions
+        {
+            TenantId = tenantId,
+            ClientId = clientId,
+            ClientSecret = clientSecret,
+            ServiceAccountUsername = username ?? "",
+            ServiceAccountPassword = password ?? ""
+        };
+        var provider = new TokenCredentialProvider(Options.Create(options), _loggerFactory.CreateLogger<TokenCredentialProvider>());
+        // A refused sign-in throws here, before anything about the session exists.
+        await provider.GetTokenAsync(ct);
+
+        var email = string.IsNullOrEmpty(username) ? $"{tenantId} (app-only)" : username;
+        var tenant = new TenantAccountDescriptor(tenantId, FriendlyName(tenantId, username), TenantAuthKind.ServiceAccount,
+            string.IsNullOrEmpty(username) ? clientId : username, DateTimeOffset.UtcNow, username);
+        return new PreparedTenantSession(tenant, "Service Account", email)
+        {
+            ServiceAccountProvider = provider,
+            ServiceAccountOptions = options,
+            ServiceCredentials = new ServiceAccountCredentials(tenantId, clientId, clientSecret, username, password),
+        };
+    }
+
+    /// <summary>
+    /// Signs in again to a tenant from the profile list: a delegated account from the token cache
+    /// (the browser only when its refresh needs it), a service account from its saved credentials.
+    /// </summary>
+    public async Task<PreparedTenantSession> PrepareTenantAsync(TenantAccountDescriptor target, CancellationToken ct)
+    {
+        if (target.AuthKind == TenantAuthKind.ServiceAccount)
+        {
+            var stored = _credentialStore.TryGetServiceAccountCredentials();
+            if (stored is null
+                || !string.Equals(stored.TenantId, target.TenantId, StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(string.IsNullOrEmpty(stored.ServiceAccountUsername) ? stored.ClientId : stored.ServiceAccountUsername, target.AccountLocator, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException($"The saved credentials for {target.FriendlyName} are gone; add the tenant again.");
+            return await PrepareServiceAccountLoginAsync(stored.TenantId, stored.ClientId, stored.ClientSecret,
+                stored.ServiceAccountUsername, stored.ServiceAccountPassword, ct);
+        }
+
+        var pca = await BuildMsalAppAsync();
+        var account = (await pca.GetAccountsAsync()).FirstOrDefault(a => a.HomeAccountId?.Identifier == target.AccountLocator)
+                      ?? throw new InvalidOperationException($"The sign-in for {target.FriendlyName} has expired; add the tenant again.");
+        var scopes = BaseScopes.Select(s => $"https://graph.microsoft.com/{s}").ToArray();
+        AuthenticationResult result;
+        try
+        {
+            result = await pca.AcquireTokenSilent(scopes, account).ExecuteAsync(ct);
+        }
+        catch (MsalUiRequiredException)
+        {
+            result = await pca.AcquireTokenInteractive(scopes).WithAccount(account)
+                .WithSystemWebViewOptions(new SystemWebViewOptions { HtmlMessageSuccess = SuccessHtml })
+                .ExecuteAsync(ct);
+            OnInteractiveLoginComplete?.Invoke();
+        }
+        return await PrepareDelegatedSessionAsync(pca, result, ct);
+    }
+
+    /// <summary>Makes <paramref name="session"/> the active one: its tokens, user and tenant.</summary>
+    public void ActivatePreparedSession(PreparedTenantSession session)
+    {
+        ArgumentNullException.ThrowIfNull(session);
+        _msalApp = session.MsalApp;
+        _msalAuthResult = session.MsalResult;
+        _cachedInteractiveToken = session.InteractiveToken;
+        _serviceAccountProvider = session.ServiceAccountProvider;
+        _activeServiceAccountOptions = session.ServiceAccountOptions;
+        _activeServiceCredentials = session.ServiceCredentials;
+        UserDisplayName = session.UserDisplayName;
+        UserEmail = session.UserEmail;
+        _currentTenant = session.Tenant;
+        CurrentMode = session.ServiceAccountProvider is not null ? AuthMode.ServiceAccount
+            : session.MsalResult is not null ? AuthMode.Interactive
+            : AuthMode.None;
+    }
+
+    /// <summary>The active session as a prepared one, so it can be activated again after a failed switch.</summary>
+    public PreparedTenantSession CaptureCurrentSession() =>
+        new(_currentTenant!, UserDisplayName, UserEmail, AadObjectId)
+        {
+            MsalApp = _msalApp,
+            MsalResult = _msalAuthResult,
+            InteractiveToken = _cachedInteractiveToken,
+            ServiceAccountProvider = _serviceAccountProvider,
+            ServiceAccountOptions = _activeServiceAccountOptions,
+            ServiceCredentials = _activeServiceCredentials,
+        };
+
+    public Task<PreparedTenantSession> CaptureCurrentSessionAsync() => Task.FromResult(CaptureCurrentSession());
+
+    /// <summary>
+    /// Records <paramref name="tenant"/> as the last active profile; a service account's
+    /// credentials go to the OS credential store, never into the profile list.
+    /// </summary>
+    public Task CommitTenantProfileAsync(TenantAccountDescriptor tenant, CancellationToken ct)
+    {
+        _profiles?.CommitActivated(tenant);
+        if (tenant.AuthKind == TenantAuthKind.ServiceAccount && _activeServiceCredentials is { } credentials
+            && string.Equals(credentials.TenantId, tenant.TenantId, StringComparison.OrdinalIgnoreCase))
+            _credentialStore.SaveServiceAccountCredentials(credentials);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The saved tenant profiles, newest first, with the active tenant included.</summary>
+    public Task<IReadOnlyList<TenantAccountDescriptor>> GetAvailableTenantsAsync(CancellationToken ct)
+    {
+        var tenants = (_profiles?.GetAll() ?? []).ToList();
+        if (_currentTenant is { } current && !tenants.Any(t => t.AuthKind == current.AuthKind
+                && string.Equals(t.TenantId, current.TenantId, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(t.AccountLocator, current.AccountLocator, StringComparison.OrdinalIgnoreCase)))
+            tenants.Insert(0, current);
+        return Task.FromResult<IReadOnlyList<TenantAccountDescriptor>>(tenants);
+    }
+
+    private async Task<PreparedTenantSession> PrepareDelegatedSessionAsync(IPublicClientApplication pca, AuthenticationResult result, CancellationToken ct)
+    {
+        var (displayName, email) = await FetchUserProfile(result.AccessToken, ct);
+        var tenant = new TenantAccountDescriptor(result.TenantId, FriendlyName(result.TenantId, result.Account?.Username),
+            TenantAuthKind.Interactive, result.Account?.HomeAccountId?.Identifier ?? "", DateTimeOffset.UtcNow, result.Account?.Username);
+        return new PreparedTenantSession(tenant, displayName, email, result.Account?.HomeAccountId?.ObjectId)
+        {
+            MsalApp = pca,
+            MsalResult = result,
+            InteractiveToken = new AccessToken(result.AccessToken, result.ExpiresOn),
+        };
+    }
+
+    /// <summary>Describes the session the legacy sign-in paths just made active.</summary>
+    private TenantAccountDescriptor DescribeSession(TenantAuthKind kind)
+    {
+        var tenantId = EffectiveTenantId ?? "";
+        var username = kind == TenantAuthKind.Interactive ? _msalAuthResult?.Account?.Username : _options.ServiceAccountUsername;
+        var locator = kind == TenantAuthKind.Interactive
+            ? _msalAuthResult?.Account?.HomeAccountId?.Identifier ?? ""
+            : string.IsNullOrEmpty(_options.ServiceAccountUsername) ? _options.ClientId : _options.ServiceAccountUsername;
+        return new TenantAccountDescriptor(tenantId, FriendlyName(tenantId, username), kind, locator, DateTimeOffset.UtcNow, username);
+    }
+
+    /// <summary>The signed-in user's domain (e.g. contoso.onmicrosoft.com), else the tenant id.</summary>
+    private static string FriendlyName(string tenantId, string? username)
+    {
+        var at = username?.IndexOf('@') ?? -1;
+        return at > 0 ? username![(at + 1)..] : tenantId;
+    }
+
     public async Task LogoutAsync()
     {
         _logger.LogInformation("Logging out (was: {Mode})", CurrentMode);
@@ -825,6 +1008,8 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
         CurrentMode = AuthMode.None;
         UserDisplayName = null;
         UserEmail = null;
+        _currentTenant = null;
+        _activeServiceCredentials = null;
     }
 
     public async Task<string> GetTokenAsync(CancellationToken ct = default)
@@ -848,7 +1033,8 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
         var graphScopes = EffectiveScopes().Select(s => $"https://graph.microsoft.com/{s}").ToArray();
         // In interactive mode _msalApp is assigned before CurrentMode becomes Interactive, which
         // the null-forgiving operator depends on.
-        var account = (await _msalApp!.GetAccountsAsync()).FirstOrDefault();
+        // The active session's own account: the shared cache may hold other tenants' accounts.
+        var account = _msalAuthResult?.Account ?? (await _msalApp!.GetAccountsAsync()).FirstOrDefault();
 
         if (account is not null)
         {
@@ -886,7 +1072,8 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
         // Interactive mode — acquire for specific resource (e.g., https://tenant.sharepoint.com/.default)
         var scope = $"{ExtractSharePointRootUrl(resourceUri).TrimEnd('/')}/.default";
 
-        var account = (await _msalApp!.GetAccountsAsync()).FirstOrDefault();
+        // The active session's own account: the shared cache may hold other tenants' accounts.
+        var account = _msalAuthResult?.Account ?? (await _msalApp!.GetAccountsAsync()).FirstOrDefault();
         if (account is not null)
         {
             try
@@ -995,8 +1182,9 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
         return pca;
     }
 
-    private async Task FetchUserProfile(string accessToken, CancellationToken ct)
+    private async Task<(string DisplayName, string Email)> FetchUserProfile(string accessToken, CancellationToken ct)
     {
+        string displayName, email;
         try
         {
             // A client from the factory is disposed here as well. Without a factory a new
@@ -1008,20 +1196,21 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
                 "https://graph.microsoft.com/v1.0/me?$select=displayName,mail,userPrincipalName", ct);
             using var doc = System.Text.Json.JsonDocument.Parse(json);
             var root = doc.RootElement;
-            UserDisplayName = root.TryGetProperty("displayName", out var dn) ? dn.GetString() ?? "Unknown User" : "Unknown User";
+            displayName = root.TryGetProperty("displayName", out var dn) ? dn.GetString() ?? "Unknown User" : "Unknown User";
             // Accounts without a mailbox can return a null mail value, so userPrincipalName is
             // used as the email in that case.
-            UserEmail = root.TryGetProperty("mail", out var m) ? m.GetString() ?? "" : "";
-            if (string.IsNullOrEmpty(UserEmail))
-                UserEmail = root.TryGetProperty("userPrincipalName", out var upn) ? upn.GetString() ?? "unknown" : "unknown";
+            email = root.TryGetProperty("mail", out var m) ? m.GetString() ?? "" : "";
+            if (string.IsNullOrEmpty(email))
+                email = root.TryGetProperty("userPrincipalName", out var upn) ? upn.GetString() ?? "unknown" : "unknown";
         }
         catch (Exception fetchEx)
         {
             // A profile fetch failure never fails the login. Placeholder values are shown instead.
             _logger.LogWarning(fetchEx, "Could not fetch /me profile");
-            UserDisplayName = "Microsoft User";
-            UserEmail = "authenticated";
+            displayName = "Microsoft User";
+            email = "authenticated";
         }
+        return (displayName, email);
     }
 
     /// <summary>
@@ -1105,11 +1294,12 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
             return GetTokenAsync(requestContext, ct).AsTask().GetAwaiter().GetResult();
         }
     }
+}
 
-    public enum AuthMode
-    {
-        None = 0,
-        ServiceAccount = 1,
-        Interactive = 2,
-    }
+/// <summary>How the active session signed in; <see cref="None"/> while signed out.</summary>
+public enum AuthMode
+{
+    None = 0,
+    ServiceAccount = 1,
+    Interactive = 2,
 }

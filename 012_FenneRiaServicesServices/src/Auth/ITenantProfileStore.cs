@@ -8,6 +8,8 @@ public enum TenantAuthKind
 {
     Delegated,
     ServiceAccount,
+    /// <summary>The browser (MSAL) sign-in, as the tenant-session code names the delegated kind.</summary>
+    Interactive = Delegated,
 }
 
 public interface ITenantProfileStore

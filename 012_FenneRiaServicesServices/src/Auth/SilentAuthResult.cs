@@ -5,7 +5,7 @@ namespace FenneRia.Services.Services.Auth;
 /// </summary>
 public record SilentAuthResult(
     bool Authenticated,
-    AuthService.AuthMode Mode,
+    AuthMode Mode,
     string? DisplayName,
     string? Email,
     string? Message = null);

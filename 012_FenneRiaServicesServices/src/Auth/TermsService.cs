@@ -23,6 +23,9 @@ public sealed class TermsService : ITermsService
     public bool HasAcceptedCurrentTerms(string userId)
         => _terms.HasAcceptedCurrentTerms(userId);
 
+    public Task<bool> HasAcceptedCurrentTermsAsync(string userId)
+        => Task.Run(() => HasAcceptedCurrentTerms(userId));
+
     public void RecordEvent(string termsVersion, TermsEvent eventType, string appVersion, string userId)
         => _terms.RecordEvent(termsVersion, eventType, appVersion, userId);
 

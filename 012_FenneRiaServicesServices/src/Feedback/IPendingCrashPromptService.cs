@@ -1,8 +1,5 @@
 using System.Text.Json;
 using FenneRia.Diagnostics;
-using FenneRia.Integration.ApiIntegration.Configuration;
-using FenneRia.Integration.ApiIntegration.Licensing;
-using FenneRia.Integration.GraphIntegration;
 using FenneRia.Services.Services.Operations;
 
 namespace FenneRia.Services.Services.Feedback;

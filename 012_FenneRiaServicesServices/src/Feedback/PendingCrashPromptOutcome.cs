@@ -1,4 +1,4 @@
 namespace FenneRia.Services.Services.Feedback;
 
 /// <summary>Outcome of the shared pending-crash-report prompt.</summary>
-public enum PendingCrashPromptOutcome { Sent, Saved, Discarded }
+public enum PendingCrashPromptOutcome { Sent, Saved, Discarded, SavedLocally = Saved }

@@ -1,5 +1,6 @@
 using System.Globalization;
 using FenneRia.Models;
+using FenneRia.Persistence.Data;
 using FenneRia.Services.Feedback;
 using FenneRia.Services.Services.Orchestration;
 

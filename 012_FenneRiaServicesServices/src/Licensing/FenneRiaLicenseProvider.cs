@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using FenneRia.Common.Services.Licensing;
 using FenneRia.Licensing.Common;
 
 namespace FenneRia.Services.Services.Licensing;

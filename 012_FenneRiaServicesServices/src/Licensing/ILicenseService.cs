@@ -11,7 +11,10 @@ public interface ILicenseService
     Task<LicenseState> ActivateAsync(string licenseKey);
     Task<LicenseState> DeactivateAsync();
     Task<LicenseState> RevalidateAsync();
-    Task<FenneRia.Licensing.Common.LicenseSignupResult> RequestLicenseAsync(string email, CancellationToken ct = default);
+    /// <summary>
+    /// Asks the licence server to e-mail the key issued to <paramref name="email"/>.
+    /// </summary>
+    Task<FenneRia.Licensing.Common.LicenseSignupResult> RecoverLicenseKeyAsync(string email, CancellationToken ct = default);
     /// <summary>
     /// Raised with the new state after it changes.
     /// </summary>

@@ -140,7 +140,7 @@ public class LicenseService : ILicenseService
         }
     }
 
-    public Task<LicenseSignupResult> RequestLicenseAsync(string email, CancellationToken ct = default)
+    public Task<LicenseSignupResult> RecoverLicenseKeyAsync(string email, CancellationToken ct = default)
         => _provider.RequestLicenseAsync(email, ct);
 
     public async Task<LicenseState> DeactivateAsync()

@@ -89,6 +89,19 @@ public sealed class MessagingService : IMessagingService, IHostedService
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Queues a marker behind everything published so far and completes when the pump reaches
+    /// it. Before the pump starts, or after the channel is closed, nothing is delivered and the
+    /// call completes at once.
+    /// </summary>
+    public Task DrainAsync(CancellationToken ct = default)
+    {
+        var marker = new DrainMarker();
+        if (_pump is null || !_channel.Writer.TryWrite((marker, null)))
+            return Task.CompletedTask;
+        return marker.Reached.Task.WaitAsync(ct);
+    }
+
     public ISubscription Subscribe<T>(Func<T, object?, Task> handler) where T : IMessage
     {
         if (handler is null) throw new ArgumentNullException(nameof(handler));
@@ -160,6 +173,7 @@ public sealed class MessagingService : IMessagingService, IHostedService
     {
         await foreach (var (message, sender) in _channel.Reader.ReadAllAsync())
         {
+            if (message is DrainMarker drain) { drain.Reached.TrySetResult(); continue; }
             var messageType = message.GetType();
             // Subscriptions added or removed while a message is being dispatched may or may not
             // see that message. Handlers run one after another, so a slow handler delays every
@@ -180,6 +194,12 @@ public sealed class MessagingService : IMessagingService, IHostedService
                 }
             }
         }
+    }
+
+    /// <summary>Queued by <see cref="DrainAsync"/>; never handed to a subscriber.</summary>
+    private sealed class DrainMarker : IMessage
+    {
+        public TaskCompletionSource Reached { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
 
     private sealed class Subscription : ISubscription

@@ -1,3 +1,5 @@
+using FenneRia.Models;
+
 namespace FenneRia.Services.Services.Observability;
 
 public interface ICrashReportService

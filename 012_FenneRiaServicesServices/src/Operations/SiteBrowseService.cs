@@ -55,7 +55,7 @@ public sealed class SiteBrowseService : ISiteBrowseService
     /// </summary>
     public async Task<object> GetSitesAsync(CancellationToken ct)
     {
-        if (_authService.CurrentMode == AuthService.AuthMode.Interactive)
+        if (_authService.CurrentMode == AuthMode.Interactive)
         {
             _logger.LogInformation("Interactive mode: using search-based site discovery");
             var userSites = await _browsingService.GetSitesForCurrentUserAsync(ct);

@@ -27,6 +27,9 @@ public class JobService : IJobService
     // work at the entry points (EnqueueWork/CreateJobAsync/CreateUmbrellaJob/ResumeJobAsync)
     // so no job is accepted mid-shutdown.
     private volatile bool _shuttingDown;
+    // Set by QuiesceTenantSessionAsync while a sign-out or tenant switch runs: the same entry
+    // points refuse new work until ResumeTenantSession clears it.
+    private volatile bool _quiesced;
 
     // ---- Execution engine: admission gate + bounded worker pool ----
 
@@ -224,6 +227,7 @@ public class JobService : IJobService
     public async Task<(string JobId, JobStatus Status)> ResumeJobAsync(string jobId)
     {
         if (_shuttingDown) throw new InvalidOperationException("Application is shutting down — no new jobs accepted");
+        if (_quiesced) throw new InvalidOperationException("A sign-out or tenant switch is under way — no new jobs accepted");
 
         var job = _jobRepo.GetJobRecord(jobId)
             ?? throw new KeyNotFoundException($"Job {jobId} not found");
@@ -283,6 +287,7 @@ public class JobService : IJobService
     {
         // Refuse new jobs once shutdown has started.
         if (_shuttingDown) throw new InvalidOperationException("Application is shutting down — no new jobs accepted");
+        if (_quiesced) throw new InvalidOperationException("A sign-out or tenant switch is under way — no new jobs accepted");
 
         // Attribute the job to the explicit caller user when provided (background
         // callers have no request user), else the current request identity, else "system".
@@ -318,6 +323,7 @@ public class JobService : IJobService
     public string CreateUmbrellaJob(JobType jobType, string? requestJson = null)
     {
         if (_shuttingDown) throw new InvalidOperationException("Application is shutting down — no new jobs accepted");
+        if (_quiesced) throw new InvalidOperationException("A sign-out or tenant switch is under way — no new jobs accepted");
 
         var umbrellaId = Guid.NewGuid().ToString("N");
         var cts = new CancellationTokenSource();
@@ -385,7 +391,7 @@ public class JobService : IJobService
     }
 
     // Sync bridge keeps test call sites ergonomic; the API/CLI surface awaits the async variant.
-    public IReadOnlyList<string> QueueJobs(IReadOnlyList<IJob> jobs) => QueueJobsAsync(jobs).GetAwaiter().GetResult();
+    public IReadOnlyList<string> QueueJobs(params IReadOnlyList<IJob> jobs) => QueueJobsAsync(jobs).GetAwaiter().GetResult();
 
     // Narrow admission for drive-scoped jobs with no resume record — returns the living jobId.
     public Task<string> DispatchDriveJobAsync(JobType type, string driveId, string dedupKey, Func<IJob> buildFresh)
@@ -1312,6 +1318,37 @@ public class JobService : IJobService
     public Task DeleteJobAsync(string jobId)
     {
         return _jobRepo.DeleteJobAsync(jobId);
+    }
+
+    // Pauses every active job (drive jobs commit Paused and stay resumable in their own tenant;
+    // umbrellas end as cancelled) and waits, polling like ShutdownAsync, until none is left.
+    public async Task<bool> QuiesceTenantSessionAsync(TimeSpan timeout)
+    {
+        _quiesced = true;
+        foreach (var jobId in _activeJobs.Keys.ToList())
+        {
+            try { await PauseJobByUserAsync(jobId).ConfigureAwait(false); }
+            catch (Exception ex) { _logger.LogWarning(ex, "Quiesce could not pause job {JobId}", jobId); }
+        }
+
+        var deadline = DateTime.UtcNow + timeout;
+        while (!_activeJobs.IsEmpty && DateTime.UtcNow < deadline)
+            await Task.Delay(250).ConfigureAwait(false);
+        return _activeJobs.IsEmpty;
+    }
+
+    public void ResumeTenantSession() => _quiesced = false;
+
+    // Polls the job row until its run has ended: completed, failed, cancelled or paused.
+    public async Task<JobStatus> WaitForTerminalStatusAsync(string jobId, CancellationToken ct = default)
+    {
+        while (true)
+        {
+            var status = GetJobRecord(jobId)?.Status ?? throw new KeyNotFoundException($"Job {jobId} not found");
+            if (status is JobStatus.Completed or JobStatus.Failed or JobStatus.Cancelled or JobStatus.Paused)
+                return status;
+            await Task.Delay(250, ct).ConfigureAwait(false);
+        }
     }
 
     public async Task ShutdownAsync(TimeSpan timeout)

@@ -111,10 +111,10 @@ public class StartupRecoveryService : IHostedService
                 DriveId: rec.DriveId,
                 SiteName: string.IsNullOrEmpty(siteName) ? null : siteName,
                 LibraryName: string.IsNullOrEmpty(libraryName) ? null : libraryName,
-                ProgressPercent: rec.Progress,
-                TotalItems: null,
+                Progress: rec.Progress,
+                EstimatedTotal: null,
                 StartedAt: startedAt,
-                CompletedAt: completedAt));
+                LastModifiedUtc: completedAt));
         }
 
         _logger.LogInformation("Crash recovery: {Count} orphan-paused job(s) awaiting user decision", recovered.Count);

@@ -68,6 +68,20 @@ public interface ISettingsService
     bool GetInstallationBool(string key, bool fallback = false);
     void SetInstallation(string key, string value);
 
+    /// <summary>
+    /// Loads every install-scope setting once, off the caller's thread; later reads through
+    /// <see cref="GetInstallation"/> come from memory, and writes go to both.
+    /// </summary>
+    Task WarmInstallationAsync(CancellationToken ct = default);
+
+    // --- Tenant-switch guardrails (install scope) ---
+
+    /// <summary>Whether a tenant switch closes every open tab, and whether it warns first; both on by default.</summary>
+    TenantDataGuardrailPreferences GetTenantDataGuardrails();
+
+    /// <summary>Turns off closing the tabs on a tenant switch and records who acknowledged it.</summary>
+    void DisableTenantChangeTabClosure(TenantDataGuardrailAcknowledgement acknowledgement);
+
     // --- Tenant database path ---
 
     /// <summary>The resolved tenant database folder.</summary>

@@ -1,5 +1,3 @@
-using FenneRia.Common.Enums;
-
 namespace FenneRia.Services.Services.Settings;
 
 /// <summary>

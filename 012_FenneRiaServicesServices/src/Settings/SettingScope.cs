@@ -1,10 +1,3 @@
-using System.Text.Json;
-using FenneRia.Common;
-using FenneRia.Logging;
-using FenneRia.Persistence;
-using Info = FenneRia.Logging.V2.Info;
-using Warning = FenneRia.Logging.V2.Warning;
-
 namespace FenneRia.Services.Services.Settings;
 
 /// <summary>

@@ -1,9 +1,8 @@
+using System.Collections.Concurrent;
 using System.ComponentModel;
+using System.Text.Json;
 using System.Globalization;
 using Microsoft.Extensions.Configuration;
-using FenneRia.Common.Constants;
-using FenneRia.Common.Enums;
-using FenneRia.Integration.Monitoring;
 using FenneRia.Models;
 using FenneRia.Persistence.Data;
 
@@ -42,6 +41,9 @@ public sealed class SettingsService : ISettingsService
     private readonly ISettingsRepository _repo;
     private readonly IConfiguration _configuration;
     private readonly ILogLevelController _logLevel;
+    /// <summary>Install-scope values once <see cref="WarmInstallationAsync"/> has loaded them.</summary>
+    private readonly ConcurrentDictionary<string, string> _installation = new(StringComparer.Ordinal);
+    private volatile bool _installationWarm;
 
     public SettingsService(
         ISettingsRepository repo,
@@ -259,9 +261,37 @@ public sealed class SettingsService : ISettingsService
         _repo.SetInstallationSetting("pendingTenantDbBasePath", "");
     }
 
-    public string? GetInstallation(string key) => _repo.GetInstallationSetting(key);
-    public bool GetInstallationBool(string key, bool fallback = false) => _repo.GetInstallationSettingBool(key, fallback);
-    public void SetInstallation(string key, string value) => _repo.SetInstallationSetting(key, value);
+    public string? GetInstallation(string key) => _installationWarm
+        ? (_installation.TryGetValue(key, out var value) ? value : null)
+        : _repo.GetInstallationSetting(key);
+
+    /// <summary>Read like the repository reads it: only "true" in any case is true; a missing key gives the fallback.</summary>
+    public bool GetInstallationBool(string key, bool fallback = false) => _installationWarm
+        ? GetInstallation(key)?.Equals("true", StringComparison.OrdinalIgnoreCase) ?? fallback
+        : _repo.GetInstallationSettingBool(key, fallback);
+
+    public void SetInstallation(string key, string value)
+    {
+        _repo.SetInstallationSetting(key, value);
+        _installation[key] = value;
+    }
+
+    public Task WarmInstallationAsync(CancellationToken ct = default) => Task.Run(() =>
+    {
+        foreach (var (key, value) in _repo.GetAllInstallationSettings())
+            _installation.TryAdd(key, value);
+        _installationWarm = true;
+    }, ct);
+
+    public TenantDataGuardrailPreferences GetTenantDataGuardrails() => new(
+        GetInstallationBool("tenantChangeCloseAllTabs", true),
+        GetInstallationBool("tenantChangeWarnBeforeClosingTabs", true));
+
+    public void DisableTenantChangeTabClosure(TenantDataGuardrailAcknowledgement acknowledgement)
+    {
+        SetInstallation("tenantChangeTabClosureAcknowledgement", JsonSerializer.Serialize(acknowledgement));
+        SetInstallation("tenantChangeCloseAllTabs", "false");
+    }
 
     /// <inheritdoc cref="ISettingsService.ResolveTenantDbBasePath"/>
     public string ResolveTenantDbBasePath() => _repo.ResolveTenantDbBasePath();

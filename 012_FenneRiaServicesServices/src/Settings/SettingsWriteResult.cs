@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using FenneRia.Common.Paths;
 
 namespace FenneRia.Services.Services.Settings;
 

@@ -44,4 +44,10 @@ public interface ISiteGroupService
     /// <summary>Removes one member by its own id within a group;
     /// <c>false</c> when not found.</summary>
     bool RemoveMember(long groupId, long memberId);
+
+    /// <summary><see cref="AddMember"/> off the caller's thread, for the UI.</summary>
+    Task<long> AddMemberAsync(long groupId, string kind, string siteId, string driveId);
+
+    /// <summary><see cref="RemoveMember"/> off the caller's thread, for the UI.</summary>
+    Task<bool> RemoveMemberAsync(long groupId, long memberId);
 }

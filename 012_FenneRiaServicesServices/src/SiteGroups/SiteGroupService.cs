@@ -34,4 +34,10 @@ public sealed class SiteGroupService : ISiteGroupService
 
     public bool RemoveMember(long groupId, long memberId) =>
         _repo.RemoveMember(groupId, memberId);
+
+    public Task<long> AddMemberAsync(long groupId, string kind, string siteId, string driveId) =>
+        Task.Run(() => AddMember(groupId, kind, siteId, driveId));
+
+    public Task<bool> RemoveMemberAsync(long groupId, long memberId) =>
+        Task.Run(() => RemoveMember(groupId, memberId));
 }

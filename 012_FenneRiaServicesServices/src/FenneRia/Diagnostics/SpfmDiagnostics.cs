@@ -34,6 +34,7 @@ internal static class SpfmDiagnostics
     private static readonly Meter GraphMeter = new("SPFM.Graph", AssemblyVersion);
     private static readonly Meter JobMeter = new("SPFM.Jobs", AssemblyVersion);
     private static readonly Meter SearchMeter = new("SPFM.Search", AssemblyVersion);
+    private static readonly Meter ConnectMeter = new("SPFM.Connect", AssemblyVersion);
 
     /// <summary>Meter names registered via AddMeter() in TelemetryRegistration.</summary>
     public static readonly string[] MeterNames =
@@ -42,6 +43,7 @@ internal static class SpfmDiagnostics
         GraphMeter.Name,
         JobMeter.Name,
         SearchMeter.Name,
+        ConnectMeter.Name,
     ];
 
     // ── Cache Instruments ───────────────────────────────────
@@ -106,6 +108,26 @@ internal static class SpfmDiagnostics
         SearchMeter.CreateCounter<long>("spfm.search.completed", "searches",
             "Completed search executions, tagged with sanitized/bucketed dimensions only " +
             "(never query text, names, paths, URLs, or identity)");
+
+    // ── Connect (MCP) Instruments ───────────────────────────
+
+    public static readonly Counter<long> McpCalls =
+        ConnectMeter.CreateCounter<long>("spfm.connect.mcp_calls", "calls", "MCP tool calls, tagged by tool, risk and outcome");
+
+    public static readonly Histogram<double> McpCallDurationMs =
+        ConnectMeter.CreateHistogram<double>("spfm.connect.mcp_call_duration_ms", "ms", "MCP tool call duration");
+
+    private static Func<int>? _mcpConnections;
+
+    /// <summary>
+    /// Reports the endpoint's open connections through an observable gauge; the gauge is created
+    /// on the first call and later calls replace the source.
+    /// </summary>
+    public static void ObserveMcpConnections(Func<int> activeConnections)
+    {
+        if (Interlocked.Exchange(ref _mcpConnections, activeConnections) is null)
+            ConnectMeter.CreateObservableGauge("spfm.connect.mcp_connections", () => _mcpConnections?.Invoke() ?? 0, "connections", "Open MCP endpoint connections");
+    }
 
     // ── Activity Sources ────────────────────────────────────
 

@@ -26,7 +26,7 @@ public class LicenseHealthCheck : IHealthCheck
         var result = state.Status switch
         {
             LicenseStatus.Active => HealthCheckResult.Healthy("License active"),
-            LicenseStatus.GracePeriod => HealthCheckResult.Degraded("License in grace period"),
+            LicenseStatus.Grace => HealthCheckResult.Degraded("License in grace period"),
             LicenseStatus.Free => HealthCheckResult.Healthy("Running as Free tier (unlicensed)"),
             _ => HealthCheckResult.Degraded($"License status: {state.Status}")
         };
