@@ -7,5 +7,7 @@ public enum ApplicationShutdownState
     /// </summary>
     Running,
     ShutdownRequested,
-    ForceQuitAvailable
+    ForceQuitAvailable,
+    /// <summary>The name the shutdown overlay uses once shutdown is slow enough to offer force-quit.</summary>
+    Slow = ForceQuitAvailable
 }
