@@ -33,19 +33,23 @@ public static class TelemetryRegistration
         if (!string.IsNullOrEmpty(dir))
             Directory.CreateDirectory(dir);
 
+        // One consent switch gates both exporters; the app binds it to the telemetry opt-in setting.
+        var consent = new TelemetryConsent();
+        services.AddSingleton(consent);
+
         // The simple processor exports each activity as soon as it ends, with no batching. Traces
         // and metrics write to the same file path.
         var tracerProvider = Sdk.CreateTracerProviderBuilder()
             .AddSource(SpfmDiagnostics.ActivitySourceNames)
             .AddProcessor(new OpenTelemetry.SimpleActivityExportProcessor(
-                new JsonFileTraceExporter(fullPath)))
+                new ConsentGatedExporter<System.Diagnostics.Activity>(new JsonFileTraceExporter(fullPath), consent)))
             .Build();
 
         // Metrics are flushed every 60 s, and each export is given up to 30 s to finish.
         var meterProvider = Sdk.CreateMeterProviderBuilder()
             .AddMeter(SpfmDiagnostics.MeterNames)
             .AddReader(new PeriodicExportingMetricReader(
-                new JsonFileMetricExporter(fullPath),
+                new ConsentGatedExporter<Metric>(new JsonFileMetricExporter(fullPath), consent),
                 exportIntervalMilliseconds: 60_000,
                 exportTimeoutMilliseconds: 30_000))
             .Build();
