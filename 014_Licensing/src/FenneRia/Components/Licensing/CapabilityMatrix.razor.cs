@@ -298,7 +298,7 @@ public class CapabilityMatrix : ComponentBase, System.IDisposable
     /// Raised by the license service, possibly off the renderer's thread; InvokeAsync marshals the
     /// re-render back to it.
     /// </summary>
-    private void OnLicenseChanged(LicenseState _)
+    private void OnLicenseChanged(LicenseState state)
     {
         var next = SafeTier();
         _current = next;

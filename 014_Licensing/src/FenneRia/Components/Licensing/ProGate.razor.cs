@@ -192,7 +192,7 @@ public class ProGate : ComponentBase, System.IDisposable
         }
     }
 
-    private void OnLicenseChanged(LicenseState _)
+    private void OnLicenseChanged(LicenseState state)
     {
         // Re-read + re-eval off the synchronous event callback. We
         // fire-and-forget the StateHasChanged but only when the
