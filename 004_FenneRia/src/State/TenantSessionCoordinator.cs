@@ -106,6 +106,50 @@ public sealed class TenantSessionCoordinator : ITenantSessionCoordinator, IDispo
         Notify();
     }
 
+    /// <summary>
+    /// Projects the session the sign-in screen just made active, as a switch does for its target,
+    /// then starts its background work and records the tenant as last used. Nothing runs without
+    /// an active tenant. A failure clears the partial projection and reaches the sign-in screen,
+    /// which shows it.
+    /// </summary>
+    public async Task InitializeStartupSessionAsync(CancellationToken ct = default)
+    {
+        await _switchGate.WaitAsync(ct);
+        try
+        {
+            if (_auth.CurrentTenant is not { } tenant)
+                return;
+
+            IsSwitching = true;
+            LastError = null;
+            Notify();
+
+            await ActivateTargetAsync(tenant, ct, restoreWorkspaceSnapshot: true);
+            await RefreshTenantListAsync(ct);
+            // A sign-out leaves the job pipeline quiesced, so a sign-in after it admits work
+            // again here, once the tenant is projected.
+            _jobs.ResumeTenantSession();
+            _postLogin.StartBackgroundTasks();
+            StartSiteSync();
+            await _auth.CommitTenantProfileAsync(
+                tenant with { LastUsedUtc = DateTimeOffset.UtcNow },
+                CancellationToken.None);
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Error(ex, "Starting the signed-in tenant session failed");
+            LastError = ex.Message;
+            ResetTenantProjection();
+            throw;
+        }
+        finally
+        {
+            IsSwitching = false;
+            Notify();
+            _switchGate.Release();
+        }
+    }
+
     public async Task<TenantSwitchResult> EndSessionAsync(CancellationToken ct = default)
     {
         await _switchGate.WaitAsync(ct);

@@ -2,17 +2,6 @@ using Microsoft.AspNetCore.Components;
 
 namespace FenneRia.Components.Common;
 
-/// <summary>Alignment of a grid cell's content.</summary>
-public enum GridColumnAlign
-{
-    Left,
-    Right,
-    /// <summary>
-    /// Center is never chosen by the factory; only consumer-built columns use it.
-    /// </summary>
-    Center
-}
-
 /// <summary>
 /// A single column of a <see cref="Components.Common.DataGrid{TItem}"/>.
 /// </summary>
