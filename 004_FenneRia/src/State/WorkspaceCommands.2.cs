@@ -38,12 +38,12 @@ public sealed record NavigateWorkspacePane(
 
 /// <summary>
 /// Opening a comparison carries both pane states in the command itself, and the profile defaults to
-/// OneDriveProtect when the caller gives none.
+/// Content when the caller gives none.
 /// </summary>
 public sealed record OpenWorkspaceComparison(
     WorkspacePaneState Left,
     WorkspacePaneState Right,
-    ComparisonProfileKind Profile = ComparisonProfileKind.OneDriveProtect) : WorkspaceCommand;
+    ComparisonProfileKind Profile = ComparisonProfileKind.Content) : WorkspaceCommand;
 
 public sealed record CloseWorkspaceComparison : WorkspaceCommand;
 

@@ -19,11 +19,14 @@ public sealed record SetWorkspaceSearch(string SearchText) : WorkspaceCommand;
 public sealed record SetWorkspaceTreeExpansion(string ItemId, bool Expanded) : WorkspaceCommand;
 /// <summary>
 /// Record equality compares Items by reference, so two selections holding the same items in
-/// different collections are not equal. ProjectProperties defaults to true when omitted.
+/// different collections are not equal. ProjectProperties defaults to true when omitted; an empty
+/// selection reaches the Properties panel (which then shows the current location) only with
+/// AnchorIfEmpty.
 /// </summary>
 public sealed record SetWorkspaceSelection(
     IReadOnlyCollection<DriveItemInfo> Items,
-    bool ProjectProperties = true) : WorkspaceCommand;
+    bool ProjectProperties = true,
+    bool AnchorIfEmpty = false) : WorkspaceCommand;
 /// <summary>
 /// ItemId is nullable, so a null focus target is allowed.
 /// </summary>

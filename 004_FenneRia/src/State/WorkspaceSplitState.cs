@@ -75,7 +75,7 @@ public sealed class WorkspaceCompareState
     public WorkspacePaneState Right { get; set; } = new() { Side = WorkspacePaneSide.Right };
 
     public FenneRia.Services.Services.Comparison.ComparisonProfileKind ProfileKind { get; set; } =
-        FenneRia.Services.Services.Comparison.ComparisonProfileKind.ContentCompare;
+        FenneRia.Services.Services.Comparison.ComparisonProfileKind.Content;
 
     /// <summary>
     /// User-visible result filter in the comparison results. Defaults to Differences.

@@ -39,7 +39,7 @@ public class WorkspaceToolbar : ComponentBase, IDisposable
         var tab = Workspace.ActiveTab;
         // Only library and folder tabs get content; for any other tab kind, or no active tab, just
         // the empty outer div is rendered.
-        if (tab is { Kind: WorkspaceSurfaceKind.Library or WorkspaceSurfaceKind.Folder })
+        if (tab is { Kind: WorkspaceSurfaceKind.Files or WorkspaceSurfaceKind.Folder })
         {
             // Values come from the active pane when there is one, so in a split each pane shows
             // its own view, history and location; otherwise they fall back to the tab.

@@ -997,7 +997,7 @@ public partial class FileGrid : ComponentBase, IAsyncDisposable
             State.CurrentLibrary,
             path,
             item.Id,
-            NewTab: true));
+            Activate: true));
     }
 
     Task HandleSortChanged((string key, bool asc) sort) =>

@@ -79,11 +79,11 @@ public class PanelModeButtons : ComponentBase
     }
 
     /// <summary>
-    /// Unpinning goes to Expanded rather than Hidden, so the panel stays visible; only the close
+    /// Unpinning goes to AutoHide rather than Hidden, so the panel stays on the rail; only the close
     /// button hides it.
     /// </summary>
     private Task TogglePin() =>
-        SetMode(IsPinned ? WorkspacePanelMode.Expanded : WorkspacePanelMode.Pinned);
+        SetMode(IsPinned ? WorkspacePanelMode.AutoHide : WorkspacePanelMode.Pinned);
 
     /// <summary>
     /// The change goes through the store as a command instead of being written to Preference

@@ -503,7 +503,7 @@ public class StorageSummaryPanel : ComponentBase, IDisposable
         return State.CurrentSite is null
             ? Task.CompletedTask
             : Workspace.ExecuteAsync(new OpenStorageWorkspace(
-                State.CurrentSite, State.CurrentLibrary, ContextScopePath, ContextTab?.Navigation.CurrentItemId ?? State.CurrentItemId, OpenBackground: true));
+                State.CurrentSite, State.CurrentLibrary, ContextScopePath, ContextTab?.Navigation.CurrentItemId ?? State.CurrentItemId, Activate: false));
     }
 
     private Task OpenFolder(LargestFolder folder)
@@ -562,10 +562,10 @@ public class StorageSummaryPanel : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Only Explorer, Comparison and Storage tabs supply a context. Any other active tab falls back
-    /// to the app's current library and path.
+    /// Only file, folder and Storage tabs supply a context. Any other active tab falls back to the
+    /// app's current library and path.
     /// </summary>
-    private WorkspaceTabState? ContextTab => Workspace.ActiveTab?.Kind is WorkspaceSurfaceKind.Explorer or WorkspaceSurfaceKind.Comparison or WorkspaceSurfaceKind.Storage
+    private WorkspaceTabState? ContextTab => Workspace.ActiveTab?.Kind is WorkspaceSurfaceKind.Files or WorkspaceSurfaceKind.Folder or WorkspaceSurfaceKind.Storage
         ? Workspace.ActiveTab
         : null;
 

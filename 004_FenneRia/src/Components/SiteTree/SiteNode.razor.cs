@@ -557,7 +557,7 @@ public class SiteNode : ComponentBase, IDisposable
                     ListId = firstLib.ListId,
                     DisplayName = firstLib.LibraryName
                 },
-                ReleaseOpenWorkspace: true));
+                Activate: true));
         }
         else
         {
