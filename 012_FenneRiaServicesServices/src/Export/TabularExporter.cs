@@ -25,7 +25,7 @@ public static class TabularExporter
     }
 
     // CSV cell: value quoted only when it contains a delimiter/quote/newline.
-    private static string CsvCell(string value)
+    internal static string CsvCell(string value)
     {
         var escaped = ExportCsv.Escape(value);
         // The quote decision looks at the original value, so a value needing quoting is wrapped

@@ -16,7 +16,7 @@ public sealed class AnalysisRecoveryJob : IJob
         _analysis = analysis;
     }
 
-    public JobType Type => JobType.Analyze;
+    public JobType Type => JobType.AnalysisRecovery;
     public string? DriveId => _driveId;
     public bool Silent => true;
     public JobProgressKind ProgressType => JobProgressKind.Determinate;

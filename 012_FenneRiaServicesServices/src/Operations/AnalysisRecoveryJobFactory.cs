@@ -1,4 +1,5 @@
 using FenneRia.Models;
+using FenneRia.Persistence.Data;
 using FenneRia.Services.Services.Orchestration;
 
 namespace FenneRia.Services.Services.Operations;
@@ -12,7 +13,7 @@ public sealed class AnalysisRecoveryJobFactory : IJobFactory
     private readonly AnalysisService _analysis;
     public AnalysisRecoveryJobFactory(AnalysisService analysis) => _analysis = analysis;
 
-    public JobType Type => JobType.Analyze;
+    public JobType Type => JobType.AnalysisRecovery;
 
     public IJob Rehydrate(JobRecord record) => new AnalysisRecoveryJob(record.DriveId, _analysis);
 }

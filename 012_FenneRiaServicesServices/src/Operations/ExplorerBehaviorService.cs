@@ -10,12 +10,6 @@ using FenneRia.Services.Services.Workspace;
 
 namespace FenneRia.Services.Services.Operations;
 
-public enum ExportDispatchOutcome
-{
-    Queued,
-    AlreadyRunning,
-}
-
 public interface ISyncService
 {
     /// <summary>
@@ -113,11 +107,6 @@ public interface IExplorerBehaviorService
     [UiSafe]
     ExplorerFileOpenMethod FileOpenMethod { get; }
     Task<ExplorerFileOpenResult> OpenFileAsync(string driveId, DriveItemInfo item, CancellationToken cancellationToken = default);
-}
-
-public interface IExportService
-{
-    Task<ExportDispatchOutcome> QueueExportAsync(ExportRequest request);
 }
 
 public interface ILocalContentSearch

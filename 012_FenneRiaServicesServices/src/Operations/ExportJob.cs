@@ -59,7 +59,7 @@ namespace FenneRia.Services.Services.Operations
             _jobs.ReportProgress(ctx.JobId, 0, "Ensuring the index is up to date…");
 
             // Blocking scan — returns when the index for this drive is current.
-            await _scanExec.ExecuteScanAsync(ctx.JobId, _request.DriveId, scopePath: null, null, ct)
+            await _scanExec.ExecuteScanAsync(ctx.JobId, _request.DriveId, null, scopePath: null, ct)
                 .ConfigureAwait(false);
             // This catches a cancellation that arrives as the scan finishes, before any row is
             // resolved or any file is created.

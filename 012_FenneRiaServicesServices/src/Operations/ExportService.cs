@@ -5,6 +5,17 @@ using FenneRia.Services.Services.Orchestration;
 
 namespace FenneRia.Services.Services.Operations
 {
+    public enum ExportDispatchOutcome
+    {
+        Queued,
+        AlreadyRunning,
+    }
+
+    public interface IExportService
+    {
+        Task<ExportDispatchOutcome> QueueExportAsync(ExportRequest request);
+    }
+
     // CSV export — scan (if needed) then stream rows to disk. See ExportJob for the worker body.
     // The job's scan dependency is supplied via DI.
 
@@ -40,7 +51,7 @@ namespace FenneRia.Services.Services.Operations
             // If no id comes back, jobId is null and the outcome falls through to Queued.
             string jobId = jobIds.Count > 0 ? jobIds[0] : null;
             return jobId is not null && activeBefore.Contains(jobId)
-                ? ExportDispatchOutcome.AlreadyQueued
+                ? ExportDispatchOutcome.AlreadyRunning
                 : ExportDispatchOutcome.Queued;
         }
     }

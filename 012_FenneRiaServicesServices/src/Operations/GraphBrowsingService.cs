@@ -11,6 +11,7 @@ using System.Threading.Channels;
 using FenneRia.Diagnostics;
 using System.Diagnostics;
 using FenneRia.Integration.Graph;
+using Microsoft.Graph;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using FenneRia.Integration.Graph.Auth;
@@ -453,7 +454,7 @@ public class GraphBrowsingService : IGraphBrowsingService
 
         // Resume mode is passed through so the repository can keep the items it already has for
         // this scope.
-        cache?.BeginScopeIndex(driveId, folderId, scopePath: scopePath, resume: resumeMode, cleanup: false);
+        cache?.BeginScopeIndex(driveId, folderId, scopePath: scopePath, resuming: resumeMode);
 
         // On resume the count starts from the cached item count, so progress continues from where
         // the previous run stopped instead of from 0.
@@ -645,7 +646,7 @@ public class GraphBrowsingService : IGraphBrowsingService
         var resumeToken = cache?.GetResumeState(driveId, "root");
         var resumeMode = resumeToken is not null;
 
-        cache?.BeginScopeIndex(driveId, "root", scopePath: null, resume: resumeMode, cleanup: false);
+        cache?.BeginScopeIndex(driveId, "root", scopePath: null, resuming: resumeMode);
 
         var totalCount = resumeMode ? resumeToken!.Value.ItemCount : 0;
 
@@ -655,7 +656,7 @@ public class GraphBrowsingService : IGraphBrowsingService
         // --- Primary path (always take this first) ---
         // Graph's deltaLink is valid indefinitely. Trust it.
         var url = resumeMode
-            ? resumeToken!.Value.DeltaToken!
+            ? resumeToken!.Value.ResumeToken!
             : BuildDeltaUrl(driveId, deltaPageSize);
 
         // --- Delta enumeration loop ---
@@ -675,7 +676,7 @@ public class GraphBrowsingService : IGraphBrowsingService
             }
 
             if (removedIds.Count > 0)
-                cache?.DeleteItems(driveId, removedIds);
+                cache?.DeleteItemsByIds(driveId, removedIds);
 
             // Only the final page carries @odata.deltaLink. The last non-null value is kept for
             // the next incremental run.
@@ -766,7 +767,7 @@ public class GraphBrowsingService : IGraphBrowsingService
         int? itemCountHint = null)
     {
         // Begin a FULL-scope index session (scopePath: null).
-        cache?.BeginScopeIndex(driveId, "root", scopePath: null, resume: false, cleanup: false);
+        cache?.BeginScopeIndex(driveId, "root", scopePath: null, resuming: false);
 
         // --- Lib-size hint fast-path ---
         // When the caller already knows the library's item count and it is below

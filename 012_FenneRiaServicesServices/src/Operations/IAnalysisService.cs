@@ -24,7 +24,7 @@ public interface IAnalysisService
 
     /// <summary>Site-level reports roll up whole libraries; library reports
     /// pass the browse-grid path via <paramref name="scopePath"/>.</summary>
-    (long totalBytes, int fileCount, int dirCount) QuerySummary(string driveId, string scopePath = null);
+    (long TotalSize, int FileCount, int FolderCount) QuerySummary(string driveId, string scopePath = null);
     /// <summary>
     /// Every query below takes the drive id as its key; a null scopePath rolls up the whole drive,
     /// while a set one limits the result to that browse-grid path.
@@ -82,7 +82,7 @@ public interface IAnalysisService
 
     /// <summary>Estimated count and total size for the export planner;
     /// either value is null when nothing is known.</summary>
-    (int? emailCount, long? emailSizeBytes) GetExportEstimateData(string driveId);
+    (int? driveFolderCount, long? driveTotalSize) GetExportEstimateData(string driveId);
     /// <summary>
     /// The newest analytics row recorded for the drive.
     /// </summary>

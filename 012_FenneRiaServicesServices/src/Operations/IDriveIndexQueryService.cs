@@ -1,4 +1,5 @@
 using FenneRia.Models;
+using FenneRia.Persistence.Data;
 
 namespace FenneRia.Services.Services.Operations;
 

@@ -111,7 +111,7 @@ public interface IGraphBrowsingService
     /// <summary>Deletes each listed item; a failed item never blocks the
     /// others.</summary>
     Task<BulkDeleteResult> DeleteItemsAsync(
-        IReadOnlyList<(string driveId, string itemId)> items,
+        IReadOnlyList<(string DriveId, string ItemId)> items,
         Func<int, int, int, Task> onProgress = null,
         CancellationToken ct = default);
 

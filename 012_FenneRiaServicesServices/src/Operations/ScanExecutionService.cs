@@ -309,7 +309,7 @@ public class ScanExecutionService : IScanExecutionService
         var lastProgressSent = DateTime.MinValue;
         var progressInterval = TimeSpan.FromMilliseconds(500);
         await _browsingService.EnumerateDeltaAsync(driveId,
-            onPage: (count, folderPath) =>
+            onProgress: (count, folderPath) =>
             {
                 var now = DateTime.UtcNow;
                 // Progress updates are limited to one every 500 ms, so pages that arrive inside
@@ -322,9 +322,9 @@ public class ScanExecutionService : IScanExecutionService
                 _jobService.ReportProgress(jobId, count, "Indexing " + siteLabel + libLabel + "…", estimatedTotal);
             },
             ct: ct,
-            driveIndex: _driveIndex,
+            cache: _driveIndex,
             deltaPageSize: _settings.GetInt("deltaPageSize", 500),
-            parallelDelta: _settings.GetBool("parallelDelta", false) && _license.IsFeatureAllowed("parallel-site-index"),
-            knownTotalItemCount: estimatedTotal);
+            parallel: _settings.GetBool("parallelDelta", false) && _license.IsFeatureAllowed("parallel-site-index"),
+            itemCountHint: estimatedTotal);
     }
 }

@@ -60,7 +60,7 @@ public sealed class ScanOrchestrationService : IScanOrchestrationService
 
         // The drive id is the job's only identity once queued, so the scope path must be resolved
         // here, before queuing.
-        var job = new ScanJob(request.DriveId, request, scopePath, Silent: false, _scanExec);
+        var job = new ScanJob(request.DriveId, request, scopePath, silent: false, _scanExec);
         return _jobService.QueueJobs(new[] { job })[0];
     }
 
@@ -106,7 +106,7 @@ public sealed class ScanOrchestrationService : IScanOrchestrationService
                     LibraryName = library.LibraryName
                 };
 
-                var job = new ScanJob(library.DriveId, scanRequest, scopePath: null, Silent: false, _scanExec);
+                var job = new ScanJob(library.DriveId, scanRequest, scopePath: null, silent: false, _scanExec);
                 var id = _jobService.QueueJobs(new[] { job })[0];
                 jobResults.Add(new ScanSiteJobResult
                 {
@@ -200,7 +200,7 @@ public sealed class ScanOrchestrationService : IScanOrchestrationService
                         LibraryName = library.LibraryName
                     };
 
-                    var job = new ScanJob(library.DriveId, scanRequest, scopePath: null, Silent: false, _scanExec);
+                    var job = new ScanJob(library.DriveId, scanRequest, scopePath: null, silent: false, _scanExec);
                     var id = _jobService.QueueJobs(new[] { job })[0];
                     jobResults.Add(new ScanSiteJobResult
                     {

@@ -1,4 +1,5 @@
 using FenneRia.Models;
+using FenneRia.Persistence.Data;
 using FenneRia.Services.Services.Orchestration;
 using System.Text.Json;
 

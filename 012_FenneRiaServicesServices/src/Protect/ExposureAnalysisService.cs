@@ -117,11 +117,11 @@ namespace FenneRia.Services.Services.Protect
             foreach (var byItem in grants.GroupBy(g => g.ItemId))
             {
                 var ctx = new EvaluationContext(
-                    scanJobId: realScanJobId,
-                    detectedAt: detectedAt,
-                    siteId: siteId,
-                    driveId: driveId,
-                    itemId: byItem.Key);
+                    ScanRunId: realScanJobId,
+                    ObservedAt: detectedAt,
+                    SiteId: siteId,
+                    DriveId: driveId,
+                    ItemId: byItem.Key);
                 // Each item gets its own context carrying the same scan job and detection instant.
                 findingsFound.AddRange(_engine.Evaluate(ctx, byItem.ToList()));
             }
@@ -149,8 +149,8 @@ namespace FenneRia.Services.Services.Protect
                     driveId: driveId,
                     scanJobId: scanJobId,
                     scannedAtUtc: scannedAtUtc,
-                    findingsForDrive: findingsFound,
-                    staleActiveShareCount: staleActive);
+                    findings: findingsFound,
+                    staleShareCount: staleActive);
 
                 // Delta fields: current minus prior value for the same
                 // metric/scope (null if none).
@@ -309,7 +309,7 @@ namespace FenneRia.Services.Services.Protect
             // Every distinct stored snapshot instant, ascending (UTC — the
             // store keeps a canonical UTC scan_date).
             var instants = series.Values
-                .SelectMany(s => s.Select(r => r.ScanDateUtc))
+                .SelectMany(s => s.Select(r => r.Date))
                 .Distinct()
                 .OrderBy(t => t)
                 .ToList();
@@ -332,12 +332,12 @@ namespace FenneRia.Services.Services.Protect
                     // instant, so each row is folded in exactly once across the whole replay; this
                     // relies on each metric series being ordered by ScanDateUtc ascending, because
                     // an out-of-order row would be skipped until a later instant passed it.
-                    while (cursor[m] < s.Count && s[cursor[m]].ScanDateUtc <= t)
+                    while (cursor[m] < s.Count && s[cursor[m]].Date <= t)
                     {
                         // A later row for the same key overwrites the earlier one, which is what
                         // carries a drive's last value forward: with rows A=10 at t1 and B=5 at
                         // t2, the point at t2 sums 10 + 5 = 15, not 5.
-                        drives[s[cursor[m]].SiteId] = s[cursor[m]].Value; // snapshots tile
+                        drives[s[cursor[m]].RefId] = s[cursor[m]].Value; // snapshots tile
                         cursor[m]++;
                     }
                     // Sums every key seen so far, including keys with no row at this instant, so a
@@ -394,7 +394,7 @@ namespace FenneRia.Services.Services.Protect
                 // Several drives of one site fold into a single group keyed by SiteId, and the
                 // display name is taken from whichever row came last.
                 perSite.TryGetValue(site.SiteId, out var acc);
-                acc.Name = site.DisplayName;
+                acc.Name = site.SiteName;
                 switch (r.Metric)
                 {
                     case AnalyticsMetric.TotalItemCount: acc.Total += r.AggregateValue; break;

@@ -72,7 +72,7 @@ public sealed class ExposureRemediationService : IExposureRemediationService
         // The attempt is audited before the delete call, so a failure or crash afterwards still
         // leaves a record that removal was tried.
         _findings.RecordAudit(findingId, FindingAuditEventType.RemediationAttempted,
-            toStatus: FindingStatus.RemediationRequested, note: "Remediation started", actor: actor, occurredAt: now);
+            newStatus: FindingStatus.RemediationRequested, newOwner: null, applyOwner: false, note: "Remediation started", actor: actor, at: now);
 
         try
         {
@@ -107,8 +107,8 @@ public sealed class ExposureRemediationService : IExposureRemediationService
             return Fail(findingId, actor, "Permission still present after delete.",
                 userMessage: "Verification failed — the sharing link is still present.");
 
-        _findings.RecordAudit(findingId, FindingAuditEventType.SharingLinkRemoved, toStatus: FindingStatus.Fixed,
-            note: "Sharing link removed and verified gone.", actor: actor, occurredAt: DateTimeOffset.UtcNow);
+        _findings.RecordAudit(findingId, FindingAuditEventType.SharingLinkRemoved, newStatus: FindingStatus.Fixed, newOwner: null, applyOwner: false,
+            note: "Sharing link removed and verified gone.", actor: actor, at: DateTimeOffset.UtcNow);
         return new RemediationResult { Succeeded = true, NewStatus = FindingStatus.Fixed, Message = "Sharing link removed." };
     }
 
@@ -119,7 +119,7 @@ public sealed class ExposureRemediationService : IExposureRemediationService
     private RemediationResult Fail(Guid findingId, string? actor, string auditNote, string userMessage)
     {
         _findings.RecordAudit(findingId, FindingAuditEventType.SharingLinkRemoved,
-            toStatus: FindingStatus.RemediationFailed, note: auditNote, actor: actor, occurredAt: DateTimeOffset.UtcNow);
+            newStatus: FindingStatus.RemediationFailed, newOwner: null, applyOwner: false, note: auditNote, actor: actor, at: DateTimeOffset.UtcNow);
         return new RemediationResult { Succeeded = false, NewStatus = FindingStatus.RemediationFailed, Message = userMessage };
     }
 
