@@ -274,6 +274,7 @@ class Program
             {
                 applicationLifecycle,
                 app.Services.GetRequiredService<FenneRia.Services.Services.Messaging.MessagingService>(),
+                app.Services.GetRequiredService<StartupRecoveryService>(),
                 app.Services.GetRequiredService<LicenseStartupLoader>(),
                 app.Services.GetRequiredService<McpEndpointListener>(),
                 app.Services.GetRequiredService<SyncScheduler>()
@@ -890,6 +891,13 @@ class Program
         services.AddSingleton<IJobFactory, AnalysisRecoveryJobFactory>();
         services.AddSingleton<IJobFactory, SyncJobFactory>();
         services.AddSingleton<ISiteBrowseService, SiteBrowseService>();
+        // The scan's permission and exposure steps resolve these when "includePermissions" is on.
+        services.AddHttpClient<FenneRia.Services.Services.Accessibility.IPermissionSource, FenneRia.Services.Services.Accessibility.SearchPermissionSource>();
+        services.AddSingleton<FenneRia.Services.Services.Accessibility.IPermissionAcquisitionService, FenneRia.Services.Services.Accessibility.PermissionAcquisitionService>();
+        services.AddSingleton<IPermissionGrantRepository, PermissionGrantRepository>();
+        services.AddSingleton<IExposureFindingRepository, ExposureFindingRepository>();
+        services.AddSingleton<IExceptionRuleRepository, ExceptionRuleRepository>();
+        services.AddSingleton<FenneRia.Services.Services.Protect.IExposureAnalysisService, FenneRia.Services.Services.Protect.ExposureAnalysisService>();
         // Registered concrete-first so App.razor can resolve the MigratePendingSchemasAsync
         // method, which the forwarding interface hides.
         // Day-1 of a multi-tenant login awaits this before SettingsService.LoadAsync, so

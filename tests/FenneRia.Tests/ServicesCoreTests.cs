@@ -1,14 +1,17 @@
 using Azure.Identity;
 using FenneRia.Integration.Graph;
+using FenneRia.Integration.Graph.Auth;
 using FenneRia.Licensing.Common;
 using FenneRia.Persistence.Configuration;
 using FenneRia.Persistence.Data;
 using FenneRia.Services.Services;
+using FenneRia.Services.Services.Accessibility;
 using FenneRia.Services.Services.Auth;
 using FenneRia.Services.Services.Licensing;
 using FenneRia.Services.Services.Messaging;
 using FenneRia.Services.Services.Operations;
 using FenneRia.Services.Services.Orchestration;
+using FenneRia.Services.Services.Protect;
 using FenneRia.Services.Services.Settings;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -25,9 +28,9 @@ namespace FenneRia.Tests;
 [Collection(nameof(TempDataRoot))]
 public sealed class ServicesCoreTests(TempDataRoot data, StandInFixture _) : IClassFixture<StandInFixture>
 {
-    private const string ClientId = "4b9f6c2d-8e1a-4d7b-9c3e-5a6f7b8c9d0e";
+    internal const string ClientId = "4b9f6c2d-8e1a-4d7b-9c3e-5a6f7b8c9d0e";
 
-    private static ServiceProvider Services()
+    internal static ServiceProvider Services(Action<IServiceCollection>? more = null)
     {
         // The shipped settings: the service account in "Graph", no licence host.
         var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
@@ -62,8 +65,28 @@ public sealed class ServicesCoreTests(TempDataRoot data, StandInFixture _) : ICl
             sp.GetRequiredService<ILogger<JobService>>(), sp.GetService<IUserService>(), sp.GetService<ISettingsService>(), null, sp));
         s.Configure<RetentionOptions>(config.GetSection("Retention")).AddSingleton<DataRetentionService>();
         s.AddSingleton<StartupRecoveryService>().AddSingleton<IOrphanRecoverySink, NoOrphans>();
-        s.AddSingleton<ISiteScanService, NoScans>();
         s.AddSingleton<PostLoginInitializer>().AddSingleton<IPostLoginInitializer>(sp => sp.GetRequiredService<PostLoginInitializer>());
+        // The jobs slice: Graph reads, scan, analysis, export and the scan dispatcher.
+        s.AddSingleton<IGraphAccessTokenProvider>(sp => sp.GetRequiredService<AuthService>()).AddSingleton<IGraphClientFactory>(sp => sp.GetRequiredService<AuthService>());
+        s.Configure<PerformanceOptions>(config.GetSection("Performance")).AddSingleton<IPerformanceOptionsProvider, PerformanceOptionsProvider>();
+        s.AddHttpClient("GraphBrowseNav");
+        s.AddHttpClient("GraphBrowseBulk");
+        s.AddSingleton<GraphBrowsingService>().AddSingleton<IGraphBrowsingService>(sp => sp.GetRequiredService<GraphBrowsingService>());
+        s.AddSingleton<IRecycleBinSnapshotRepository, RecycleBinSnapshotRepository>().AddSingleton<ISitesService, SitesService>();
+        s.AddSingleton<IAnalyticsAggregatesRepository, AnalyticsAggregatesRepository>();
+        s.AddSingleton(sp => new AnalysisService(sp.GetRequiredService<IAnalysisRepository>(), sp.GetRequiredService<IAnalyticsAggregatesRepository>(),
+            sp.GetRequiredService<ILogger<AnalysisService>>(), sp.GetRequiredService<ISettingsService>(), sp.GetRequiredService<IJobService>()));
+        s.AddSingleton<IAnalysisService>(sp => sp.GetRequiredService<AnalysisService>());
+        s.AddSingleton<ScanExecutionService>().AddSingleton<IScanExecutionService>(sp => sp.GetRequiredService<ScanExecutionService>());
+        s.AddSingleton<IJobFactory, ScanJobFactory>().AddSingleton<IJobFactory, ExportJobFactory>().AddSingleton<IJobFactory, AnalysisRecoveryJobFactory>();
+        s.AddSingleton<IExportService, ExportService>();
+        s.AddSingleton<SiteScanService>().AddSingleton<ISiteScanService>(sp => sp.GetRequiredService<SiteScanService>());
+        s.AddSingleton<IResourceScopedTokenProvider>(sp => sp.GetRequiredService<AuthService>());
+        s.AddHttpClient<IPermissionSource, SearchPermissionSource>();
+        s.AddSingleton<IPermissionAcquisitionService, PermissionAcquisitionService>().AddSingleton<IPermissionGrantRepository, PermissionGrantRepository>();
+        s.AddSingleton<IExposureFindingRepository, ExposureFindingRepository>().AddSingleton<IExceptionRuleRepository, ExceptionRuleRepository>();
+        s.AddSingleton<IExposureAnalysisService, ExposureAnalysisService>();
+        more?.Invoke(s);
         return s.BuildServiceProvider();
     }
 
@@ -135,13 +158,5 @@ public sealed class ServicesCoreTests(TempDataRoot data, StandInFixture _) : ICl
     private sealed class NoOrphans : IOrphanRecoverySink
     {
         public void Publish(IReadOnlyList<RecoveredJobInfo> jobs) { }
-    }
-
-    /// <summary>SiteScanService lands with the jobs slice; the background sweep is not started here.</summary>
-    private sealed class NoScans : ISiteScanService
-    {
-        public Task ScanAllSitesAsync(FenneRia.Models.ScanDepth mode, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task ScanSitesAsync(IEnumerable<string> siteIds, FenneRia.Models.ScanDepth mode, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<ScanDispatchOutcome> ScanLibraryAsync(string driveId, FenneRia.Models.ScanDepth mode, FenneRia.Models.ScanRequest request, CancellationToken ct = default) => throw new NotSupportedException();
     }
 }

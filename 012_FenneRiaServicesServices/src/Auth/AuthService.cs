@@ -1119,16 +1119,8 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
     {
         EnsureAuthenticated();
 
-        if (CurrentMode == AuthMode.ServiceAccount)
-        {
-            // This client uses client-credentials (app-only) from _options, not the ROPC token
-            // provider held in _serviceAccountProvider.
-            var credential = new ClientSecretCredential(
-                _options.TenantId, _options.ClientId, _options.ClientSecret);
-            return new GraphServiceClient(credential, _options.Scopes);
-        }
-
-        // Interactive mode — use a delegating credential that calls our auth service
+        // Both modes use a delegating credential that calls our auth service: the service
+        // account's token provider (password or app-only) or the interactive token.
         return new GraphServiceClient(new DelegatingTokenCredential(this));
     }
 

@@ -41,20 +41,6 @@ public interface ISyncExecutionService
     bool ResolveConflict(string syncId, string itemId, SyncConflictSide side);
 }
 
-/// <summary>
-/// This mirrors ComparisonAcquisitionKind, but the names differ (RootDeltaScan vs RootDelta) and it
-/// has no ExplicitBulkFallback. Mapping between the two cannot go by name.
-/// </summary>
-public enum IndexScanAcquisitionKind
-{
-    CurrentIndex,
-    ExactScopedScan,
-    AncestorScopedScan,
-    RootScan,
-    RootDeltaScan,
-    ScopedRecursiveScan,
-}
-
 public enum OpenFolderResult
 {
     Opened,

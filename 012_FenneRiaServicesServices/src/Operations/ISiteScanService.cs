@@ -21,5 +21,11 @@ public interface ISiteScanService
     /// <summary>Scans one library through the full execution core
     /// (<see cref="IScanExecutionService.ExecuteScanAsync"/>).</summary>
     Task<ScanDispatchOutcome> ScanLibraryAsync(
-        string driveId, ScanDepth mode, ScanRequest request, CancellationToken ct = default);
+        string driveId, ScanDepth mode = ScanDepth.Standard, ScanRequest? request = null, CancellationToken ct = default);
+
+    /// <summary>
+    /// Makes sure the index covers the requested scope: reuses it while it is fresh (unless a
+    /// refresh is forced), otherwise dispatches a scan and returns the job that will cover it.
+    /// </summary>
+    Task<IndexScanDispatchReceipt> EnsureIndexAsync(IndexScanRequest request, CancellationToken ct = default);
 }

@@ -4,6 +4,20 @@ namespace FenneRia.Services.Services.Operations;
 
 #pragma warning disable
 /// <summary>
+/// This mirrors ComparisonAcquisitionKind, but the names differ (RootDeltaScan vs RootDelta) and it
+/// has no ExplicitBulkFallback. Mapping between the two cannot go by name.
+/// </summary>
+public enum IndexScanAcquisitionKind
+{
+    CurrentIndex,
+    ExactScopedScan,
+    AncestorScopedScan,
+    RootScan,
+    RootDeltaScan,
+    ScopedRecursiveScan,
+}
+
+/// <summary>
 /// Settled argument bag for <see cref="OperationsLaunchService.StartIndexScanAsync"/>. Targeting
 /// and behavior knobs travel together so a launcher (desktop pipeline, machine boundary) hands one
 /// value object and the dispatcher boundary has an exact argument set.

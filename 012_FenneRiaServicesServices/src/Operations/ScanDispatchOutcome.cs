@@ -13,5 +13,11 @@ public enum ScanDispatchOutcome
     /// Skipped means no scan was run, which is not a failure.
     /// </summary>
     Skipped,
-    Failed
+    Failed,
+    /// <summary>A scan of the library was already running; no second one was started.</summary>
+    AlreadyRunning,
+    // Names the UI uses for the same outcomes.
+    AlreadyInProgress = AlreadyRunning,
+    UpToDate = Skipped,
+    AlreadyComplete = Skipped
 }
