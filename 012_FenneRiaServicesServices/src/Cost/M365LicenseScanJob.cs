@@ -17,7 +17,7 @@ public sealed class M365LicenseScanJob : IJob
         _cost = cost;
     }
 
-    public JobType Type => JobType.CostSnapshot;
+    public JobType Type => JobType.CostAnalysis;
     public string DriveId => string.Empty;
     public bool Silent => false;
     public JobProgressKind ProgressType => JobProgressKind.Determinate;

@@ -7,7 +7,7 @@ using FenneRia.Services.Services.Orchestration;
 namespace FenneRia.Services.Services.Operations;
 
 /// <summary>
-/// Orchestrated <see cref="JobType.CleanupOldVersions"/>
+/// Orchestrated <see cref="JobType.CleanupNoise"/>
 /// (noise) run.
 /// </summary>
 public sealed class CleanupNoiseJob(
@@ -20,7 +20,7 @@ public sealed class CleanupNoiseJob(
     /// </summary>
     internal static readonly JsonSerializerOptions CamelCase = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
-    public JobType Type => JobType.CleanupOldVersions;
+    public JobType Type => JobType.CleanupNoise;
     public string DriveId => request.DriveId;
     public bool Silent => false;
     public JobProgressKind ProgressType => JobProgressKind.ProcessedOverTotal;
@@ -49,7 +49,7 @@ public sealed class CleanupNoiseJobFactory(
     ICleanupExecutionService cleanup,
     IJobService jobs) : IJobFactory
 {
-    public JobType Type => JobType.CleanupOldVersions;
+    public JobType Type => JobType.CleanupNoise;
     public IJob Rehydrate(JobRecord record)
     {
         // Missing, empty or "null" request JSON yields a request with only the drive id, so a

@@ -28,7 +28,7 @@ public sealed class SearchJob : IJob
         _searchId = searchId;
     }
 
-    public JobType Type => JobType.FileSearch;
+    public JobType Type => JobType.BroadSearch;
     public string DriveId => string.Empty;
     public bool Silent => false;
     public JobProgressKind ProgressType => JobProgressKind.Bar;
