@@ -9,6 +9,8 @@ namespace FenneRia.Services.Services.Operations
     {
         Queued,
         AlreadyRunning,
+        // The name the file grid uses for the same outcome.
+        ExportAlreadyRunning = AlreadyRunning,
     }
 
     public interface IExportService
