@@ -10,12 +10,6 @@ using FenneRia.Services.Services.Workspace;
 
 namespace FenneRia.Services.Services.Operations;
 
-public enum ExportDispatchOutcome
-{
-    Queued,
-    AlreadyRunning,
-}
-
 public interface ISyncService
 {
     /// <summary>
@@ -45,20 +39,6 @@ public interface ISyncExecutionService
     /// </summary>
     Task<SyncRunSummary> ExecuteSyncAsync(string jobId, string syncId, CancellationToken ct);
     bool ResolveConflict(string syncId, string itemId, SyncConflictSide side);
-}
-
-/// <summary>
-/// This mirrors ComparisonAcquisitionKind, but the names differ (RootDeltaScan vs RootDelta) and it
-/// has no ExplicitBulkFallback. Mapping between the two cannot go by name.
-/// </summary>
-public enum IndexScanAcquisitionKind
-{
-    CurrentIndex,
-    ExactScopedScan,
-    AncestorScopedScan,
-    RootScan,
-    RootDeltaScan,
-    ScopedRecursiveScan,
 }
 
 public enum OpenFolderResult
@@ -113,11 +93,6 @@ public interface IExplorerBehaviorService
     [UiSafe]
     ExplorerFileOpenMethod FileOpenMethod { get; }
     Task<ExplorerFileOpenResult> OpenFileAsync(string driveId, DriveItemInfo item, CancellationToken cancellationToken = default);
-}
-
-public interface IExportService
-{
-    Task<ExportDispatchOutcome> QueueExportAsync(ExportRequest request);
 }
 
 public interface ILocalContentSearch
