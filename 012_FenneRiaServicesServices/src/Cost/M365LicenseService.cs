@@ -34,9 +34,9 @@ public sealed class M365LicenseService : IM365LicenseService
 
     private CapabilityStatusDto GatedStatus(bool available) => new(
         Gate: CostCapabilityGate.SubscribedSkus,
-        Available: available,
-        Permission: "LicenseAssignment.Read.All",
-        Reason: available ? "Microsoft 365 license inventory is available." :
+        IsAvailable: available,
+        RequiredPermission: "LicenseAssignment.Read.All",
+        Explanation: available ? "Microsoft 365 license inventory is available." :
             "Microsoft 365 license inventory requires read access to your tenant's subscribed SKUs. Grant the additional permission to enable license cost analysis.");
 
     public CapabilityStatusDto GetCapabilityStatus() => GatedStatus(_auth.LicenseConsentAvailable);
@@ -63,9 +63,9 @@ public sealed class M365LicenseService : IM365LicenseService
 
     private CapabilityStatusDto SignInActivityGatedStatus(bool available) => new(
         Gate: CostCapabilityGate.SignInActivity,
-        Available: available,
-        Permission: "AuditLog.Read.All",
-        Reason: available
+        IsAvailable: available,
+        RequiredPermission: "AuditLog.Read.All",
+        Explanation: available
             ? "Sign-in activity is available for dormant-license detection."
             : "Dormant-license detection requires read access to sign-in activity (AuditLog.Read.All) plus Microsoft Entra ID P1/P2. Grant the additional permission to enable it.");
 
