@@ -960,7 +960,7 @@ class Program
         services.AddSingleton<IAppRestartService, AppRestartService>();
 
         // Velopack-hosted self-update client.
-        services.Configure<UpdateOptions>(configuration.GetSection("Updates"));
+        services.Configure<FenneRia.Services.Services.Operations.UpdateOptions>(configuration.GetSection("Updates"));
         services.AddSingleton<IUpdateClient, UpdateClient>();
         services.AddSingleton<UpdateService>();
         services.AddSingleton<IUpdateService>(sp => sp.GetRequiredService<UpdateService>());

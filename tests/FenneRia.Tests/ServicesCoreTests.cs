@@ -25,9 +25,9 @@ namespace FenneRia.Tests;
 [Collection(nameof(TempDataRoot))]
 public sealed class ServicesCoreTests(TempDataRoot data, StandInFixture _) : IClassFixture<StandInFixture>
 {
-    private const string ClientId = "4b9f6c2d-8e1a-4d7b-9c3e-5a6f7b8c9d0e";
+    internal const string ClientId = "4b9f6c2d-8e1a-4d7b-9c3e-5a6f7b8c9d0e";
 
-    private static ServiceProvider Services()
+    internal static ServiceProvider Services(Action<IServiceCollection>? more = null)
     {
         // The shipped settings: the service account in "Graph", no licence host.
         var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
@@ -64,6 +64,7 @@ public sealed class ServicesCoreTests(TempDataRoot data, StandInFixture _) : ICl
         s.AddSingleton<StartupRecoveryService>().AddSingleton<IOrphanRecoverySink, NoOrphans>();
         s.AddSingleton<ISiteScanService, NoScans>();
         s.AddSingleton<PostLoginInitializer>().AddSingleton<IPostLoginInitializer>(sp => sp.GetRequiredService<PostLoginInitializer>());
+        more?.Invoke(s);
         return s.BuildServiceProvider();
     }
 

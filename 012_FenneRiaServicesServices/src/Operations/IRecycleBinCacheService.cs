@@ -17,11 +17,15 @@ public interface IRecycleBinCacheService
 
     /// <summary>
     /// Looked up by site URL, not siteId; ttlMinutes sets how old a snapshot may be before it is no
-    /// longer served.
+    /// longer served (null then).
     /// </summary>
-    CachedRecycleBin GetCachedSiteBin(string siteUrl, int ttlMinutes);
+    CachedRecycleBin? GetCachedSiteBin(string siteUrl, int ttlMinutes);
 
     /// <summary>siteId → totalCount for every snapshot with a resolved
     /// siteId (badge counts).</summary>
     IReadOnlyDictionary<string, int> GetAllCounts();
+
+    /// <summary>Drops restored or purged items from the site's snapshot, so a cached view does not
+    /// offer them again.</summary>
+    void Forget(string siteId, IReadOnlyCollection<string> itemIds);
 }

@@ -9,7 +9,7 @@ public interface IRecycleBinRestoreService
 {
     /// <summary>Enqueues one restore job for <paramref name="targets"/> on
     /// <paramref name="siteId"/>. Returns the jobId.</summary>
-    string QueueRestore(
+    Task<string> QueueRestoreAsync(
         string siteId,
         string siteUrl,
         string siteName,

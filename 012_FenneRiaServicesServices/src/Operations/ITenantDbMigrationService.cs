@@ -10,11 +10,12 @@ public interface ITenantDbMigrationService
     MigrationPlan BuildPlan(string destinationPath);
 
     /// <summary>
-    /// Runs the full relocation.
+    /// Runs the full relocation. connectionId named the client that progress was pushed to in the
+    /// hosted version; the desktop reports through <paramref name="progress"/>.
     /// </summary>
     Task<MigrationResult> ExecuteAsync(
         string destinationPath,
-        string connectionId,
-        CancellationToken ct,
-        IProgress<TenantDbMoveProgress> progress = null);
+        string? connectionId = null,
+        CancellationToken ct = default,
+        IProgress<TenantDbMoveProgress>? progress = null);
 }

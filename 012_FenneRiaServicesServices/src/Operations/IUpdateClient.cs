@@ -10,12 +10,12 @@ public interface IUpdateClient
     /// </summary>
     string CurrentVersion { get; }
     bool IsInstalled { get; }
-    string UnavailableReason { get; }
+    string? UnavailableReason { get; }
 
     /// <summary>
     /// Returns null when no newer release is available.
     /// </summary>
-    Task<AvailableUpdate> CheckForUpdatesAsync(CancellationToken ct);
+    Task<AvailableUpdate?> CheckForUpdatesAsync(CancellationToken ct);
 
     /// <summary>
     /// progress is given the download progress as an integer.

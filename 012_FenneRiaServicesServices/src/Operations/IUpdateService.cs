@@ -25,17 +25,17 @@ public interface IUpdateService
     /// Raised on every phase change with the new snapshot, so subscribers need not poll
     /// CurrentState.
     /// </summary>
-    event Action<UpdateSnapshot> StateChanged;
+    event Action<UpdateSnapshot>? StateChanged;
 
     /// <summary>
     /// Checks without downloading; the result feeds DownloadUpdateAsync or ApplyUpdate.
     /// </summary>
-    Task<AvailableUpdate> CheckForUpdatesAsync(CancellationToken ct);
+    Task<AvailableUpdate?> CheckForUpdatesAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Download without applying.
     /// </summary>
-    Task<bool> DownloadUpdateAsync(AvailableUpdate update, CancellationToken ct);
+    Task<bool> DownloadUpdateAsync(AvailableUpdate update, CancellationToken ct = default);
 
     /// <summary>
     /// Applies the update and restarts. See
@@ -50,9 +50,9 @@ public interface IUpdateService
     Task WaitForResolutionAsync(TimeSpan timeout, CancellationToken ct);
 
     /// <summary>
-    /// One poll cycle; <paramref name="autoApply"/> applies a found update.
+    /// One poll cycle; <paramref name="forceApply"/> applies a found update.
     /// </summary>
-    Task RunCheckCycleAsync(bool autoApply, CancellationToken ct);
+    Task RunCheckCycleAsync(bool forceApply, CancellationToken ct);
 
     /// <summary>
     /// Release history for the releases view.

@@ -18,5 +18,11 @@ public enum UpdatePhase
     Downloading,
     DownloadedPendingRestart,
     Applying,
-    Failed
+    Failed,
+    /// <summary>
+    /// An update is ready, but the restart waits until no job is running.
+    /// </summary>
+    BlockedByApp,
+    /// <summary>A downloaded update waits to be applied (the footer's name for it).</summary>
+    Ready = DownloadedPendingRestart
 }

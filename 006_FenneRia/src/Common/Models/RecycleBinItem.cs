@@ -34,6 +34,18 @@ public class RecycleBinItem
 }
 
 /// <summary>
+/// A site's recycle-bin snapshot as cached locally: the flat item list, the bin's total count
+/// (which may exceed the list) and when the snapshot was taken.
+/// </summary>
+public sealed record CachedRecycleBin(List<RecycleBinItem> Items, int TotalCount, DateTime RefreshedAtUtc);
+
+/// <summary>
+/// One recycle-bin item to restore: its folder flag and path depth order the restore so that a
+/// folder comes back before what was deleted from inside it.
+/// </summary>
+public sealed record RecycleRestoreTarget(string Id, bool IsFolder, int Depth);
+
+/// <summary>
 /// A user-named group of sites and libraries (SiteGroups table). The timestamps are the stored
 /// round-trip strings.
 /// </summary>
