@@ -34,12 +34,12 @@ public interface IFileManagerSearchService
     /// </summary>
     ValueTask<IReadOnlyList<RecentSearch>> GetRecentSearchesAsync(
         SearchSurface surface,
-        CancellationToken cancellationToken);
+        CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Saves the criteria so they appear again in the recent-searches list.
     /// </summary>
     ValueTask SaveRecentSearchAsync(
         SearchCriteria criteria,
-        CancellationToken cancellationToken);
+        CancellationToken cancellationToken = default);
 }

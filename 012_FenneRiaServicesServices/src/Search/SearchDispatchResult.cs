@@ -11,4 +11,4 @@ public sealed record SearchDispatchResult(
     bool IsBroadJob,
     Guid SearchId,
     string? JobId,
-    SearchResultSet Result);
+    SearchResultSet? Result);

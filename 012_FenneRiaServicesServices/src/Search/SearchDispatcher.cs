@@ -39,10 +39,10 @@ public sealed class SearchDispatcher : ISearchDispatcher
             var job = new SearchJob(_searchService, criteria, context, _store, searchId);
             var jobIds = await _jobService.QueueJobsAsync([job]).ConfigureAwait(false);
             // No results yet; the caller fetches them later from the store under this search id.
-            return new SearchDispatchResult(BackgroundJob: true, SearchId: searchId, JobId: jobIds.FirstOrDefault(), Completed: null);
+            return new SearchDispatchResult(IsBroadJob: true, SearchId: searchId, JobId: jobIds.FirstOrDefault(), Result: null);
         }
 
         var results = await _searchService.SearchAsync(criteria, context, cancellationToken).ConfigureAwait(false);
-        return new SearchDispatchResult(BackgroundJob: false, SearchId: results.SearchId, JobId: null, Completed: results);
+        return new SearchDispatchResult(IsBroadJob: false, SearchId: results.SearchId, JobId: null, Result: results);
     }
 }

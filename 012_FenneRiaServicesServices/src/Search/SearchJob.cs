@@ -49,10 +49,10 @@ public sealed class SearchJob : IJob
             lock (_progressGate)
             {
                 ctx.Report(new JobProgress(
-                    Percent: 1,
-                    Text: "sites",
-                    Total: p.Total,
-                    StatusText: $"Searching selected sites · {p.Completed} of {p.Total} complete"));
+                    Increment: 1,
+                    Unit: "sites",
+                    EstimatedTotal: p.Total,
+                    Message: $"Searching selected sites · {p.Completed} of {p.Total} complete"));
             }
         });
 

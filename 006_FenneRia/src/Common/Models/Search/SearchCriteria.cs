@@ -6,7 +6,7 @@ namespace FenneRia.Common.Models.Search;
 /// Everything a file search asks for. Null bounds and empty lists mean "no filter"; the Selected*
 /// lists apply to the selected-sites scope only.
 /// </summary>
-public sealed class SearchCriteria
+public sealed record SearchCriteria
 {
     public string QueryText { get; set; } = "";
     public SearchSurface Surface { get; set; }
@@ -42,7 +42,7 @@ public sealed class SearchContext
 }
 
 /// <summary>One hit, from a drive's index or from a site's recycle bin (IsDeleted).</summary>
-public sealed class SearchResultItem
+public sealed record SearchResultItem
 {
     public string? Id { get; set; }
     public string Name { get; set; } = "";
@@ -56,7 +56,7 @@ public sealed class SearchResultItem
     public string? DriveItemId { get; set; }
     public string? WebUrl { get; set; }
     public string? ParentPath { get; set; }
-    public string Extension { get; set; } = "";
+    public string? Extension { get; set; }
     /// <summary>Null for folders, whose size the index does not know.</summary>
     public long? SizeBytes { get; set; }
     public DateTimeOffset? ModifiedAt { get; set; }
