@@ -2,7 +2,6 @@ using FenneRia.Common.Models.Search;
 using FenneRia.Models;
 using FenneRia.Persistence.Data;
 using FenneRia.Services.Services;
-using FenneRia.Services.Services.Auth;
 using FenneRia.Services.Services.Operations;
 using FenneRia.Services.Services.Orchestration;
 using FenneRia.Services.Services.Search;
@@ -18,18 +17,10 @@ namespace FenneRia.Tests;
 [Collection(nameof(TempDataRoot))]
 public sealed class SearchTests(TempDataRoot _, StandInFixture fixture) : IClassFixture<StandInFixture>
 {
-    private static async Task<ServiceProvider> SignedIn()
-    {
-        // As Program registers the search services.
-        var sp = ServicesCoreTests.Services(s => s.AddSingleton<IRecycleBinItemsRepository, RecycleBinItemsRepository>()
-            .AddSingleton<IFileManagerSearchService, FileManagerSearchService>().AddSingleton<ISearchResultsStore, SearchResultsStore>()
-            .AddSingleton<ISearchDispatcher, SearchDispatcher>());
-        var auth = sp.GetRequiredService<IAuthService>();
-        auth.ActivatePreparedSession(await auth.PrepareServiceAccountLoginAsync(StandInFixture.TenantId,
-            ServicesCoreTests.ClientId, "", StandInFixture.User, StandInFixture.Password, CancellationToken.None));
-        sp.GetRequiredService<IPostLoginInitializer>().InitializeTenantRequired(auth.CurrentTenant!.TenantId);
-        return sp;
-    }
+    /// <summary>Signed in, with the search services as Program registers them.</summary>
+    private static Task<ServiceProvider> SignedIn() => JobsTests.SignedIn(s => s
+        .AddSingleton<IRecycleBinItemsRepository, RecycleBinItemsRepository>().AddSingleton<IFileManagerSearchService, FileManagerSearchService>()
+        .AddSingleton<ISearchResultsStore, SearchResultsStore>().AddSingleton<ISearchDispatcher, SearchDispatcher>());
 
     [Fact]
     public async Task A_search_over_the_scanned_index_finds_files_by_name_extension_size_and_modified_range()
