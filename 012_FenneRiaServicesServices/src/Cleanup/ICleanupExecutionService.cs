@@ -8,5 +8,5 @@ public interface ICleanupExecutionService
     /// <summary>
     /// Executes the supplied cleanup actions, reporting progress through <paramref name="onProgress"/>.
     /// </summary>
-    Task<CleanupResult> ExecuteActionsAsync(CleanupExecuteRequest request, Action<int, string> onProgress, CancellationToken ct, RemediationOutcomeKind? outcomeKind = null);
+    Task<CleanupResult> ExecuteActionsAsync(CleanupExecuteRequest request, Action<int, string>? onProgress = null, CancellationToken ct = default, RemediationOutcomeKind? outcomeKind = null);
 }

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using FenneRia.Models;
+using FenneRia.Persistence.Data;
 using FenneRia.Services.Services.Cleanup;
 using FenneRia.Services.Services.Orchestration;
 

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using FenneRia.Common.Models.Remediation;
 using FenneRia.Models;
+using FenneRia.Persistence.Data;
 using FenneRia.Services.Services.Cleanup;
 using FenneRia.Services.Services.Orchestration;
 

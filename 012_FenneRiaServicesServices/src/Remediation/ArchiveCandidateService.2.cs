@@ -1,4 +1,3 @@
-using FenneRia.Integration.GraphIntegration;
 using FenneRia.Services;
 
 namespace FenneRia.Services.Services.Remediation;
@@ -10,18 +9,6 @@ public static class ArchiveDefaults
 {
     public const string FolderName = "_Archive";
     public const int StaleAfterYears = 2;
-}
-
-public enum ArchiveOutcomeStatus
-{
-    /// <summary>Moved into its computed destination.</summary>
-    Moved,
-
-    /// <summary>Its destination could not be derived from the path alone.</summary>
-    SkippedNotInvertible,
-
-    /// <summary>Graph (or preflight) rejected it.</summary>
-    Failed,
 }
 
 public interface IArchiveCandidateService

@@ -17,8 +17,8 @@ namespace FenneRia.Services.Services.Remediation;
 public sealed record ArchiveRunResult(
     IReadOnlyList<ArchiveOutcome> Outcomes,
     bool Blocked,
-    string? BlockedFeature,
-    bool Cancelled)
+    string? BlockedFeature = null,
+    bool Cancelled = false)
 {
     /// <summary>Count of files that were successfully moved (Graph returned a new item id).</summary>
     public int Moved => Outcomes.Count(o => o.Status == ArchiveOutcomeStatus.Moved);

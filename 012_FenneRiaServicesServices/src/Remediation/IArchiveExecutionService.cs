@@ -1,5 +1,3 @@
-using FenneRia.Integration.GraphIntegration;
-using FenneRia.Logging;
 using FenneRia.Services;
 using FenneRia.Services.Services.Operations;
 

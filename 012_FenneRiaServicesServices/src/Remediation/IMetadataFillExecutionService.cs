@@ -1,6 +1,4 @@
 using Microsoft.Graph.Models;
-using FenneRia.Integration.GraphIntegration;
-using FenneRia.Logging;
 using FenneRia.Services;
 using FenneRia.Services.Services.Operations;
 

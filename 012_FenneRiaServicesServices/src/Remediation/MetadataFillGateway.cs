@@ -21,7 +21,7 @@ public sealed record MetadataFillRunResult(
     IReadOnlyList<MetadataFillOutcome> Outcomes,
     bool Blocked,
     string? BlockedFeature,
-    bool Cancelled)
+    bool Cancelled = false)
 {
     /// <summary>The nothing-selected result: no run, nothing failed or blocked.</summary>
     public static MetadataFillRunResult Empty { get; } =

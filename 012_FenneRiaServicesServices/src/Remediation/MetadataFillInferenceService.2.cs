@@ -12,15 +12,6 @@ public interface IMetadataFillInferenceService
     IReadOnlyList<MetadataFillProposal> GetProposals(string driveId, string scopePath = null);
 }
 
-public enum MetadataFillDisposition
-{
-    /// <summary>Confidence meets the bar — surfaced with highest-confidence emphasis.</summary>
-    AutoProposed,
-
-    /// <summary>Below the bar — requires explicit approval per key, never bulk.</summary>
-    NeedsApproval,
-}
-
 public enum MetadataFillOutcomeStatus
 {
     /// <summary>Written.</summary>

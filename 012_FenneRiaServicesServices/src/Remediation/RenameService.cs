@@ -1,9 +1,6 @@
 using FenneRia.Common;
-using FenneRia.Enums;
-using FenneRia.Integration.GraphIntegration;
 using FenneRia.Persistence;
 using FenneRia.Persistence.Data;
-using FenneRia.Services.MetadataAuthority;
 
 namespace FenneRia.Services.Services.Remediation;
 
