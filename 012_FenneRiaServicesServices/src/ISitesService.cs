@@ -58,16 +58,16 @@ public interface ISitesService
     bool IsPinned(string siteId);
 
     /// <summary>Pins a site. Returns true when a new pin was created.</summary>
-    bool Pin(string siteId);
+    Task<bool> PinAsync(string siteId);
 
     /// <summary>Unpins a site. Returns true when a pin was removed.</summary>
-    bool Unpin(string siteId);
+    Task<bool> UnpinAsync(string siteId);
 
     /// <summary>
     /// Moves <paramref name="sourceSiteId"/> to the position currently held by
     /// <paramref name="beforeSiteId"/>.
     /// </summary>
-    void ReorderPin(string sourceSiteId, string beforeSiteId);
+    Task ReorderPinAsync(string sourceSiteId, string beforeSiteId);
 
     /// <summary>Maximum accepted length of a site id.</summary>
     int MaxSiteIdLength { get; }

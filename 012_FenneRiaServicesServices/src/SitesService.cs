@@ -91,10 +91,9 @@ public sealed class SitesService : ISitesService
         _emptyLibrarySitesUtc.Clear();
 
         // Resolve pinned sites
-        var pinnedIds = new HashSet<string>(_siteRepo.GetPinnedSiteIds());
         // Pins whose site is missing from _allSites are dropped from PinnedSites even if the repo
         // still lists them.
-        _pinnedSites = _allSites.Where(s => pinnedIds.Contains(s.SiteId)).ToList();
+        _pinnedSites = PinnedInOrder();
 
         OnChange?.Invoke();
     }
@@ -332,6 +331,35 @@ public sealed class SitesService : ISitesService
     public bool Pin(string siteId) => _siteRepo.Pin(siteId);
     public bool Unpin(string siteId) => _siteRepo.Unpin(siteId);
     public void ReorderPin(string sourceSiteId, string? beforeSiteId) => _siteRepo.ReorderPin(sourceSiteId, beforeSiteId);
+
+    /// <inheritdoc />
+    public Task<bool> PinAsync(string siteId) => Task.FromResult(PinsChanged(Pin(siteId)));
+
+    /// <inheritdoc />
+    public Task<bool> UnpinAsync(string siteId) => Task.FromResult(PinsChanged(Unpin(siteId)));
+
+    /// <inheritdoc />
+    public Task ReorderPinAsync(string sourceSiteId, string? beforeSiteId)
+    {
+        ReorderPin(sourceSiteId, beforeSiteId);
+        PinsChanged(true);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Known sites that are pinned, in the stored pin order.</summary>
+    private List<SiteWithAccess> PinnedInOrder()
+    {
+        var byId = _allSitesById;
+        return _siteRepo.GetPinnedSiteIds().Where(byId.ContainsKey).Select(id => byId[id]).ToList();
+    }
+
+    /// <summary>Re-reads <see cref="PinnedSites"/> after a pin change and tells the listeners.</summary>
+    private bool PinsChanged(bool changed)
+    {
+        _pinnedSites = PinnedInOrder();
+        OnChange?.Invoke();
+        return changed;
+    }
 
     public int MaxSiteIdLength => 512;
 

@@ -131,14 +131,13 @@ public sealed class WorkspaceCapability : IWorkspaceCapability
 
         // The download overwrites any file already at the destination. The job runs in the
         // background, so success here means it started, not that it finished.
-        var jobId = _transfers.StartDownload(
+        var jobId = _transfers.StartDownloadAsync(
             itemRef.DriveId,
             new[] { item },
-            flatten: true,
-            directory: destination,
-            driveName: null,
-            progress: null,
-            resolveConflict: DownloadConflictResolution.Overwrite);
+            singleFile: true,
+            singleDestPath: destination,
+            destDir: directory,
+            conflictResolution: DownloadConflictResolution.Overwrite).GetAwaiter().GetResult();
 
         _logger.LogInformation(
             "Connect materialized an item as job {JobId} {CorrelationId} {ClientName}",
@@ -234,12 +233,10 @@ public sealed class WorkspaceCapability : IWorkspaceCapability
             return CapabilityResult<PushResponse>.Ok(new PushResponse(null, false, planned, fileName, size, replacesRef));
         }
 
-        var jobId = _transfers.StartUpload(
+        var jobId = await _transfers.StartUploadAsync(
             request.DriveId,
             folderId!,
-            new[] { source },
-            driveName: null,
-            progress: null);
+            new[] { source });
 
         _logger.LogInformation(
             "Connect pushed a workspace file as job {JobId} {CorrelationId} {ClientName}",

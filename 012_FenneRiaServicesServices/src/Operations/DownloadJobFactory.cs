@@ -1,5 +1,6 @@
 using System.Text.Json;
 using FenneRia.Models;
+using FenneRia.Persistence.Data;
 using FenneRia.Services.Services.Orchestration;
 using Microsoft.Extensions.Logging;
 
@@ -34,13 +35,14 @@ public sealed class DownloadJobFactory : IJobFactory
     {
         var request = JsonSerializer.Deserialize<DownloadRequest>(record.RequestJson ?? "{}", DownloadJob.CamelCase)
             ?? new DownloadRequest();
-        // The target is not stored in the record, so it stays null here, and the record's FileName
-        // field carries the drive name. An empty FileName becomes null rather than an empty name.
+        // The completion callback of the session that queued the job is gone, so it stays null
+        // here, and the record's FileName field carries the job's display name. An empty FileName
+        // becomes null rather than an empty name.
         return new DownloadJob(
             driveId: record.DriveId,
             request: request,
-            target: null,
-            driveName: string.IsNullOrEmpty(record.FileName) ? null : record.FileName,
+            onComplete: null,
+            fileName: string.IsNullOrEmpty(record.FileName) ? null : record.FileName,
             enumerator: _enumerator,
             transfer: _transfer,
             jobs: _jobs,

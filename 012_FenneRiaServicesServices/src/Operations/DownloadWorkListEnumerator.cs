@@ -174,7 +174,7 @@ public sealed class DownloadWorkListEnumerator
 
         try
         {
-            await _graph.EnumerateDeltaAsync(driveId, onProgress: null, ct: deltaCts.Token, index: _index);
+            await _graph.EnumerateDeltaAsync(driveId, onProgress: null, ct: deltaCts.Token, cache: _index);
         }
         catch (OperationCanceledException) when (deltaCts.IsCancellationRequested && !ct.IsCancellationRequested)
         {
@@ -241,7 +241,7 @@ public sealed class DownloadWorkListEnumerator
         await _graph.EnumerateRecursiveAsync(driveId, target.ItemId, "",
             onProgress: null,
             ct: ct,
-            onFolderChildBatch: child =>
+            onItem: child =>
             {
                 // Filter applied in the callback: the walk also reports folders.
                 if (child.IsFolder) return;

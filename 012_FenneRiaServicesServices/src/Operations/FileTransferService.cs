@@ -6,7 +6,7 @@ using FenneRia.Services.Services.Orchestration;
 
 namespace FenneRia.Services.Services.Operations;
 
-public sealed class FileTransferService : IFileTransferService
+public sealed partial class FileTransferService : IFileTransferService
 {
     private readonly IGraphDriveService _drive;
     private readonly IJobService _jobs;
@@ -40,13 +40,13 @@ public sealed class FileTransferService : IFileTransferService
         _ioRetry = new FileTransferRetryPolicy(p?.MaxTransientRetries ?? 3, p?.RetryBaseDelaySeconds ?? 2, logger);
     }
 
-    public void StartDownload(
+    public async Task<string> StartDownloadAsync(
         string driveId,
         IReadOnlyList<DriveItemInfo> targets,
         bool singleFile,
         string? singleDestPath,
         string? destDir,
-        Action<int, int>? onComplete = null,
+        Action<int, int>? onCompleted = null,
         DownloadConflictResolution conflictResolution = DownloadConflictResolution.Rename)
     {
         var request = new DownloadRequest
@@ -67,8 +67,8 @@ public sealed class FileTransferService : IFileTransferService
             ? targets[0].Name
             : $"{targets.Count} item(s)";
 
-        var job = new DownloadJob(driveId, request, onComplete, displayName, _enumerator, this, _jobs, _downloadJobLogger);
-        _jobs.QueueJobs(job);
+        var job = new DownloadJob(driveId, request, onCompleted, displayName, _enumerator, this, _jobs, _downloadJobLogger);
+        return (await _jobs.QueueJobsAsync([job]))[0];
     }
 
     /// <summary>Parallel file content downloads for a materialized work list.</summary>
@@ -199,7 +199,7 @@ public sealed class FileTransferService : IFileTransferService
                     {
                         // Hide HTTP request metadata (config tenant id from /organization/{id})
                         // from log sinks; keep "Forbidden" + Graph code/inner message visible.
-                        var safeMessage = FenneRia.Integration.GraphExceptionSanitizer.Summarize(ex);
+                        var safeMessage = GraphExceptionSanitizer.Summarize(ex);
                         _logger.LogWarning(
                             "Download failed for {Name}: {Error}",
                             item.Name,
@@ -232,6 +232,18 @@ public sealed class FileTransferService : IFileTransferService
                         checkpointJson = Serialize(completed, okSnap, failSnap, total);
                     }
 
+                    if (success)
+                    {
+                        try
+                        {
+                            options.OnItemSucceeded?.Invoke(new TransferItemSuccess(item.ItemId, destPath, item.Name));
+                        }
+                        catch
+                        {
+                            // swallow - must not mask the download loop
+                        }
+                    }
+
                     _jobs.ReportProgressWithCheckpoint(jobId, okSnap + failSnap, $"Downloading… {okSnap + failSnap}/{total}", total,
                         checkpointJson);
                 });
@@ -262,12 +274,12 @@ public sealed class FileTransferService : IFileTransferService
         }
     }
 
-    public void StartUpload(
+    public async Task<string> StartUploadAsync(
         string driveId,
         string parentId,
         IReadOnlyList<string> localPaths,
         string? stagingDir = null,
-        Action<int, int>? onComplete = null)
+        Action<int, int>? onCompleted = null)
     {
         var request = new UploadRequest
         {
@@ -285,11 +297,11 @@ public sealed class FileTransferService : IFileTransferService
             ? Path.GetFileName(localPaths[0])
             : $"{localPaths.Count} file(s)";
 
-        var job = new UploadJob(driveId, request, onComplete, displayName, this);
-        _jobs.QueueJobs(job);
+        var job = new UploadJob(driveId, request, onCompleted, displayName, this);
+        return (await _jobs.QueueJobsAsync([job]))[0];
     }
 
-    public void StartUploadFolder(string driveId, string parentId, string folderPath, Action<int, int>? onComplete = null)
+    public async Task<string> StartUploadFolderAsync(string driveId, string parentId, string folderPath, Action<int, int>? onCompleted = null)
     {
         var absolute = Path.GetFullPath(folderPath);
         var parent = Directory.GetParent(absolute)?.FullName ?? Path.GetPathRoot(absolute) ?? absolute;
@@ -302,8 +314,8 @@ public sealed class FileTransferService : IFileTransferService
         };
 
         var displayName = Path.GetFileName(absolute);
-        var job = new UploadJob(driveId, request, onComplete, displayName, this);
-        _jobs.QueueJobs(job);
+        var job = new UploadJob(driveId, request, onCompleted, displayName, this);
+        return (await _jobs.QueueJobsAsync([job]))[0];
     }
 
     public async Task RunUploadAsync(
@@ -452,7 +464,7 @@ public sealed class FileTransferService : IFileTransferService
                     {
                         // Hide HTTP request metadata (config tenant id from /organization/{id})
                         // from log sinks; keep "Forbidden" + Graph code/inner message visible.
-                        var safeMessage = FenneRia.Integration.GraphExceptionSanitizer.Summarize(ex);
+                        var safeMessage = GraphExceptionSanitizer.Summarize(ex);
                         _logger.LogWarning("Upload failed for {Name}: {Error}", item.FileName, safeMessage);
                         try
                         {
@@ -591,14 +603,14 @@ public sealed class FileTransferService : IFileTransferService
             // Folders that already exist are reused. A file with the same name blocks the whole
             // upload by throwing, and that throw sits outside the per-item handling.
             var child = await _drive.GetChildItemByNameAsync(driveId, currentParentId, segment, ct);
-            if (child is not null && child.Value.isFolder && !string.IsNullOrEmpty(child.Value.id))
+            if (child is not null && child.Value.IsFolder && !string.IsNullOrEmpty(child.Value.ItemId))
             {
-                currentParentId = child.Value.id;
+                currentParentId = child.Value.ItemId;
                 folderIds[currentPath] = currentParentId;
                 continue;
             }
 
-            if (child is not null && !child.Value.isFolder)
+            if (child is not null && !child.Value.IsFolder)
             {
                 throw new InvalidOperationException(
                     $"Cannot create upload folder '{currentPath}' because a file named '{segment}' already exists.");
@@ -614,12 +626,12 @@ public sealed class FileTransferService : IFileTransferService
                 }
             };
             var created = await _drive.CreateChildItemAsync(driveId, currentParentId, folder, ct);
-            if (string.IsNullOrEmpty(created.id))
+            if (string.IsNullOrEmpty(created.ItemId))
             {
                 throw new InvalidOperationException($"Graph did not return an id for upload folder '{currentPath}'.");
             }
 
-            currentParentId = created.id;
+            currentParentId = created.ItemId;
             folderIds[currentPath] = currentParentId;
         }
 

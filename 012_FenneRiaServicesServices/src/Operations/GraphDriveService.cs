@@ -20,7 +20,7 @@ namespace FenneRia.Services.Services.Operations
             _httpClientFactory = httpClientFactory;
         }
 
-        public async Task<(string? name, string? mimeType)> GetItemMetadataAsync(string driveId, string itemId, CancellationToken ct)
+        public async Task<(string? FileName, string? ContentType)> GetItemMetadataAsync(string driveId, string itemId, CancellationToken ct)
         {
             DriveItem? item = await _graphClientFactory.Create().Drives[driveId].Items[itemId].GetAsync(req =>
             {
@@ -38,13 +38,13 @@ namespace FenneRia.Services.Services.Operations
             return await _graphClientFactory.Create().Drives[driveId].Items[itemId].Content.GetAsync(cancellationToken: ct);
         }
 
-        public async Task<(string? id, string? name)> CreateChildItemAsync(string driveId, string parentId, DriveItem item, CancellationToken ct)
+        public async Task<(string? ItemId, string? DisplayName)> CreateChildItemAsync(string driveId, string parentId, DriveItem item, CancellationToken ct)
         {
             DriveItem? created = await _graphClientFactory.Create().Drives[driveId].Items[parentId].Children.PostAsync(item, cancellationToken: ct);
             return (created?.Id, created?.Name);
         }
 
-        public async Task<(string? id, string? name, bool isFolder)?> GetChildItemByNameAsync(string driveId, string parentId, string name, CancellationToken ct)
+        public async Task<(string? ItemId, string? DisplayName, bool IsFolder)?> GetChildItemByNameAsync(string driveId, string parentId, string name, CancellationToken ct)
         {
             // OData $filter on children: name eq 'X'. Single quotes inside the name need
             // doubling (OData escape). $top=10 keeps us safe from a pathological duplicate-name
@@ -71,14 +71,14 @@ namespace FenneRia.Services.Services.Operations
             await _graphClientFactory.Create().Drives[driveId].Items[itemId].Content.PutAsync(content, cancellationToken: ct);
         }
 
-        public async Task<(string? id, string? name)> RenameItemAsync(string driveId, string itemId, string newName, CancellationToken ct)
+        public async Task<(string? ItemId, string? DisplayName)> RenameItemAsync(string driveId, string itemId, string newName, CancellationToken ct)
         {
             // Setting only Name makes this PATCH a rename; the item stays in its current folder.
             DriveItem? renamed = await _graphClientFactory.Create().Drives[driveId].Items[itemId].PatchAsync(new DriveItem { Name = newName }, cancellationToken: ct);
             return (renamed?.Id, renamed?.Name);
         }
 
-        public async Task<(string? id, string? name)> MoveItemAsync(string driveId, string itemId, string targetDriveId, string targetFolderId, CancellationToken ct)
+        public async Task<(string? ItemId, string? DisplayName)> MoveItemAsync(string driveId, string itemId, string targetDriveId, string targetFolderId, CancellationToken ct)
         {
             // Setting only ParentReference makes this PATCH a move; the name is left unchanged.
             DriveItem? moved = await _graphClientFactory.Create().Drives[driveId].Items[itemId].PatchAsync(
@@ -118,7 +118,7 @@ namespace FenneRia.Services.Services.Operations
         /// Pulls the bytes for a Graph thumbnail URL. The URL is fetched with a plain
         /// HttpClient from the factory, without going through the Graph client.
         /// </summary>
-        public async Task<(Stream stream, string contentType)?> FetchThumbnailStreamAsync(string url, CancellationToken ct)
+        public async Task<(Stream Stream, string ContentType)?> FetchThumbnailStreamAsync(string url, CancellationToken ct)
         {
             var http = _httpClientFactory.CreateClient();
             var response = await http.GetAsync(url, ct);
@@ -173,6 +173,15 @@ namespace FenneRia.Services.Services.Operations
             // A rejected chunk throws here, which leaves the caller free to decide whether to
             // retry or abandon the session.
             response.EnsureSuccessStatusCode();
+        }
+
+        public async Task<string?> GetRootItemIdAsync(string driveId, CancellationToken ct)
+        {
+            DriveItem? root = await _graphClientFactory.Create().Drives[driveId].Root.GetAsync(req =>
+            {
+                req.QueryParameters.Select = new[] { "id" };
+            }, ct);
+            return root?.Id;
         }
     }
 }

@@ -11,14 +11,14 @@ public interface IFileTransferService
     /// <summary>Single download (<paramref name="singleFile"/>, exact local
     /// file name from <paramref name="singleDestPath"/>) or folder/multi
     /// download (one local file per item under
-    /// <paramref name="destDir"/>).</summary>
-    void StartDownload(
+    /// <paramref name="destDir"/>). Returns the queued job's id.</summary>
+    Task<string> StartDownloadAsync(
         string driveId,
         IReadOnlyList<DriveItemInfo> targets,
         bool singleFile,
         string singleDestPath,
         string destDir,
-        Action<int, int> onComplete = null,
+        Action<int, int> onCompleted = null,
         DownloadConflictResolution conflictResolution =
             DownloadConflictResolution.Prompt);
 
@@ -33,21 +33,21 @@ public interface IFileTransferService
         Action<int, int> onComplete,
         CancellationToken ct);
 
-    /// <summary>Multi-file upload.</summary>
-    void StartUpload(
+    /// <summary>Multi-file upload. Returns the queued job's id.</summary>
+    Task<string> StartUploadAsync(
         string driveId,
         string parentId,
         IReadOnlyList<string> localPaths,
         string stagingDir = null,
-        Action<int, int> onComplete = null);
+        Action<int, int> onCompleted = null);
 
     /// <summary>Recursive folder upload of <paramref name="folderPath"/>
-    /// under <paramref name="parentId"/>.</summary>
-    void StartUploadFolder(
+    /// under <paramref name="parentId"/>. Returns the queued job's id.</summary>
+    Task<string> StartUploadFolderAsync(
         string driveId,
         string parentId,
         string folderPath,
-        Action<int, int> onComplete = null);
+        Action<int, int> onCompleted = null);
 
     /// <summary>
     /// Shared upload drain loop. <paramref name="resumeCheckpointJson"/>

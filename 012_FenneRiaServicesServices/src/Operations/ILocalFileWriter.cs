@@ -17,4 +17,8 @@ public interface ILocalFileWriter
     /// Opens an already-built URL in the default browser.
     /// </summary>
     bool OpenUrlInBrowser(string url);
+
+    /// <summary>Opens <paramref name="folderPath"/> in the desktop's file
+    /// manager.</summary>
+    Task<OpenFolderResult> OpenFolderAsync(string folderPath);
 }

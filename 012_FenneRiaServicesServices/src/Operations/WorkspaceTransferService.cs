@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using FenneRia.Models;
+using FenneRia.Persistence.Data;
 using FenneRia.Services.Services.Orchestration;
 
 namespace FenneRia.Services.Services.Operations;
