@@ -242,9 +242,6 @@ public sealed class WorkspaceCapability : IWorkspaceCapability
             "Connect pushed a workspace file as job {JobId} {CorrelationId} {ClientName}",
             jobId, context.CorrelationId, context.ClientName);
 
-        // Keeps the method async although every step before it is synchronous.
-        await Task.CompletedTask.ConfigureAwait(false);
-
         return CapabilityResult<PushResponse>.Ok(new PushResponse(
             jobId,
             true,
