@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using FenneRia.Models;
 using FenneRia.Services.Services;
-using FenneRia.Services.Services.Auth;
 using FenneRia.Services.Services.Operations;
 using FenneRia.Services.Services.Orchestration;
 using M365StandIn;
@@ -18,26 +17,19 @@ namespace FenneRia.Tests;
 [Collection(nameof(TempDataRoot))]
 public sealed class FilesTests(TempDataRoot _, StandInFixture fixture) : IClassFixture<StandInFixture>
 {
-    private static async Task<ServiceProvider> SignedIn()
+    /// <summary>Signed in, with the files slice registered as Program registers it.</summary>
+    private static Task<ServiceProvider> SignedIn() => JobsTests.SignedIn(s =>
     {
-        var sp = ServicesCoreTests.Services(s =>
-        {
-            s.AddSingleton<IFileBrowsingService, FileBrowsingService>();
-            s.AddSingleton<IWorkspaceTransferService, WorkspaceTransferService>();
-            s.AddSingleton<ITransferThrottle, TransferThrottle>();
-            s.AddSingleton<IFileTransferService, FileTransferService>();
-            s.AddSingleton<DownloadWorkListEnumerator>();
-            s.AddSingleton<IGraphDriveService, GraphDriveService>();
-            s.AddSingleton<ChunkedUploadService>();
-            s.AddSingleton<IJobFactory, DownloadJobFactory>().AddSingleton<IJobFactory, UploadJobFactory>()
-                .AddSingleton<IJobFactory, WorkspaceTransferJobFactory>();
-        });
-        var auth = sp.GetRequiredService<IAuthService>();
-        auth.ActivatePreparedSession(await auth.PrepareServiceAccountLoginAsync(StandInFixture.TenantId,
-            ServicesCoreTests.ClientId, "", StandInFixture.User, StandInFixture.Password, CancellationToken.None));
-        sp.GetRequiredService<IPostLoginInitializer>().InitializeTenantRequired(auth.CurrentTenant!.TenantId);
-        return sp;
-    }
+        s.AddSingleton<IFileBrowsingService, FileBrowsingService>();
+        s.AddSingleton<IWorkspaceTransferService, WorkspaceTransferService>();
+        s.AddSingleton<ITransferThrottle, TransferThrottle>();
+        s.AddSingleton<IFileTransferService, FileTransferService>();
+        s.AddSingleton<DownloadWorkListEnumerator>();
+        s.AddSingleton<IGraphDriveService, GraphDriveService>();
+        s.AddSingleton<ChunkedUploadService>();
+        s.AddSingleton<IJobFactory, DownloadJobFactory>().AddSingleton<IJobFactory, UploadJobFactory>()
+            .AddSingleton<IJobFactory, WorkspaceTransferJobFactory>();
+    });
 
     /// <summary>Library <paramref name="name"/> of site Files, holding the given files.</summary>
     private Library Library(string name, params (string Path, string Text)[] files)

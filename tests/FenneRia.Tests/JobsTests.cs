@@ -18,7 +18,7 @@ namespace FenneRia.Tests;
 [Collection(nameof(TempDataRoot))]
 public sealed class JobsTests(TempDataRoot _, StandInFixture fixture) : IClassFixture<StandInFixture>
 {
-    private static async Task<ServiceProvider> SignedIn(Action<IServiceCollection>? more = null)
+    internal static async Task<ServiceProvider> SignedIn(Action<IServiceCollection>? more = null)
     {
         var sp = ServicesCoreTests.Services(more);
         var auth = sp.GetRequiredService<IAuthService>();
