@@ -112,7 +112,7 @@ public sealed class SiteBrowseService : ISiteBrowseService
                 var folderKey = itemId ?? "root";
                 // With no itemId the folder key is "root", and the path is used to match the
                 // scope.
-                bool covered = _driveIndex.IsScopeCovered(driveId, folderKey, path, staleDays: 5);
+                bool covered = _driveIndex.IsScopeCovered(driveId, folderKey, path, ttlMinutes: 5 * 24 * 60);
                 needsRefresh = !covered;
             }
             else
