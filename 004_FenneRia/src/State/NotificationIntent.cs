@@ -17,5 +17,7 @@ public enum NotificationIntent
     Critical,
     Opportunity,
     Restore,
-    Neutral
+    Neutral,
+    /// <summary>An action was refused or cannot go on; shown as an error.</summary>
+    Blocked
 }

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
+using FenneRia.Async;
 using FenneRia.Services.Services.Licensing;
 using FenneRia.Services.Services.Operations;
 using FenneRia.State;

@@ -241,7 +241,7 @@ public partial class SearchScopeDropdown
         // Structured-filter recents reopen the advanced search with the filters intact.
         if (HasStructuredFilters(recent.Criteria))
         {
-            SearchState.RequestAdvancedSearch(criteria: recent.Criteria);
+            SearchState.RequestAdvancedSearch(prefill: recent.Criteria);
         }
         else
         {
