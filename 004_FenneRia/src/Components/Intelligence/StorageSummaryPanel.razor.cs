@@ -369,7 +369,7 @@ public class StorageSummaryPanel : ComponentBase, IDisposable
     /// The region restarts sequence numbering, so each fact can use the same 0–4 numbers without
     /// clashing in diffing.
     /// </summary>
-    private static void AddFact(RenderTreeBuilder builder, int sequence, string label, string value)
+    internal static void AddFact(RenderTreeBuilder builder, int sequence, string label, string value)
     {
         builder.OpenRegion(sequence);
         builder.OpenElement(0, "div");
@@ -542,7 +542,7 @@ public class StorageSummaryPanel : ComponentBase, IDisposable
     /// Backslashes become slashes and outer slashes are trimmed, so "\A\B\" and "/A/B" both become
     /// "A/B" and compare equal.
     /// </summary>
-    private static string NormalizePath(string? path)
+    internal static string NormalizePath(string? path)
         => (path ?? string.Empty).Replace('\\', '/').Trim('/');
 
     /// <summary>
@@ -552,7 +552,7 @@ public class StorageSummaryPanel : ComponentBase, IDisposable
         => !string.IsNullOrWhiteSpace(extension) &&
            !string.Equals(extension, "(no extension)", StringComparison.OrdinalIgnoreCase);
 
-    private static string DisplayExtension(string? extension)
+    internal static string DisplayExtension(string? extension)
     {
         if (!CanFilterByExtension(extension)) return "No extension";
         var clean = extension!.Trim();
