@@ -19,8 +19,6 @@ using Serilog;
 
 namespace FenneRia.Pages;
 
-[HidesScopeRail]
-[Route("/settings")]
 public partial class Settings
 {
     private bool AllTenantGuardrailAcknowledgementsAccepted =>

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using FenneRia.Account.Github;
 using FenneRia.Common.Models.Sync;
-using FenneRia.Common.Work;
 using FenneRia.Models;
 using FenneRia.Services.Services;
 using FenneRia.Services.Services.Operations;
@@ -12,11 +10,7 @@ using FenneRia.State;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using FenneRia.UI;
-using FenneRia.UI.Filters.Models;
-using FenneRia.UI.Models.Zip;
-using FenneRia.UI.Services.State;
 using Microsoft.Extensions.Options;
-using FenneRia.UI.State.Contracts;
 using FenneRia.Connect.Core.Policy;
 using Microsoft.Extensions.Configuration;
 using FenneRia.Connect.Mcp.Hosting;
@@ -74,7 +68,7 @@ public partial class Settings
                 // drive.
                 libraryNames.TryAdd(library.DriveId, library.LibraryName);
             }
-            _syncs = await Syncs.CallAsync(syncs => syncs.GetDefinitions(includeDeleted: false)
+            _syncs = await Syncs.CallAsync(syncs => syncs.GetDefinitions(enabledOnly: false)
                 .Select(definition => new SyncRow(
                     definition.SyncId,
                     // Show the folder when the sync only mirrors part of a library; otherwise the library name.
@@ -737,7 +731,7 @@ public partial class Settings
                 Auth.EffectiveTenantId,
                 AppVersion.Current,
                 DateTimeOffset.UtcNow,
-                GuardrailVersion: 1));
+                AcknowledgementVersion: 1));
             _tenantCloseAllTabs = false;
             _disableCloseAllConfirmOpen = false;
             ResetTenantGuardrailAcknowledgements();

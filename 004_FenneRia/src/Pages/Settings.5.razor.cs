@@ -1,13 +1,9 @@
 using System.Text.Json;
 using FenneRia.Common.Models;
-using FenneRia.Common.Models.Integration;
 using FenneRia.Connect.Common;
 using FenneRia.Connect.Core;
 using FenneRia.Connect.Mcp;
 using FenneRia.Components;
-using FenneRia.Components.UI.Icons;
-using FenneRia.Components.Shell;
-using FenneRia.Components.UI;
 using FenneRia.Integration;
 using FenneRia.Models;
 using FenneRia.Services;
@@ -24,10 +20,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Options;
 using Microsoft.JSInterop;
 using FenneRia.State;
-using FenneRia.Persistence.Repositories.Sync;
 using FenneRia.Shell;
-using FenneRia.UI.Licensing;
-using FenneRia.UI.Licensing.Components;
+using FenneRia.Components.Licensing;
 
 namespace FenneRia.Pages;
 
@@ -132,24 +126,6 @@ public partial class Settings : ComponentBase
         ["Config"] = new[] { "json", "xml", "yml", "yaml", "toml", "ini", "cfg", "conf", "env" },
         ["Text"] = new[] { "txt", "log", "md", "markdown" },
     };
-    /// <summary>
-    /// Lower and upper limit for each performance setting, keyed by its settings key. For example,
-    /// perf.workerCount accepts 1 to 16. perf.maxTransientRetries is the only entry whose lower
-    /// limit is 0.
-    /// </summary>
-    private static readonly Dictionary<string, (int Min, int Max)> _perfBounds = new()
-    {
-        ["perf.graphPageSize"] = (1, 999),
-        ["perf.workerCount"] = (1, 16),
-        ["perf.transferConcurrency"] = (1, 16),
-        ["perf.bulkTimeoutSeconds"] = (10, 300),
-        ["perf.browseTimeoutSeconds"] = (10, 120),
-        ["perf.deltaBatchSize"] = (50, 2000),
-        ["perf.maxTransientRetries"] = (0, 10),
-        ["perf.healthProbeTimeoutSeconds"] = (1, 60),
-        ["perf.stalenessThresholdSeconds"] = (30, 3600),
-    };
-
     // ---------- Sync ----------
     private List<SyncRow> _syncs = new();
     private string _newSyncSiteId = string.Empty;

@@ -1,18 +1,8 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using FenneRia.Common.Models;
-using FenneRia.Connect.Common.Interfaces;
-using FenneRia.Connect.Common.Models;
-using FenneRia.Localization;
+using FenneRia.Connect.Common;
 using FenneRia.Models;
-using FenneRia.Persistence.Database;
-using FenneRia.Services.Interfaces.Services;
-using FenneRia.Services.Models.Admin;
-using FenneRia.Services.Models.UI;
-using FenneRia.States;
-using FenneRia.Telemetry;
-using FenneRia.UI.Licensing;
-using FenneRia.UI.Licensing.Models;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
@@ -115,10 +105,6 @@ public partial class Settings : ComponentBase
     /// False until the first load of settings has finished.
     /// </summary>
     private bool _initialLoadComplete;
-    /// <summary>
-    /// The tab most recently applied to the view.
-    /// </summary>
-    private string _appliedTab;
 
     // ===========================================================================
     // Section: Data and pathways

@@ -39,6 +39,12 @@ public sealed class DriveIndexQueryService : IDriveIndexQueryService
     public List<DriveItemInfo> QueryChildrenOfFolder(string driveId, string? parentId) =>
         _driveIndex.QueryChildrenOfFolder(driveId, parentId);
 
+    /// <summary>The root folder (no parent id and no parent path) is left out.</summary>
+    public List<DriveItemInfo> QueryFolders(string driveId) =>
+        _driveIndex.QueryItems(driveId)
+            .Where(item => item.IsFolder && !(string.IsNullOrEmpty(item.ParentId) && string.IsNullOrEmpty(item.ParentPath)))
+            .ToList();
+
     public void DeleteScope(string driveId, string scopeFolderId) =>
         _driveIndex.DeleteScope(driveId, scopeFolderId);
 

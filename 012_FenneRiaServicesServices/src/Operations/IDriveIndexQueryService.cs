@@ -52,6 +52,11 @@ public interface IDriveIndexQueryService
     /// </summary>
     List<DriveItemInfo> QueryChildrenOfFolder(string driveId, string parentId);
 
+    /// <summary>
+    /// Every indexed folder of the drive below its root, read from the store with no Graph call.
+    /// </summary>
+    List<DriveItemInfo> QueryFolders(string driveId);
+
     /// <summary>Removes a persisted scope and its cached subtree rows.</summary>
     void DeleteScope(string driveId, string scopeFolderId);
 
