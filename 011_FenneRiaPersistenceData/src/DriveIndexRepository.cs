@@ -418,6 +418,20 @@ public class DriveIndexRepository : IDriveIndexRepository
         return false;
     }
 
+    public DriveIndexInfo? GetCoveringScope(string driveId, string scopeFolderId, string? scopePath)
+    {
+        using var conn = Open();
+        // Both sides are UTC round-trip ("o") strings, so the text comparison is chronological.
+        var cutoff = DateTime.UtcNow.AddMinutes(-_db.Options.TtlMinutes).ToString("o");
+        var complete = conn.Query<DriveIndexInfo>(
+            "SELECT DriveId, ScopeFolderId, ScopePath, IndexedAt, ItemCount, IsComplete FROM IndexedScopes WHERE DriveId = @DriveId AND IsComplete = 1 AND IndexedAt >= @Cutoff",
+            new { DriveId = driveId, Cutoff = cutoff }).ToList();
+        return complete.FirstOrDefault(s => s.ScopeFolderId == "root")
+            ?? complete.FirstOrDefault(s => s.ScopeFolderId == scopeFolderId)
+            ?? complete.FirstOrDefault(s => scopePath != null && !string.IsNullOrEmpty(s.ScopePath)
+                && (scopePath == s.ScopePath || scopePath.StartsWith(s.ScopePath + "/")));
+    }
+
     public int GetIndexedItemCount(string driveId)
     {
         using var conn = Open();
@@ -1373,5 +1387,12 @@ public class DriveIndexRepository : IDriveIndexRepository
         _db.ExecuteWrite(conn => conn.Execute(
             "UPDATE DriveItems SET ParentId = @ParentId, ParentPath = @ParentPath WHERE DriveId = @DriveId AND Id = @Id",
             new { DriveId = driveId, Id = itemId, ParentId = newParentId, ParentPath = newParentPath }));
+    }
+
+    public void UpdateItemContent(string driveId, string itemId, string quickXorHash, long size)
+    {
+        _db.ExecuteWrite(conn => conn.Execute(
+            "UPDATE DriveItems SET QuickXorHash = @Hash, Size = @Size WHERE DriveId = @DriveId AND Id = @Id",
+            new { DriveId = driveId, Id = itemId, Hash = quickXorHash, Size = size }));
     }
 }

@@ -53,6 +53,11 @@ namespace FenneRia.Persistence.Data
         /// </summary>
         bool IsScopeCovered(string driveId, string scopeFolderId,
             string scopePath, int? ttlMinutes = null);
+        /// <summary>
+        /// The complete, fresh index scope that covers the folder by the rule of IsScopeCovered (the
+        /// drive root, the folder itself, or a folder above it), or null when none does.
+        /// </summary>
+        DriveIndexInfo GetCoveringScope(string driveId, string scopeFolderId, string scopePath);
         int GetIndexedItemCount(string driveId);
         void UpdateItemName(string driveId,
             string itemId, string newName);
@@ -101,5 +106,7 @@ namespace FenneRia.Persistence.Data
         List<DriveItemInfo> QueryDescendants(string driveId, string folderId);
         /// <summary>Points one cached item at its new parent folder and that folder's path.</summary>
         void UpdateItemParent(string driveId, string itemId, string newParentId, string newParentPath);
+        /// <summary>Records a cached file's new content hash and size, as a sync pass just wrote them.</summary>
+        void UpdateItemContent(string driveId, string itemId, string quickXorHash, long size);
     }
 }

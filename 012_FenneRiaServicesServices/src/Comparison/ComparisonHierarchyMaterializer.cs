@@ -64,10 +64,9 @@ public sealed class ComparisonHierarchyMaterializer : IComparisonHierarchyMateri
                     scopeFolderId,
                     rootPath,
                     forceIndexRefresh,
-                    Recursive: true,
                     SiteId: root.SiteId,
                     ListId: root.ListId,
-                    RootDisplayName: root.DisplayName),
+                    LibraryName: root.DisplayName),
                 cancellationToken).ConfigureAwait(false);
             // A null job id means no job was started, so there is nothing to wait for and the
             // index is read as it stands.
@@ -302,7 +301,7 @@ public sealed class ComparisonHierarchyMaterializer : IComparisonHierarchyMateri
                     relativePath,
                     ParentPath(relativePath)));
             },
-            cancellationToken: cancellationToken).ConfigureAwait(false);
+            ct: cancellationToken).ConfigureAwait(false);
         if (partial)
         {
             warnings.Add($"Bulk materialization reached a configured limit for {root.DisplayName}.");
@@ -313,8 +312,8 @@ public sealed class ComparisonHierarchyMaterializer : IComparisonHierarchyMateri
             root.DriveId,
             NormalizeScopeFolderId(root.ItemId),
             rootPath,
-            ReadStateAt: null,
-            IsIndexComplete: !partial);
+            IndexedAtUtc: null,
+            IsComplete: !partial);
         return new ComparisonHierarchySnapshot(items, acquisition, warnings, partial);
     }
 

@@ -13,4 +13,5 @@ public sealed record ComparisonRequest(
     IReadOnlyList<ComparisonPathMapping>? PathMappings = null,
     IReadOnlyList<ComparisonExclusion>? Exclusions = null,
     bool ForceIndexRefresh = false,
-    bool AllowLiveFallback = false);
+    bool AllowLiveFallback = false,
+    bool AllowUnchangedWindowReuse = false);

@@ -12,6 +12,10 @@ public sealed record ComparisonResult(
     ComparisonSummary Summary,
     DateTimeOffset CompletedAtUtc,
     bool IsPartial,
-    IReadOnlyList<string> Warnings,
+    IReadOnlyList<string>? Warnings = null,
     ComparisonAcquisitionInfo? LeftAcquisition = null,
-    ComparisonAcquisitionInfo? RightAcquisition = null);
+    ComparisonAcquisitionInfo? RightAcquisition = null)
+{
+    /// <summary>Never null: a result rebuilt without warnings (the page's report export) has none.</summary>
+    public IReadOnlyList<string> Warnings { get; init; } = Warnings ?? [];
+}

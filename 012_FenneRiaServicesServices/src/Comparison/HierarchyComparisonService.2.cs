@@ -3,7 +3,6 @@ using FenneRia.Common;
 using FenneRia.Services.Services.Remediation;
 using Microsoft.Extensions.Logging;
 using FenneRia.Diagnostics;
-using FenneRia.Integration.GraphIntegration;
 using FenneRia.Services.Services.Operations;
 using FenneRia.Services.Services.Settings;
 
@@ -104,6 +103,29 @@ public enum ComparisonOverallStatus
     Excluded,
     Unavailable,
     Error,
+    Unknown,
+    AliasCollision,
+    Loading,
+    AccessDenied,
+    NotCompared,
+    Skipped,
+    NotExpanded,
+    ItemsBlocked,
+    /// <summary>The services' name for <see cref="EqualByContent"/>: the content (hash) matches.</summary>
+    Equal = EqualByContent,
+    /// <summary>The services' name for <see cref="ProbablyEqual"/>: sizes match, content unread.</summary>
+    WeaklyEqual = ProbablyEqual,
+    OnlyLeft = LeftOnly,
+    OnlyRight = RightOnly,
+    ContentDiffers = ContentDifferent,
+    MetadataDiffers = MetadataDifferent,
+    PermissionDifferent = PermissionsDifferent,
+    PermissionsDiffer = PermissionsDifferent,
+    LeftNewer = NewerOnLeft,
+    RightNewer = NewerOnRight,
+    Changed = Different,
+    DifferentType = TypeConflict,
+    Incomplete = Partial,
 }
 
 public enum ComparisonProfileKind
@@ -114,6 +136,9 @@ public enum ComparisonProfileKind
     SharePointMetadata,
     Permissions,
     Custom,
+    /// <summary>Path and item type only: two files at the same path are equal whatever they hold.</summary>
+    Existence,
+    Metadata = SharePointMetadata,
 }
 
 public enum ComparisonRunStage
@@ -124,4 +149,7 @@ public enum ComparisonRunStage
     DetectingMoves,
     Aggregating,
     Complete,
+    PlanningMemory,
+    PlanningSpill,
+    ResolvingRoots = Resolving,
 }

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using Microsoft.Extensions.Logging;
 using FenneRia.Models;
 using FenneRia.Services.Services.Operations;
-using FenneRia.Services.Models;
 
 namespace FenneRia.Services.Services.Comparison;
 
@@ -236,7 +235,7 @@ public sealed class HierarchyComparisonService : IHierarchyComparisonService
                   ? ComparisonBasisKind.Permissions
                   : ComparisonBasisKind.Metadata,
               "The requested comparison dimension was unavailable for this item.",
-              ItemUsesDefinitiveHash: false),
+              DefinitiveForProfile: false),
             "The requested comparison dimension was unavailable.");
         }
 
@@ -286,7 +285,7 @@ public sealed class HierarchyComparisonService : IHierarchyComparisonService
       new ComparisonBasis(
         ComparisonBasisKind.ContentHash,
         equal ? "SHA-256 content hashes match." : "SHA-256 content hashes differ.",
-        ItemUsesDefinitiveHash: true));
+        DefinitiveForProfile: true));
   }
 
   private static ComparisonRow CompareMetadata(
@@ -325,7 +324,7 @@ public sealed class HierarchyComparisonService : IHierarchyComparisonService
         changed.Length == 0
           ? $"{fields.Length:N0} SharePoint fields match."
           : "Metadata differs: " + string.Join(", ", changed.Take(5)) + (changed.Length > 5 ? "…" : ""),
-        ItemUsesDefinitiveHash: true));
+        DefinitiveForProfile: true));
   }
 
   private async Task<ComparisonRow> ComparePermissionsAsync(ComparisonRow row, CancellationToken cancellationToken)
@@ -360,7 +359,7 @@ public sealed class HierarchyComparisonService : IHierarchyComparisonService
           : semanticallyEqual
             ? "Effective permission assignments match, but inherited-versus-unique provenance differs."
             : $"Effective permission assignments differ ({leftSemantic.Length:N0} left, {rightSemantic.Length:N0} right).",
-        ItemUsesDefinitiveHash: true));
+        DefinitiveForProfile: true));
   }
 
   /// <summary>
@@ -382,7 +381,7 @@ public sealed class HierarchyComparisonService : IHierarchyComparisonService
 
   private static ComparisonRow Unavailable(ComparisonRow row, ComparisonBasisKind basis, string reason) =>
     ReplaceComparison(row, ComparisonOverallStatus.Unavailable, ComparisonConfidence.Low,
-      new ComparisonBasis(basis, reason, ItemUsesDefinitiveHash: false), reason);
+      new ComparisonBasis(basis, reason, DefinitiveForProfile: false), reason);
 
   private static ComparisonRow ReplaceComparison(
     ComparisonRow row,
@@ -498,7 +497,7 @@ public sealed class HierarchyComparisonService : IHierarchyComparisonService
       Right = rightCandidates.OrderBy(item => item.RelativePath, comparer).FirstOrDefault(),
       Status = excluded ? ComparisonOverallStatus.Excluded : ComparisonOverallStatus.AliasCollision,
       Confidence = excluded ? ComparisonConfidence.Exact : ComparisonConfidence.High,
-      Bases = excluded ? [] : [new ComparisonBasis(ComparisonBasisKind.Manual, reason, ItemUsesDefinitiveHash: false)],
+      Bases = excluded ? [] : [new ComparisonBasis(ComparisonBasisKind.Manual, reason, DefinitiveForProfile: false)],
       IsExcluded = excluded,
       Error = excluded ? null : reason
     };
@@ -676,7 +675,7 @@ public sealed class HierarchyComparisonService : IHierarchyComparisonService
         summary.Total, summary.Equal, summary.Different,
         summary.LeftOnly, summary.RightOnly, summary.Conflicts,
         summary.Pending, summary.Errors,
-        AllDescendantsKnown: summary.Pending == 0 && summary.Errors == 0);
+        IsComplete: summary.Pending == 0 && summary.Errors == 0);
       // Only folders still considered equal are escalated to Different. Pending and error
       // descendants show in the aggregate but do not change the folder's status.
       if (folder.Status is ComparisonOverallStatus.Equal or ComparisonOverallStatus.EqualByQuickTest &&

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using FenneRia.Common;
-using FenneRia.Integration.GraphIntegration;
 using FenneRia.Services.Services.Operations;
 using FenneRia.Services.Services.Settings;
 
@@ -17,7 +16,7 @@ public interface IReconciliationExecutionService
         ComparisonRoot leftRoot,
         ComparisonRoot rightRoot,
         IReadOnlyCollection<ComparisonRow> rows,
-        bool userConfirmedDestructiveEffects,
+        bool confirm,
         CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<WorkspaceTransferHandle>> QueueAsync(

@@ -14,6 +14,11 @@ public enum ReconciliationAction
     CopyMetadata,
     ApplyPermissions,
     Ignore,
+    Update,
+    /// <summary>The execution service's name for <see cref="Copy"/>.</summary>
+    CopyOut = Copy,
+    /// <summary>The execution service's name for <see cref="Replace"/>.</summary>
+    Overwrite = Replace,
 }
 
 public enum ReconciliationPreset
@@ -40,6 +45,8 @@ public enum ReconciliationDirection
 {
     LeftToRight,
     RightToLeft,
+    /// <summary>The execution service's name for <see cref="LeftToRight"/>: it writes into the right root.</summary>
+    CopyOut = LeftToRight,
 }
 
 public enum ReconciliationValidationState
@@ -49,6 +56,10 @@ public enum ReconciliationValidationState
     Warning,
     Blocked,
     Stale,
+    Invalid,
+    NeedsClaim,
+    /// <summary>The execution service's and the page's name for <see cref="Draft"/>.</summary>
+    NotValidated = Draft,
 }
 
 public interface IReconciliationPlanner

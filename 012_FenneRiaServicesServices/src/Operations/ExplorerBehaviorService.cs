@@ -15,7 +15,11 @@ public interface ISyncService
     /// siteId defaults to an empty string when the caller leaves it out.
     /// </summary>
     SyncDefinitionRecord CreateDefinition(string driveId, string scopeFolderId, string scopePath, string localPath, SyncDirection direction, int intervalMinutes, string siteId = "");
-    IReadOnlyList<SyncDefinitionRecord> GetDefinitions(bool enabledOnly = false);
+    /// <summary>
+    /// A removed definition is deleted with its items, so none is ever listed whatever
+    /// <paramref name="includeDeleted"/> (the settings page's form) says.
+    /// </summary>
+    IReadOnlyList<SyncDefinitionRecord> GetDefinitions(bool enabledOnly = false, bool includeDeleted = false);
     SyncDefinitionRecord? GetDefinition(string syncId);
     void DeleteDefinition(string syncId);
     void SetEnabled(string syncId, bool enabled);
@@ -55,6 +59,12 @@ public enum WorkspaceConflictStrategy
     Skip,
     Replace,
     KeepBoth,
+    /// <summary>The reconciliation execution's name for <see cref="Replace"/>.</summary>
+    Overwrite = Replace,
+    /// <summary>The reconciliation execution's name for <see cref="KeepBoth"/>: a unique name is generated.</summary>
+    Rename = KeepBoth,
+    /// <summary>The transfer coordinator's name for <see cref="Ask"/>: a clash blocks the plan.</summary>
+    Fail = Ask,
 }
 
 public enum WorkspaceTransferOperation

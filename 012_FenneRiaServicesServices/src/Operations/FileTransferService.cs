@@ -325,7 +325,8 @@ public sealed partial class FileTransferService : IFileTransferService
         string? resumeCheckpointJson,
         Action<int, int>? onComplete,
         CancellationToken ct,
-        Action<TransferItemFailure>? onItemFailed = null)
+        Action<TransferItemFailure>? onItemFailed = null,
+        Action<TransferItemSuccess>? onItemSucceeded = null)
     {
         TransferCheckpoint checkpoint;
         if (!string.IsNullOrEmpty(resumeCheckpointJson))
@@ -397,6 +398,7 @@ public sealed partial class FileTransferService : IFileTransferService
                 async (item, c) =>
                 {
                     var success = false;
+                    TransferItemSuccess? uploaded = null;
                     try
                     {
                         await _ioRetry.RunAsync(item.FileName, () =>
@@ -444,7 +446,7 @@ public sealed partial class FileTransferService : IFileTransferService
                                     _jobs.ReportTransferBytes(jobId, ok0 + fail0, $"Uploading {ok0 + fail0 + 1}/{total} files", total, total0, totalBytes);
                                 });
 
-                                await _uploader.UploadAsync(
+                                var (createdId, _) = await _uploader.UploadAsync(
                                     driveId,
                                     destParentId,
                                     item.FileName,
@@ -452,6 +454,7 @@ public sealed partial class FileTransferService : IFileTransferService
                                     fs.Length,
                                     per,
                                     ct2);
+                                uploaded = new TransferItemSuccess(item.FileName, item.LocalPath, item.FileName, createdId, destParentId);
                                 success = true;
                             }, c),
                         c);
@@ -494,6 +497,11 @@ public sealed partial class FileTransferService : IFileTransferService
                         okSnap = ok;
                         failSnap = fail;
                         checkpointJson = Serialize(completed, okSnap, failSnap, total);
+                    }
+
+                    if (uploaded is not null)
+                    {
+                        onItemSucceeded?.Invoke(uploaded);
                     }
 
                     _jobs.ReportProgressWithCheckpoint(jobId, okSnap + failSnap, $"Uploading… {okSnap + failSnap}/{total} files", total, checkpointJson,

@@ -53,7 +53,7 @@ public interface IFileTransferService
     /// Shared upload drain loop. <paramref name="resumeCheckpointJson"/>
     /// seeds the already-completed items of a resumed job.
     /// <paramref name="onItemFailed"/> is invoked per terminally-failed
-    /// item.
+    /// item; <paramref name="onItemSucceeded"/> per uploaded item, with the item it created.
     /// </summary>
     Task RunUploadAsync(
         string jobId,
@@ -62,5 +62,6 @@ public interface IFileTransferService
         string resumeCheckpointJson,
         Action<int, int> onComplete,
         CancellationToken ct,
-        Action<TransferItemFailure> onItemFailed = null);
+        Action<TransferItemFailure> onItemFailed = null,
+        Action<TransferItemSuccess> onItemSucceeded = null);
 }

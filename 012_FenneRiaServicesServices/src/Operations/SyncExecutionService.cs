@@ -80,7 +80,7 @@ public sealed class SyncExecutionService : ISyncExecutionService
         var tracked = _sync.GetItem(syncId, definition.DriveId, itemId);
         // Only items currently marked Conflicted can be resolved. Any other state returns false
         // and changes nothing.
-        if (tracked is null || tracked.State != SyncItemState.Conflicted)
+        if (tracked is null || tracked.State != SyncItemState.Conflict)
         {
             return false;
         }
@@ -91,7 +91,7 @@ public sealed class SyncExecutionService : ISyncExecutionService
         string? remoteHash = tracked.RemoteHash;
         string? localHash = tracked.LocalHash;
 
-        if (side == SyncConflictSide.Remote)
+        if (side == SyncConflictSide.KeepRemote)
         {
             // Without a readable local file there is no hash to record, so the decision is refused
             // and the item stays conflicted.
@@ -139,7 +139,7 @@ public sealed class SyncExecutionService : ISyncExecutionService
 
         _logger.LogInformation(
             "Sync {SyncId}: conflict on {Path} resolved in favour of the {Side} copy",
-            syncId, tracked.RelativePath, side == SyncConflictSide.Local ? "local" : "remote");
+            syncId, tracked.RelativePath, side == SyncConflictSide.KeepLocal ? "local" : "remote");
         return true;
     }
 
@@ -266,7 +266,7 @@ public sealed class SyncExecutionService : ISyncExecutionService
             RemoteModifiedUtc = previous?.RemoteModifiedUtc,
             LocalModifiedUtc = previous?.LocalModifiedUtc,
             SizeBytes = previous?.SizeBytes ?? 0,
-            State = SyncItemState.InFlight,
+            State = SyncItemState.Syncing,
             AttemptCount = previous?.AttemptCount ?? 0,
             LastAttemptUtc = DateTimeOffset.UtcNow,
             LastError = previous?.LastError,
@@ -316,7 +316,7 @@ public sealed class SyncExecutionService : ISyncExecutionService
     private IReadOnlyDictionary<string, DriveItemInfo> ReadRemoteItems(SyncDefinitionRecord definition, bool folders)
     {
         var items = string.IsNullOrEmpty(definition.ScopeFolderId)
-            ? _index.QueryItems(definition.DriveId, parentId: null)
+            ? _index.QueryItems(definition.DriveId, scopePath: null)
             : _index.QueryDescendants(definition.DriveId, definition.ScopeFolderId);
 
         var map = new Dictionary<string, DriveItemInfo>(StringComparer.OrdinalIgnoreCase);
@@ -474,13 +474,13 @@ public sealed class SyncExecutionService : ISyncExecutionService
 
             var action = SyncReconciler.Decide(
                 new SyncItemFacts(
-                    Tracked: tracked is not null,
+                    IsTracked: tracked is not null,
                     RemoteExists: remoteItem is not null,
                     LocalExists: localHash is not null,
                     RemoteHash: remoteItem?.QuickXorHash,
                     LocalHash: localHash,
-                    RemoteHashAtLastSync: tracked?.RemoteHash,
-                    LocalHashAtLastSync: tracked?.LocalHash),
+                    LedgerRemoteHash: tracked?.RemoteHash,
+                    LedgerLocalHash: tracked?.LocalHash),
                 definition.Direction);
 
             switch (action)
@@ -588,7 +588,7 @@ public sealed class SyncExecutionService : ISyncExecutionService
             OnItemFailed: failure => outcomes[failure.ItemId] = failure.Error,
             OnItemSucceeded: success => outcomes[success.ItemId] = null);
 
-        await _transfers.DownloadAsync(jobId, definition.DriveId, workItems, options, sinkId: null, ct).ConfigureAwait(false);
+        await _transfers.DownloadAsync(jobId, definition.DriveId, workItems, options, onComplete: null, ct).ConfigureAwait(false);
         // This counts every successful entry in the shared dictionary. At this point only
         // downloads have written to it, since uploads start afterwards.
         return outcomes.Count(static outcome => outcome.Value is null);
@@ -617,7 +617,7 @@ public sealed class SyncExecutionService : ISyncExecutionService
         }
 
         // A missing setting counts as enabled.
-        if (!_settings.GetInstallationBool("connectWriteEnabled", defaultValue: true))
+        if (!_settings.GetInstallationBool("connectWriteEnabled", fallback: true))
         {
             _logger.LogInformation(
                 "Sync {SyncId}: {Count} upload(s) skipped because write access is disabled",
@@ -662,11 +662,10 @@ public sealed class SyncExecutionService : ISyncExecutionService
             jobId,
             definition.DriveId,
             request,
-            settings: null,
-            diskSpaceOverride: null,
+            resumeCheckpointJson: null,
+            onComplete: null,
             ct,
             onItemFailed: failure => outcomes[UploadKey(failure.ItemKey)] = failure.Error,
-            onProgress: null,
             onItemSucceeded: success =>
             {
                 outcomes[UploadKey(success.ItemKey)] = null;
@@ -879,7 +878,7 @@ public sealed class SyncExecutionService : ISyncExecutionService
             // A conflict takes precedence over a withheld upload or a transfer outcome.
             if (conflicted.Contains(relative))
             {
-                rows.Add(Carry(definition, relative, item.Id, previous, SyncItemState.Conflicted, null));
+                rows.Add(Carry(definition, relative, item.Id, previous, SyncItemState.Conflict, null));
                 continue;
             }
 

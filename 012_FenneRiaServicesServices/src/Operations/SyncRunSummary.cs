@@ -13,6 +13,6 @@ public sealed record SyncRunSummary(int Downloaded, int Uploaded, int DeletedLoc
     /// </summary>
     public FenneRia.Common.Models.Sync.SyncRunStatus Status =>
         Failed <= 0 && Conflicts <= 0
-            ? FenneRia.Common.Models.Sync.SyncRunStatus.Success
+            ? FenneRia.Common.Models.Sync.SyncRunStatus.Succeeded
             : FenneRia.Common.Models.Sync.SyncRunStatus.Partial;
 }
