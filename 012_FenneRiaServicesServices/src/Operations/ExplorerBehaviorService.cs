@@ -15,11 +15,7 @@ public interface ISyncService
     /// siteId defaults to an empty string when the caller leaves it out.
     /// </summary>
     SyncDefinitionRecord CreateDefinition(string driveId, string scopeFolderId, string scopePath, string localPath, SyncDirection direction, int intervalMinutes, string siteId = "");
-    /// <summary>
-    /// A removed definition is deleted with its items, so none is ever listed whatever
-    /// <paramref name="includeDeleted"/> (the settings page's form) says.
-    /// </summary>
-    IReadOnlyList<SyncDefinitionRecord> GetDefinitions(bool enabledOnly = false, bool includeDeleted = false);
+    IReadOnlyList<SyncDefinitionRecord> GetDefinitions(bool enabledOnly = false);
     SyncDefinitionRecord? GetDefinition(string syncId);
     void DeleteDefinition(string syncId);
     void SetEnabled(string syncId, bool enabled);

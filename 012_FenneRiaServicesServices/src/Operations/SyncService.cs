@@ -54,7 +54,7 @@ public sealed class SyncService : ISyncService
         return definition;
     }
 
-    public IReadOnlyList<SyncDefinitionRecord> GetDefinitions(bool enabledOnly = false, bool includeDeleted = false)
+    public IReadOnlyList<SyncDefinitionRecord> GetDefinitions(bool enabledOnly = false)
         => _repository.GetDefinitions(enabledOnly);
 
     public SyncDefinitionRecord? GetDefinition(string syncId)
