@@ -55,6 +55,12 @@ public enum WorkspaceConflictStrategy
     Skip,
     Replace,
     KeepBoth,
+    /// <summary>The reconciliation execution's name for <see cref="Replace"/>.</summary>
+    Overwrite = Replace,
+    /// <summary>The reconciliation execution's name for <see cref="KeepBoth"/>: a unique name is generated.</summary>
+    Rename = KeepBoth,
+    /// <summary>The transfer coordinator's name for <see cref="Ask"/>: a clash blocks the plan.</summary>
+    Fail = Ask,
 }
 
 public enum WorkspaceTransferOperation
