@@ -18,7 +18,10 @@ namespace FenneRia.Tests;
 public sealed class FilesTests(TempDataRoot _, StandInFixture fixture) : IClassFixture<StandInFixture>
 {
     /// <summary>Signed in, with the files slice registered as Program registers it.</summary>
-    private static Task<ServiceProvider> SignedIn() => JobsTests.SignedIn(s =>
+    private static Task<ServiceProvider> SignedIn() => JobsTests.SignedIn(Files);
+
+    /// <summary>The files slice, registered as Program registers it.</summary>
+    internal static void Files(IServiceCollection s)
     {
         s.AddSingleton<IFileBrowsingService, FileBrowsingService>();
         s.AddSingleton<IWorkspaceTransferService, WorkspaceTransferService>();
@@ -29,7 +32,7 @@ public sealed class FilesTests(TempDataRoot _, StandInFixture fixture) : IClassF
         s.AddSingleton<ChunkedUploadService>();
         s.AddSingleton<IJobFactory, DownloadJobFactory>().AddSingleton<IJobFactory, UploadJobFactory>()
             .AddSingleton<IJobFactory, WorkspaceTransferJobFactory>();
-    });
+    }
 
     /// <summary>Library <paramref name="name"/> of site Files, holding the given files.</summary>
     private Library Library(string name, params (string Path, string Text)[] files)

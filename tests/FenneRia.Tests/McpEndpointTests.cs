@@ -4,42 +4,67 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using FenneRia.Connect.Common;
+using FenneRia.Connect.Common.Catalog;
+using FenneRia.Connect.Common.Indexing;
+using FenneRia.Connect.Core.Capabilities;
+using FenneRia.Connect.Core.Registration;
 using FenneRia.Connect.Mcp.Hosting;
 using FenneRia.Connect.Mcp.Registration;
+using FenneRia.Models;
+using FenneRia.Persistence.Data;
+using FenneRia.Services.Services;
+using FenneRia.Services.Services.Operations;
+using FenneRia.Services.Services.Orchestration;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace FenneRia.Tests;
 
-public class McpEndpointTests
+/// <summary>
+/// Connect end to end: the app's services as Program registers them, with Connect (008) and its MCP
+/// endpoint (009) on top, reached by the real bridge (005) through the endpoint's Unix socket.
+/// </summary>
+[Collection(nameof(TempDataRoot))]
+public class McpEndpointTests(TempDataRoot _, StandInFixture fixture) : IClassFixture<StandInFixture>
 {
-    private static readonly Type[] Capabilities =
-    [
-        typeof(ISearchCapability), typeof(ICatalogCapability), typeof(IItemCapability), typeof(IIndexCapability),
-        typeof(IJobCapability), typeof(IMutationCapability), typeof(IWorkspaceCapability), typeof(ISyncCapability),
-    ];
-
     [Fact]
-    public async Task Bridge_ThroughTheSocket_GetsTheReadToolsAndErrorsAsMcpAnswers()
+    public async Task The_bridge_reads_a_scanned_library_through_the_socket_and_gets_refusals_as_MCP_answers()
     {
-        var (services, listener, root) = await StartAsync(enabled: true);
-        var socket = ConnectEndpoint.SocketPath(root);
-        Assert.Equal(socket, listener.EndpointDescription);
+        var file = Path.Combine(fixture.TenantDir, "sites", "Connect", "Docs", "Reports", "Budget 2025.xlsx");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, new string('b', 1234));
+        var root = Directory.CreateTempSubdirectory("fenneria-mcp-").FullName;
+        using var sp = await JobsTests.SignedIn(Connect(root));
+        // The sign-in's site sync stores the site; a site scan indexes its library.
+        var site = (await sp.GetRequiredService<IGraphBrowsingService>().GetSitesForCurrentUserAsync()).Single(s => s.SiteName == "Connect");
+        sp.GetRequiredService<ISitesService>().SyncUserSites([(site.SiteId, site.SiteName, site.SiteUrl)], StandInFixture.User);
+        await sp.GetRequiredService<ISiteScanService>().ScanSitesAsync([site.SiteId], ScanDepth.Standard);
+        var driveId = fixture.StandIn.Tenant.Libraries("Connect").Single().DriveId;
+        var jobs = sp.GetRequiredService<IJobService>();
+        var scanId = jobs.GetJobHistory(driveId, 1, JobType.Scan)[0].JobId;
+        Assert.Equal(JobStatus.Completed, await jobs.WaitForTerminalStatusAsync(scanId));
+        // The workspace holds a file and two links out of it, which must not be listed.
+        var workspace = Directory.CreateDirectory(Path.Combine(root, "workspace")).FullName;
+        File.WriteAllText(Path.Combine(workspace, "notes.txt"), "n");
+        File.CreateSymbolicLink(Path.Combine(workspace, "outside.txt"), file);
+        Directory.CreateSymbolicLink(Path.Combine(workspace, "tenant"), fixture.TenantDir);
+        var listener = sp.GetRequiredService<McpEndpointListener>();
+        await listener.StartAsync(CancellationToken.None);
 
-        // The real bridge, started as an AI client starts it.
+        // The real bridge, started as an AI client starts it, kept open until the replies are in.
         var exe = Path.Combine(AppContext.BaseDirectory, "FenneRia.Connect.Mcp.Bridge" + (OperatingSystem.IsWindows() ? ".exe" : ""));
         var start = new ProcessStartInfo(exe, ["--mcp-stdio", "--data-root", root])
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
         using var bridge = Process.Start(start)!;
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(120));
         using var kill = timeout.Token.Register(() => bridge.Kill());
+        var id = 0;
 
-        async Task<JsonNode> Call(int id, string method, string parameters)
+        async Task<JsonNode> Call(string method, string parameters)
         {
-            await bridge.StandardInput.WriteLineAsync(
-                $$"""{"jsonrpc":"2.0","id":{{id}},"method":"{{method}}","params":{{parameters}}}""");
+            await bridge.StandardInput.WriteLineAsync($$"""{"jsonrpc":"2.0","id":{{++id}},"method":"{{method}}","params":{{parameters}}}""");
             await bridge.StandardInput.FlushAsync();
             var line = await bridge.StandardOutput.ReadLineAsync();
             Assert.True(line is not null, line ?? await bridge.StandardError.ReadToEndAsync());
@@ -48,32 +73,67 @@ public class McpEndpointTests
             return reply;
         }
 
-        var init = await Call(1, "initialize",
-            """{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"test","version":"1"}}""");
+        async Task<JsonNode> Tool(string name, string arguments) =>
+            (await Call("tools/call", $$"""{"name":"{{name}}","arguments":{{arguments}}}"""))["result"]!;
+
+        async Task<JsonNode> Ok(string name, string arguments)
+        {
+            var result = await Tool(name, arguments);
+            Assert.False((bool)result["isError"]!, result.ToJsonString());
+            return result["structuredContent"]!;
+        }
+
+        var init = await Call("initialize", """{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"test","version":"1"}}""");
         Assert.Equal("fenneria-file-manager", (string)init["result"]!["serverInfo"]!["name"]!);
         await bridge.StandardInput.WriteLineAsync("""{"jsonrpc":"2.0","method":"notifications/initialized"}""");
         Assert.Equal(1, listener.ActiveConnections);
 
-        // Unlicensed, the write switch on or not, only the 11 read tools are offered.
-        var tools = (await Call(2, "tools/list", "{}"))["result"]!["tools"]!.AsArray()
-            .Select(tool => (string)tool!["name"]!).Order().ToArray();
+        // Unlicensed, with the write switch on, only the 11 read tools are offered.
+        var tools = (await Call("tools/list", "{}"))["result"]!["tools"]!.AsArray().Select(tool => (string)tool!["name"]!).Order();
         Assert.Equal(
             ["fenneria_get_index_status", "fenneria_get_item", "fenneria_get_job", "fenneria_get_sync_conflicts",
              "fenneria_get_workspace", "fenneria_list_folder", "fenneria_list_locations", "fenneria_list_syncs",
              "fenneria_refresh_index", "fenneria_search", "fenneria_search_content"],
             tools);
 
-        var gated = await Call(3, "tools/call", """{"name":"fenneria_create_folder","arguments":{"driveId":"d","name":"x"}}""");
-        Assert.Equal(-32602, (int)gated["error"]!["code"]!);
+        var row = Assert.Single((await Ok("fenneria_search", $$"""{"query":"budget","scope":"libraries","driveIds":["{{driveId}}"]}"""))["rows"]!.AsArray())!;
+        var itemId = (string)row["id"]!;
+        Assert.Equal("Budget 2025.xlsx", (string)row["name"]!);
+        Assert.StartsWith(driveId + "|", itemId);
 
-        var badScope = (await Call(4, "tools/call", """{"name":"fenneria_search","arguments":{"scope":"everywhere"}}"""))["result"]!;
-        Assert.True((bool)badScope["isError"]!);
-        Assert.Equal(CapabilityErrorCode.InvalidArgument, Enum.Parse<CapabilityErrorCode>((string)badScope["structuredContent"]!["code"]!));
+        var listed = await Ok("fenneria_list_folder", $$"""{"driveId":"{{driveId}}","path":"/Reports"}""");
+        Assert.Equal([itemId], listed["items"]!.AsArray().Select(item => (string)item!["id"]!));
+
+        var item = await Ok("fenneria_get_item", $$"""{"id":"{{itemId}}"}""");
+        Assert.Equal(("Reports/Budget 2025.xlsx", 1234L, "Connect", "Docs"),
+            ((string)item["path"]!, (long)item["sizeBytes"]!, (string)item["siteName"]!, (string)item["libraryName"]!));
+
+        var status = Assert.Single((await Ok("fenneria_get_index_status", $$"""{"driveId":"{{driveId}}"}"""))["statuses"]!.AsArray())!;
+        Assert.Equal((IndexHealth.Healthy, true), ((IndexHealth)(int)status["health"]!, (bool)status["isComplete"]!));
+
+        // A refresh queues a new scan of the library, which a client follows with get_job.
+        var queued = Assert.Single((await Ok("fenneria_refresh_index", $$"""{"driveIds":["{{driveId}}"]}"""))["jobs"]!.AsArray())!;
+        var refreshId = (string)queued["jobId"]!;
+        Assert.NotEqual(scanId, refreshId);
+        Assert.Equal(JobType.Scan, jobs.GetJobRecord(refreshId)!.JobType);
+        Assert.Equal(JobStatus.Completed, await jobs.WaitForTerminalStatusAsync(refreshId));
+        var job = await Ok("fenneria_get_job", $$"""{"jobId":"{{refreshId}}"}""");
+        Assert.Equal((JobState.Completed, true), ((JobState)(int)job["state"]!, (bool)job["isTerminal"]!));
+
+        var files = (await Ok("fenneria_get_workspace", "{}"))["files"]!.AsArray().Select(f => (string)f!["path"]!);
+        Assert.Equal(["notes.txt"], files);
+
+        // A write tool is unknown unlicensed; a bad argument is a tool error with its code.
+        var gated = await Call("tools/call", $$$"""{"name":"fenneria_create_folder","arguments":{"driveId":"{{{driveId}}}","name":"x"}}""");
+        Assert.Equal(-32602, (int)gated["error"]!["code"]!);
+        var badId = await Tool("fenneria_get_item", """{"id":"no-pipe"}""");
+        Assert.True((bool)badId["isError"]!);
+        Assert.Equal(CapabilityErrorCode.InvalidArgument, Enum.Parse<CapabilityErrorCode>((string)badId["structuredContent"]!["code"]!));
 
         // A capability that throws is answered as Internal with a correlation id, never a stack.
-        var failed = (await Call(5, "tools/call", """{"name":"fenneria_list_syncs","arguments":{}}"""))["result"]!;
-        Assert.Equal(CapabilityErrorCode.Internal, Enum.Parse<CapabilityErrorCode>((string)failed["structuredContent"]!["code"]!));
-        Assert.NotNull(failed["structuredContent"]!["correlationId"]);
+        var failed = (await Tool("fenneria_list_syncs", "{}"))["structuredContent"]!;
+        Assert.Equal(CapabilityErrorCode.Internal, Enum.Parse<CapabilityErrorCode>((string)failed["code"]!));
+        Assert.NotNull(failed["correlationId"]);
         Assert.DoesNotContain("NotSupported", failed.ToJsonString());
 
         bridge.StandardInput.Close();
@@ -81,14 +141,37 @@ public class McpEndpointTests
         Assert.Equal(0, bridge.ExitCode);
 
         await listener.StopAsync(CancellationToken.None);
-        Assert.True(services.GetRequiredService<ConnectShutdownSignal>().IsShuttingDown);
-        Assert.False(File.Exists(socket));
+        Assert.True(sp.GetRequiredService<ConnectShutdownSignal>().IsShuttingDown);
+        Assert.False(File.Exists(ConnectEndpoint.SocketPath(root)));
+    }
+
+    /// <summary>The job the copy tool queues (the tool itself needs the write licence, which no test has).</summary>
+    [Fact]
+    public async Task A_copy_job_copies_an_indexed_folder_with_its_files_within_the_library()
+    {
+        var dir = Path.Combine(fixture.TenantDir, "sites", "Copies", "Docs");
+        Directory.CreateDirectory(Path.Combine(dir, "Plans", "2025"));
+        File.WriteAllText(Path.Combine(dir, "Plans", "2025", "q1.txt"), "quarter one");
+        using var sp = await JobsTests.SignedIn(FilesTests.Files);
+        var driveId = fixture.StandIn.Tenant.Libraries("Copies").Single().DriveId;
+        var jobs = sp.GetRequiredService<IJobService>();
+        await sp.GetRequiredService<ISiteScanService>().ScanLibraryAsync(driveId);
+        Assert.Equal(JobStatus.Completed, await jobs.WaitForTerminalStatusAsync(jobs.GetJobHistory(driveId, 1, JobType.Scan)[0].JobId));
+        var index = sp.GetRequiredService<IDriveIndexRepository>();
+        var plans = index.QueryItems(driveId).Single(i => i.Name == "Plans");
+
+        var copy = new CopyItemJob(new CopyItemJobRequest(driveId, plans.Id, index.GetRootFolderId(driveId), "Plans", "Plans copy"),
+            sp.GetRequiredService<IGraphDriveService>(), index);
+        Assert.Equal(JobStatus.Completed, await jobs.WaitForTerminalStatusAsync(jobs.QueueJobs(copy)[0]));
+
+        Assert.Equal("quarter one", File.ReadAllText(Path.Combine(dir, "Plans copy", "2025", "q1.txt")));
+        Assert.Equal("quarter one", File.ReadAllText(Path.Combine(dir, "Plans", "2025", "q1.txt")));
     }
 
     [Fact]
     public async Task Listener_ClosesAForeignPrologue_AndDoesNotBindWhenDisabled()
     {
-        var (_, listener, root) = await StartAsync(enabled: true);
+        var (listener, root) = await StartAsync(enabled: true);
         using (var client = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified))
         {
             await client.ConnectAsync(new UnixDomainSocketEndPoint(ConnectEndpoint.SocketPath(root)));
@@ -100,45 +183,42 @@ public class McpEndpointTests
         Assert.Equal(0, listener.ActiveConnections);
         await listener.StopAsync(CancellationToken.None);
 
-        var (_, disabled, disabledRoot) = await StartAsync(enabled: false);
+        var (disabled, disabledRoot) = await StartAsync(enabled: false);
         Assert.Null(disabled.EndpointDescription);
         Assert.False(File.Exists(ConnectEndpoint.SocketPath(disabledRoot)));
     }
 
-    /// <summary>Registers and starts the listener the way the app does, over capabilities no test reaches.</summary>
-    private static async Task<(ServiceProvider, McpEndpointListener, string)> StartAsync(bool enabled)
+    /// <summary>Starts the listener over the app's services, signed out, as the app does at start.</summary>
+    private static async Task<(McpEndpointListener, string)> StartAsync(bool enabled)
     {
         var root = Directory.CreateTempSubdirectory("fenneria-mcp-").FullName;
-        var services = new ServiceCollection().AddLogging();
-        foreach (var capability in Capabilities)
-        {
-            services.AddSingleton(capability, DispatchProxy.Create(capability, typeof(Unreached)));
-        }
+        var provider = ServicesCoreTests.Services(Connect(root));
+        provider.GetRequiredService<McpEndpointOptions>().Enabled = enabled;
+        var listener = provider.GetRequiredService<McpEndpointListener>();
+        await listener.StartAsync(CancellationToken.None);
+        return (listener, root);
+    }
 
-        services.AddSingleton<IConnectWriteGate>(new Gates());
-        services.AddSingleton<IConnectEntitlementGate>(new Gates());
-        services.AddFenneRiaConnectMcp(options =>
+    /// <summary>
+    /// The services Connect reaches and Connect itself, registered as Program registers them, with
+    /// <paramref name="root"/> as the data root.
+    /// </summary>
+    private static Action<IServiceCollection> Connect(string root) => s =>
+    {
+        FilesTests.Files(SearchTests.Search(s));
+        s.AddSingleton<IGraphWriteService>(sp => new GraphWriteService(sp.GetRequiredService<GraphBrowsingService>()));
+        // SyncService and LocalContentSearch are not in the build yet, so the sync tools stand on a
+        // capability that throws.
+        s.AddSingleton(DispatchProxy.Create<ISyncCapability, Unreached>());
+        s.AddFenneRiaConnect(root);
+        s.AddFenneRiaConnectMcp(options =>
         {
             options.SocketPath = ConnectEndpoint.SocketPath(root);
             options.ServerVersion = "1.0.0";
         });
+    };
 
-        var provider = services.BuildServiceProvider();
-        provider.GetRequiredService<McpEndpointOptions>().Enabled = enabled;
-        var listener = provider.GetRequiredService<McpEndpointListener>();
-        await listener.StartAsync(CancellationToken.None);
-        return (provider, listener, root);
-    }
-
-    /// <summary>The write switch is on and the write licence is missing.</summary>
-    private sealed class Gates : IConnectWriteGate, IConnectEntitlementGate
-    {
-        public bool WritesEnabled => true;
-
-        public bool WriteToolsEntitled => false;
-    }
-
-    /// <summary>Stands in for the 008 capabilities, which are not built yet: every call throws.</summary>
+    /// <summary>Stands in for the sync capability until its services build: every call throws.</summary>
     public class Unreached : DispatchProxy
     {
         protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>

@@ -18,9 +18,12 @@ namespace FenneRia.Tests;
 public sealed class SearchTests(TempDataRoot _, StandInFixture fixture) : IClassFixture<StandInFixture>
 {
     /// <summary>Signed in, with the search services as Program registers them.</summary>
-    private static Task<ServiceProvider> SignedIn() => JobsTests.SignedIn(s => s
+    private static Task<ServiceProvider> SignedIn() => JobsTests.SignedIn(s => Search(s));
+
+    /// <summary>The search services, registered as Program registers them.</summary>
+    internal static IServiceCollection Search(IServiceCollection s) => s
         .AddSingleton<IRecycleBinItemsRepository, RecycleBinItemsRepository>().AddSingleton<IFileManagerSearchService, FileManagerSearchService>()
-        .AddSingleton<ISearchResultsStore, SearchResultsStore>().AddSingleton<ISearchDispatcher, SearchDispatcher>());
+        .AddSingleton<ISearchResultsStore, SearchResultsStore>().AddSingleton<ISearchDispatcher, SearchDispatcher>();
 
     [Fact]
     public async Task A_search_over_the_scanned_index_finds_files_by_name_extension_size_and_modified_range()

@@ -10,6 +10,7 @@ using FenneRia.Services.Services.Search;
 using Microsoft.Extensions.Logging;
 using SearchScope = FenneRia.Connect.Common.Search.SearchScope;
 using FileManagerSearchScope = FenneRia.Common.Models.Search.SearchScope;
+using SearchResponse = FenneRia.Connect.Common.Search.SearchResponse;
 
 namespace FenneRia.Connect.Core.Capabilities;
 

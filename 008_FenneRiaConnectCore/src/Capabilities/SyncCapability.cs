@@ -501,6 +501,7 @@ public sealed class SyncCapability : ISyncCapability
             IntervalMinutes: definition.IntervalMinutes,
             LastSyncAt: definition.LastSyncUtc,
             LastStatus: definition.LastSyncStatus.ToString(),
+            SyncedCount: counts.GetValueOrDefault(SyncItemState.Synced),
             PendingCount: counts.GetValueOrDefault(SyncItemState.Pending),
             ConflictCount: counts.GetValueOrDefault(SyncItemState.Conflict),
             FailedCount: counts.GetValueOrDefault(SyncItemState.Failed));
