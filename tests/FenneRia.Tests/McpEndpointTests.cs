@@ -7,6 +7,7 @@ using FenneRia.Connect.Common;
 using FenneRia.Connect.Common.Catalog;
 using FenneRia.Connect.Common.Indexing;
 using FenneRia.Connect.Core.Capabilities;
+using FenneRia.Connect.Core.Policy;
 using FenneRia.Connect.Core.Registration;
 using FenneRia.Connect.Mcp.Hosting;
 using FenneRia.Connect.Mcp.Registration;
@@ -15,6 +16,7 @@ using FenneRia.Persistence.Data;
 using FenneRia.Services.Services;
 using FenneRia.Services.Services.Operations;
 using FenneRia.Services.Services.Orchestration;
+using FenneRia.Services.Services.Settings;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -143,6 +145,29 @@ public class McpEndpointTests(TempDataRoot _, StandInFixture fixture) : IClassFi
         await listener.StopAsync(CancellationToken.None);
         Assert.True(sp.GetRequiredService<ConnectShutdownSignal>().IsShuttingDown);
         Assert.False(File.Exists(ConnectEndpoint.SocketPath(root)));
+    }
+
+    [Fact]
+    public async Task The_policy_refuses_every_write_class_unlicensed_and_names_the_write_switch_first()
+    {
+        var context = new CapabilityContext("c1");
+        using (var signedOut = ServicesCoreTests.Services(Connect(Directory.CreateTempSubdirectory("fenneria-mcp-").FullName)))
+        {
+            Assert.Equal(CapabilityErrorCode.SignInRequired, signedOut.GetRequiredService<ICapabilityPolicy>().Authorize(RiskClass.Read, context)!.Code);
+        }
+
+        using var sp = await JobsTests.SignedIn(Connect(Directory.CreateTempSubdirectory("fenneria-mcp-").FullName));
+        var policy = sp.GetRequiredService<ICapabilityPolicy>();
+        RiskClass[] writes = [RiskClass.ManagedWrite, RiskClass.DestructiveWrite, RiskClass.Write, RiskClass.NonDestructiveCreate,
+            RiskClass.LocalWrite, RiskClass.RemoteWrite, RiskClass.Admin, RiskClass.Destructive];
+        Assert.All(writes, risk => Assert.Equal(CapabilityErrorCode.LicenseRequired, policy.Authorize(risk, context)!.Code));
+        Assert.Equal(CapabilityErrorCode.LicenseRequired, policy.AuthorizeEntitlement(context)!.Code);
+        Assert.Null(policy.Authorize(RiskClass.Read, context));
+        Assert.Null(policy.Authorize(RiskClass.Operation, context));
+
+        sp.GetRequiredService<ISettingsService>().SetInstallation("connectWriteEnabled", "false");
+        Assert.All(writes, risk => Assert.Equal(CapabilityErrorCode.WriteDisabled, policy.Authorize(risk, context)!.Code));
+        sp.GetRequiredService<ISettingsService>().SetInstallation("connectWriteEnabled", "true");
     }
 
     /// <summary>The job the copy tool queues (the tool itself needs the write licence, which no test has).</summary>
