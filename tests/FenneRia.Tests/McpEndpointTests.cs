@@ -4,8 +4,6 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using FenneRia.Connect.Common;
-using FenneRia.Connect.Common.Catalog;
-using FenneRia.Connect.Common.Indexing;
 using FenneRia.Connect.Core.Capabilities;
 using FenneRia.Connect.Core.Policy;
 using FenneRia.Connect.Core.Registration;
@@ -111,7 +109,7 @@ public class McpEndpointTests(TempDataRoot _, StandInFixture fixture) : IClassFi
             ((string)item["path"]!, (long)item["sizeBytes"]!, (string)item["siteName"]!, (string)item["libraryName"]!));
 
         var status = Assert.Single((await Ok("fenneria_get_index_status", $$"""{"driveId":"{{driveId}}"}"""))["statuses"]!.AsArray())!;
-        Assert.Equal((IndexHealth.Healthy, true), ((IndexHealth)(int)status["health"]!, (bool)status["isComplete"]!));
+        Assert.Equal(("healthy", true), ((string)status["health"]!, (bool)status["isComplete"]!));
 
         // A refresh queues a new scan of the library, which a client follows with get_job.
         var queued = Assert.Single((await Ok("fenneria_refresh_index", $$"""{"driveIds":["{{driveId}}"]}"""))["jobs"]!.AsArray())!;
@@ -120,7 +118,7 @@ public class McpEndpointTests(TempDataRoot _, StandInFixture fixture) : IClassFi
         Assert.Equal(JobType.Scan, jobs.GetJobRecord(refreshId)!.JobType);
         Assert.Equal(JobStatus.Completed, await jobs.WaitForTerminalStatusAsync(refreshId));
         var job = await Ok("fenneria_get_job", $$"""{"jobId":"{{refreshId}}"}""");
-        Assert.Equal((JobState.Completed, true), ((JobState)(int)job["state"]!, (bool)job["isTerminal"]!));
+        Assert.Equal(("completed", true), ((string)job["state"]!, (bool)job["isTerminal"]!));
 
         var files = (await Ok("fenneria_get_workspace", "{}"))["files"]!.AsArray().Select(f => (string)f!["path"]!);
         Assert.Equal(["notes.txt"], files);

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 using ModelContextProtocol.Protocol;
 using FenneRia.Connect.Common;
 
@@ -12,10 +13,15 @@ namespace FenneRia.Connect.Mcp.Mapping;
 /// </summary>
 internal static class ToolResults
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+    {
+        Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) }
+    };
 
     /// <summary>
-    /// Web defaults give camelCase property names in the structured payload, which clients key on.
+    /// Web defaults give camelCase property names in the structured payload, which clients key on;
+    /// enum values are written as the camelCase words the tool descriptions name (a job's state is
+    /// "completed", a resolution "keepLocal").
     /// </summary>
     internal static CallToolResult Ok<T>(T value, string summary) => new()
     {
