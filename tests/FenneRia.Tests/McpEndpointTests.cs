@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using FenneRia.Connect.Common;
@@ -130,11 +129,8 @@ public class McpEndpointTests(TempDataRoot _, StandInFixture fixture) : IClassFi
         Assert.True((bool)badId["isError"]!);
         Assert.Equal(CapabilityErrorCode.InvalidArgument, Enum.Parse<CapabilityErrorCode>((string)badId["structuredContent"]!["code"]!));
 
-        // A capability that throws is answered as Internal with a correlation id, never a stack.
-        var failed = (await Tool("fenneria_list_syncs", "{}"))["structuredContent"]!;
-        Assert.Equal(CapabilityErrorCode.Internal, Enum.Parse<CapabilityErrorCode>((string)failed["code"]!));
-        Assert.NotNull(failed["correlationId"]);
-        Assert.DoesNotContain("NotSupported", failed.ToJsonString());
+        var syncs = await Ok("fenneria_list_syncs", "{}");
+        Assert.Empty(syncs["syncs"]!.AsArray());
 
         bridge.StandardInput.Close();
         await bridge.WaitForExitAsync(timeout.Token);
@@ -230,9 +226,8 @@ public class McpEndpointTests(TempDataRoot _, StandInFixture fixture) : IClassFi
     {
         FilesTests.Files(SearchTests.Search(s));
         s.AddSingleton<IGraphWriteService>(sp => new GraphWriteService(sp.GetRequiredService<GraphBrowsingService>()));
-        // SyncService and LocalContentSearch are not in the build yet, so the sync tools stand on a
-        // capability that throws.
-        s.AddSingleton(DispatchProxy.Create<ISyncCapability, Unreached>());
+        s.AddSingleton<ISyncRepository, SyncRepository>().AddSingleton<ILocalContentSearch, LocalContentSearch>();
+        s.AddSingleton<ISyncExecutionService, SyncExecutionService>().AddSingleton<ISyncService, SyncService>();
         s.AddFenneRiaConnect(root);
         s.AddFenneRiaConnectMcp(options =>
         {
@@ -240,11 +235,4 @@ public class McpEndpointTests(TempDataRoot _, StandInFixture fixture) : IClassFi
             options.ServerVersion = "1.0.0";
         });
     };
-
-    /// <summary>Stands in for the sync capability until its services build: every call throws.</summary>
-    public class Unreached : DispatchProxy
-    {
-        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
-            throw new NotSupportedException(targetMethod?.Name);
-    }
 }
