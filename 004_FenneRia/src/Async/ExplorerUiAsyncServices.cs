@@ -17,6 +17,7 @@ using FenneRia.Shell;
 using FenneRia.Services.Services.Feedback;
 using FenneRia.Services.Services.Orchestration;
 using FenneRia.Services.Feedback;
+using FenneRia.Common;
 
 namespace FenneRia.Async;
 

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using FenneRia.Components.Common;
 using FenneRia.Models;
+using FenneRia.Persistence.Data;
 using FenneRia.Services.Services.Orchestration;
 using FenneRia.State;
 

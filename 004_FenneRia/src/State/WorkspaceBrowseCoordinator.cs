@@ -49,4 +49,45 @@ public sealed partial class WorkspaceBrowseCoordinator
         _ = RunAsync(request, forceRefresh, cancellationToken, initial, refresh);
         return new WorkspaceBrowseOperation(initial.Task, refresh.Task);
     }
+
+    /// <summary>
+    /// Browses under a request lease (a newer request of the same owner, kind and branch cancels
+    /// this one): first the listing as the service serves it, then, when that came from a stale
+    /// cache, a refresh from Graph. Refresh completes with null when nothing newer follows.
+    /// </summary>
+    private async Task RunAsync(
+        WorkspaceBrowseRequest request,
+        bool forceRefresh,
+        CancellationToken cancellationToken,
+        TaskCompletionSource<BrowseResult> initial,
+        TaskCompletionSource<BrowseResult> refresh)
+    {
+        try
+        {
+            using var lease = _requests.Begin(request.OwnerId, request.RequestKind, request.BranchId, cancellationToken);
+            var first = await _browser.BrowseAsync(
+                request.DriveId!, request.Path!, request.ItemId!, request.MaxItems, forceRefresh, lease.Token);
+            initial.TrySetResult(first);
+            if (forceRefresh || !first.NeedsRefresh)
+            {
+                refresh.TrySetResult(null!);
+                return;
+            }
+            var fresh = await _browser.BrowseAsync(
+                request.DriveId!, request.Path!, request.ItemId!, request.MaxItems, forceRefresh: true, lease.Token);
+            refresh.TrySetResult(fresh);
+        }
+        catch (OperationCanceledException ex)
+        {
+            initial.TrySetCanceled(ex.CancellationToken);
+            refresh.TrySetResult(null!);
+        }
+        catch (Exception ex)
+        {
+            // A failed refresh keeps the listing already shown; only a failed first load fails.
+            if (!initial.TrySetException(ex))
+                _logger.LogWarning(ex, "Browse refresh failed for drive {DriveId}", request.DriveId);
+            refresh.TrySetResult(null!);
+        }
+    }
 }

@@ -45,6 +45,9 @@ public sealed class DriveIndexQueryService : IDriveIndexQueryService
             .Where(item => item.IsFolder && !(string.IsNullOrEmpty(item.ParentId) && string.IsNullOrEmpty(item.ParentPath)))
             .ToList();
 
+    public DriveScanHealth? GetDriveScanHealth(string driveId) =>
+        _driveIndex.GetDriveScanHealth(driveId);
+
     public void DeleteScope(string driveId, string scopeFolderId) =>
         _driveIndex.DeleteScope(driveId, scopeFolderId);
 

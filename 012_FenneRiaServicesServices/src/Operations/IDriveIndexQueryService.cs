@@ -57,6 +57,9 @@ public interface IDriveIndexQueryService
     /// </summary>
     List<DriveItemInfo> QueryFolders(string driveId);
 
+    /// <summary>The drive's last scan outcome and error category; null before any scan.</summary>
+    DriveScanHealth? GetDriveScanHealth(string driveId);
+
     /// <summary>Removes a persisted scope and its cached subtree rows.</summary>
     void DeleteScope(string driveId, string scopeFolderId);
 

@@ -132,7 +132,7 @@ namespace FenneRia.Components.Chrome
                 string[] picked = await LocalFiles.ShowOpenFolderDialogAsync(
                     "Choose a folder to save the report",
                     SavedReportsDirectory,
-                    allowMultiple: false);
+                    multiSelect: false);
 
                 // A cancelled or empty pick yields null rather than an empty string, so the drawer
                 // can tell "no folder" apart from a chosen path.
@@ -163,7 +163,7 @@ namespace FenneRia.Components.Chrome
                     NotificationAction.Secondary(
                         "Open folder",
                         NotificationActionKind.None,
-                        onActivated: () => RevealContainingFolderAsync(savedFilePath)),
+                        handler: () => RevealContainingFolderAsync(savedFilePath)),
                     NotificationAction.Secondary("Dismiss", NotificationActionKind.Dismiss)
                 }
             });

@@ -22,7 +22,7 @@ namespace FenneRia.Components.Common
 
         protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
-            __builder.OpenComponent<FenneRia.Components.ModalShell>(0);
+            __builder.OpenComponent<FenneRia.Components.Common.ModalShell>(0);
             __builder.AddComponentParameter(1, "IsOpen", (object)IsOpen);
             __builder.AddComponentParameter(2, "Title", (object)Title);
             __builder.AddComponentParameter(3, "OnClose", (object)EventCallback.Factory.Create(this, OnCancel));
@@ -48,9 +48,9 @@ namespace FenneRia.Components.Common
                 }
             }));
             __builder.AddAttribute(10, "FooterContent", (RenderFragment)((RenderTreeBuilder __builder2) => {
-                __builder2.OpenComponent<FenneRia.Components.Button>(11);
-                __builder2.AddComponentParameter(12, "Variant", (object)FenneRia.Components.Button.ButtonVariant.Secondary);
-                __builder2.AddComponentParameter(13, "Size", (object)FenneRia.Components.Button.ButtonSize.Large);
+                __builder2.OpenComponent<FenneRia.Components.Common.Button>(11);
+                __builder2.AddComponentParameter(12, "Variant", (object)FenneRia.Components.Common.Button.ButtonVariant.Secondary);
+                __builder2.AddComponentParameter(13, "Size", (object)FenneRia.Components.Common.Button.ButtonSize.Large);
                 // Cancel is never disabled, even when Busy is set, so the user can always back
                 // out.
                 __builder2.AddComponentParameter(14, "OnClick", (object)EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnCancel.InvokeAsync()));
@@ -59,9 +59,9 @@ namespace FenneRia.Components.Common
                 }));
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(17, "\r\n        ");
-                __builder2.OpenComponent<FenneRia.Components.Button>(18);
-                __builder2.AddComponentParameter(19, "Variant", (object)(Danger ? FenneRia.Components.Button.ButtonVariant.Danger : FenneRia.Components.Button.ButtonVariant.Primary));
-                __builder2.AddComponentParameter(20, "Size", (object)FenneRia.Components.Button.ButtonSize.Large);
+                __builder2.OpenComponent<FenneRia.Components.Common.Button>(18);
+                __builder2.AddComponentParameter(19, "Variant", (object)(Danger ? FenneRia.Components.Common.Button.ButtonVariant.Danger : FenneRia.Components.Common.Button.ButtonVariant.Primary));
+                __builder2.AddComponentParameter(20, "Size", (object)FenneRia.Components.Common.Button.ButtonSize.Large);
                 __builder2.AddComponentParameter(21, "Disabled", (object)(Busy || ConfirmDisabled));
                 __builder2.AddComponentParameter(22, "OnClick", (object)EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => HandleConfirm()));
                 __builder2.AddAttribute(23, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder3) => {

@@ -43,7 +43,7 @@ namespace FenneRia.Components.Common
 
         protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
-            __builder.OpenComponent<FenneRia.Components.ModalShell>(0);
+            __builder.OpenComponent<FenneRia.Components.Common.ModalShell>(0);
             // There is no separate open flag. The modal is visible exactly while the recovery list
             // is non-empty, and Clear() closes it.
             __builder.AddComponentParameter(1, "IsOpen", (object)(Recovery.Jobs.Count > 0));
@@ -105,9 +105,9 @@ namespace FenneRia.Components.Common
                 __builder2.AddMarkupContent(35, "<p style=\"margin:var(--sp-3) 0 0;font-size:11px;color:var(--text-muted);\">\r\n            Paused scans always remain available in the Jobs panel.\r\n        </p>");
             }));
             __builder.AddAttribute(36, "FooterContent", (RenderFragment)((RenderTreeBuilder __builder2) => {
-                __builder2.OpenComponent<FenneRia.Components.Button>(37);
-                __builder2.AddComponentParameter(38, "Variant", (object)FenneRia.Components.Button.ButtonVariant.Secondary);
-                __builder2.AddComponentParameter(39, "Size", (object)FenneRia.Components.Button.ButtonSize.Large);
+                __builder2.OpenComponent<FenneRia.Components.Common.Button>(37);
+                __builder2.AddComponentParameter(38, "Variant", (object)FenneRia.Components.Common.Button.ButtonVariant.Secondary);
+                __builder2.AddComponentParameter(39, "Size", (object)FenneRia.Components.Common.Button.ButtonSize.Large);
                 __builder2.AddComponentParameter(40, "Disabled", (object)_busy);
                 __builder2.AddComponentParameter(41, "OnClick", (object)EventCallback.Factory.Create<MouseEventArgs>(this, () => KeepPausedAsync()));
                 __builder2.AddAttribute(42, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder3) => {
@@ -115,9 +115,9 @@ namespace FenneRia.Components.Common
                 }));
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(44, "\r\n        ");
-                __builder2.OpenComponent<FenneRia.Components.Button>(45);
-                __builder2.AddComponentParameter(46, "Variant", (object)FenneRia.Components.Button.ButtonVariant.Primary);
-                __builder2.AddComponentParameter(47, "Size", (object)FenneRia.Components.Button.ButtonSize.Large);
+                __builder2.OpenComponent<FenneRia.Components.Common.Button>(45);
+                __builder2.AddComponentParameter(46, "Variant", (object)FenneRia.Components.Common.Button.ButtonVariant.Primary);
+                __builder2.AddComponentParameter(47, "Size", (object)FenneRia.Components.Common.Button.ButtonSize.Large);
                 __builder2.AddComponentParameter(48, "Disabled", (object)_busy);
                 __builder2.AddComponentParameter(49, "OnClick", (object)EventCallback.Factory.Create<MouseEventArgs>(this, () => ResumeAllAsync()));
                 __builder2.AddAttribute(50, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder3) => {

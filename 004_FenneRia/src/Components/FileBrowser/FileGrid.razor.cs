@@ -730,7 +730,7 @@ public partial class FileGrid : ComponentBase, IAsyncDisposable
             {
                 var defaultName = SafeFileName(targets[0].Name);
                 singleDestPath = await LocalFiles.ShowSaveFileDialogAsync(
-                    defaultName, extension: null, title: $"Save {defaultName}");
+                    defaultName, fileType: null, title: $"Save {defaultName}");
                 // An empty path means the user cancelled the dialog, and the download stops
                 // without a message.
                 if (string.IsNullOrEmpty(singleDestPath)) return;
@@ -895,7 +895,7 @@ public partial class FileGrid : ComponentBase, IAsyncDisposable
         try
         {
             destPath = await LocalFiles.ShowSaveFileDialogAsync(
-                filename, extension: "csv", title: "Save Export")
+                filename, fileType: "csv", title: "Save Export")
                 ?? string.Empty;
             if (string.IsNullOrEmpty(destPath)) return;
         }
@@ -950,8 +950,8 @@ public partial class FileGrid : ComponentBase, IAsyncDisposable
 
     IReadOnlyList<ContextMenuItem> BuildUploadMenuItems() =>
     [
-        new("Upload files", () => PickAndUploadAsync(), disabled: !CanUpload || _busy),
-        new("Upload folder", () => PickAndUploadFolderAsync(), disabled: !CanUpload || _busy)
+        new("Upload files", () => PickAndUploadAsync(), Disabled: !CanUpload || _busy),
+        new("Upload folder", () => PickAndUploadFolderAsync(), Disabled: !CanUpload || _busy)
     ];
 
     void HandleRowContextMenu((DriveItemInfo Item, List<ContextMenuItem> Items) ctx)
@@ -968,7 +968,7 @@ public partial class FileGrid : ComponentBase, IAsyncDisposable
         if (!string.IsNullOrEmpty(item.WebUrl))
             items.Add(new("Copy link", () => CopySingleLinkAsync(item)));
         items.Add(ContextMenuItem.Sep());
-        items.Add(new("Delete", () => { ShowDeleteConfirm(); return Task.CompletedTask; }, isDanger: true));
+        items.Add(new("Delete", () => { ShowDeleteConfirm(); return Task.CompletedTask; }, Danger: true));
     }
 
     void HandleVisualContextMenu((DriveItemInfo Item, MouseEventArgs Pointer) context)

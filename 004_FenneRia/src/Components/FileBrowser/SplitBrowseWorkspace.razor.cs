@@ -347,7 +347,7 @@ public class SplitBrowseWorkspace : ComponentBase, IDisposable
         if (!Enum.TryParse<WorkspaceConflictStrategy>(args.Value?.ToString(), out var strategy))
             return;
         _conflictStrategy = strategy;
-        await Transfers.ReplanAsync(strategy);
+        await Transfers.ReplanAsync(strategy, confirmed: false);
     }
 
     private async Task ConfirmAndExecuteAsync(MouseEventArgs _)

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using FenneRia.Async;
-using FenneRia.Common.Models.FileManager;
 using FenneRia.Common.Models.Search;
 using FenneRia.Components.Common;
 using FenneRia.Services;
