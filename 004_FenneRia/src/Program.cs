@@ -405,7 +405,8 @@ class Program
             Environment.Exit(0);
         };
 
-        // Returning false cancels the close. Only the Close action lets the window actually close.
+        // Photino keeps the window open when the handler returns true. Only the Close action lets
+        // the window actually close.
         app.MainWindow.RegisterWindowClosingHandler((_, _) =>
         {
             switch (WindowCloseDecision.For(
@@ -415,10 +416,10 @@ class Program
                         closeBehavior.Current))
             {
                 case WindowCloseAction.Close:
-                    return true;
+                    return false;
                 case WindowCloseAction.Background:
                     shell.HideMainWindow();
-                    return false;
+                    return true;
                 default:
                     applicationLifecycle.SignalShutdownRequested();
                     // The exchange lets the first close attempt start shutdown. Repeated close
@@ -429,7 +430,7 @@ class Program
                         // Close is sent back through Invoke.
                         _ = Task.Run(RunShutdownAsync);
                     }
-                    return false;
+                    return true;
             }
         });
 

@@ -40,8 +40,10 @@ public static class AppIdentity
         Directory.CreateDirectory(DataRoot);
     }
 
+    // Create: on Linux the folder (~/.local/share) may not exist yet, and an unverified lookup would
+    // then give "" and put the data under the current directory.
     private static string LocalDataFolder(string folder) =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), folder);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), folder);
 }
 
 /// <summary>
