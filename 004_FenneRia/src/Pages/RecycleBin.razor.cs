@@ -844,6 +844,8 @@ public class RecycleBin : ComponentBase, IDisposable
         try
         {
             await BinCache.CallAsync(cache => cache.PersistSiteResult(siteId, items.Count, items));
+            // The site tree reads its count from this snapshot, so it repaints once it is written.
+            State.NotifyStateChanged();
         }
         catch (Exception ex)
         {
