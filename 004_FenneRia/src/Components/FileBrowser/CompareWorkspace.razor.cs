@@ -897,6 +897,13 @@ public class CompareWorkspace : ComponentBase, IDisposable
             var result = await job.Completion;
             await Workspace.ExecuteAsync(new SetWorkspaceComparisonResults(
                 originatingTabId, originatingSessionId, result, originatingCriteriaRevision));
+            // A draft validated against the previous results is validated again against these.
+            if (Workspace.ActiveTab?.TabId == originatingTabId && State?.DraftPlan is { } draft)
+            {
+                ResetExecutionPreview();
+                await Workspace.ExecuteAsync(new SetWorkspaceReconciliationPlan(
+                    draft with { Entries = draft.Entries.Select(ResetValidation).ToArray() }));
+            }
         }
         catch (OperationCanceledException)
         {
