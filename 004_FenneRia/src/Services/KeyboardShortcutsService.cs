@@ -28,7 +28,7 @@ public sealed class KeyboardShortcutsService
         new("files.rename", "F2"),
         new("files.new-folder", "Ctrl+Shift+N"),
         new("files.focus-search", "Ctrl+Shift+F"),
-        new("focus-search", "Ctrl+F"),
+        new("focus-search", "Ctrl+K"),
     ];
 
     public event Action? OnWorkspaceNextTab;

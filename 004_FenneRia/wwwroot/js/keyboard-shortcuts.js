@@ -27,7 +27,8 @@ function eventKey(e) {
     // Letters and digits come from the physical key, so Shift or Alt do not change them.
     if (/^Key[A-Z]$/.test(e.code)) return e.code.slice(3).toLowerCase();
     if (/^Digit[0-9]$/.test(e.code)) return e.code.slice(5);
-    const key = (e.key || "").toLowerCase();
+    // WebKitGTK reports Ctrl+Shift+Tab as key "Unidentified"; the physical key still names it.
+    const key = (e.key && e.key !== "Unidentified" ? e.key : e.code || "").toLowerCase();
     return KEY_NAMES[key] || key;
 }
 
@@ -46,6 +47,9 @@ function onKeyDown(e) {
     const id = byChord.get(chord(modifiers, eventKey(e)));
     if (id === undefined) return;
     e.preventDefault();
+    // A chord with Ctrl or Alt belongs to the shortcut alone: the focused grid must not also take
+    // Alt+Enter as Enter (open the item).
+    if (modifiers.has("ctrl") || modifiers.has("alt")) e.stopPropagation();
     dotNetRef.invokeMethodAsync("DispatchFromJs", id);
 }
 
@@ -57,7 +61,8 @@ export function installShortcuts(ref, combos) {
         if (key !== null && !byChord.has(key)) byChord.set(key, id);
     }
     if (!listening) {
-        window.addEventListener("keydown", onKeyDown);
+        // Capture phase, so a shortcut is seen before the page's own key handlers.
+        window.addEventListener("keydown", onKeyDown, true);
         listening = true;
     }
 }

@@ -103,10 +103,10 @@ public class SplitBrowseWorkspace : ComponentBase, IDisposable
         builder.AddAttribute(30, "value", (int)Math.Round(split.Ratio * 100));
         builder.AddAttribute(31, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, RatioChanged));
         builder.AddAttribute(32, "aria-label", $"{split.Orientation} split position");
-        // aria-orientation is deliberately the opposite of the split orientation: a horizontal
-        // split (side by side) is moved along a vertical divider, and vice versa.
+        // aria-orientation names the divider, as the orientation does: a vertical split (side by
+        // side) is moved along a vertical divider, and vice versa.
         builder.AddAttribute(33, "aria-orientation",
-            split.Orientation == WorkspaceSplitOrientation.Horizontal ? "vertical" : "horizontal");
+            split.Orientation == WorkspaceSplitOrientation.Vertical ? "vertical" : "horizontal");
         builder.CloseElement();
         builder.AddMarkupContent(34, " ");
         RenderPane(builder, 35, split.Right, tab.TabId);
@@ -399,9 +399,9 @@ public class SplitBrowseWorkspace : ComponentBase, IDisposable
             .ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
         var second = (100 - Math.Clamp(split.Ratio * 100, 20, 80))
             .ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
-        // Vertical orientation stacks the panes in rows and horizontal places them in columns; the
+        // Horizontal orientation stacks the panes in rows and vertical places them in columns; the
         // fixed 8px middle track holds the divider input.
-        return split.Orientation == WorkspaceSplitOrientation.Vertical
+        return split.Orientation == WorkspaceSplitOrientation.Horizontal
             ? $"grid-template-rows:minmax(0,{first}fr) 8px minmax(0,{second}fr)"
             : $"grid-template-columns:minmax(0,{first}fr) 8px minmax(0,{second}fr)";
     }
