@@ -504,9 +504,9 @@ public class MainLayout : LayoutComponentBase, IDisposable
 
     private void MoveWorkspaceTabActivation(int delta)
     {
-        // Multi-view has no interleaved tab order; rotation is meaningless.
-        if (Workspace.LayoutMode != WorkspaceLayoutMode.SingleView ||
-            Workspace.State.Tabs.Count < 2 ||
+        // Both layouts keep one ordered tab list with one active tab (WorkspaceLayoutMode: the
+        // single view keeps Ctrl+Tab working underneath), so rotation works in either.
+        if (Workspace.State.Tabs.Count < 2 ||
             Workspace.State.ActiveTabId is not { } activeId)
         {
             return;
@@ -532,12 +532,8 @@ public class MainLayout : LayoutComponentBase, IDisposable
 
     private void CloseActiveWorkspaceTab()
     {
-        // In multi-view layouts there is no single active tab to close, so the shortcut does
-        // nothing.
-        var tabId = Workspace.LayoutMode == WorkspaceLayoutMode.SingleView
-            ? Workspace.State.ActiveTabId
-            : null;
-        if (tabId is { } value)
+        // Either layout has one active tab to close.
+        if (Workspace.State.ActiveTabId is { } value)
         {
             _ = InvokeAsync(() => Workspace.ExecuteAsync(new CloseWorkspaceTab(value)));
         }
