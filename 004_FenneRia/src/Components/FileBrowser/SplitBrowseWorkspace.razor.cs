@@ -370,7 +370,14 @@ public class SplitBrowseWorkspace : ComponentBase, IDisposable
     /// the plan itself cannot execute.
     /// </summary>
     private bool StartDisabled(WorkspaceTransferPlan plan) =>
-        Transfers.IsPlanning || Transfers.IsQueuing || Transfers.IsRunning || !plan.CanExecute;
+        Transfers.IsPlanning || Transfers.IsQueuing || Transfers.IsRunning || !CanConfirm(plan);
+
+    /// <summary>
+    /// A plan that waits only for the user's confirmation (a move, a replace) can be started:
+    /// Start replans it confirmed before queuing it.
+    /// </summary>
+    private static bool CanConfirm(WorkspaceTransferPlan plan) =>
+        plan.CanExecute || (plan.RequiresConfirmation && !HasBlockedEntries(plan));
 
     /// <summary>
     /// Blocked entries take precedence in the label, pointing the user to the conflict selector
@@ -379,7 +386,7 @@ public class SplitBrowseWorkspace : ComponentBase, IDisposable
     private static string StartLabel(WorkspaceTransferPlan plan) =>
         HasBlockedEntries(plan)
             ? "Choose conflict strategy"
-            : plan.CanExecute
+            : CanConfirm(plan)
                 ? plan.RequiresConfirmation ? "Confirm and start" : "Start transfer"
             : "Transfer unavailable";
 

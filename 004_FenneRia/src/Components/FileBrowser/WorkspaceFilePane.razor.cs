@@ -18,6 +18,7 @@ public class WorkspaceFilePane : ComponentBase, IAsyncDisposable
     private int _loadGeneration;
     private Guid? _browseRequestOwner;
     private string? _loadedIdentity;
+    private int? _loadedRevision;
     private bool _loading;
     private string? _error;
     private bool _disposed;
@@ -504,7 +505,11 @@ public class WorkspaceFilePane : ComponentBase, IAsyncDisposable
             return;
         }
 
-        await LoadAsync(forceRefresh: false);
+        // A bumped RefreshRevision means a transfer changed the folder, so the cached listing is
+        // bypassed; the first load and plain navigation still read the cache.
+        var revisionBumped = _loadedRevision is { } loaded && loaded != RefreshRevision;
+        _loadedRevision = RefreshRevision;
+        await LoadAsync(forceRefresh: revisionBumped);
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
