@@ -314,7 +314,8 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
         _serviceAccountProvider = new TokenCredentialProvider(
             Options.Create(options), _loggerFactory.CreateLogger<TokenCredentialProvider>());
 
-        await _serviceAccountProvider.GetTokenAsync();
+        var token = await _serviceAccountProvider.GetTokenAsync();
+        tenantId = options.TenantId = TokenTenantId(token) ?? tenantId;
 
         CurrentMode = AuthMode.ServiceAccount;
         UserDisplayName = "Service Account";
@@ -832,7 +833,7 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
         };
         var provider = new TokenCredentialProvider(Options.Create(options), _loggerFactory.CreateLogger<TokenCredentialProvider>());
         // A refused sign-in throws here, before anything about the session exists.
-        await provider.GetTokenAsync(ct);
+        tenantId = options.TenantId = TokenTenantId(await provider.GetTokenAsync(ct)) ?? tenantId;
 
         var email = string.IsNullOrEmpty(username) ? $"{tenantId} (app-only)" : username;
         var tenant = new TenantAccountDescriptor(tenantId, FriendlyName(tenantId, username), TenantAuthKind.ServiceAccount,
@@ -959,6 +960,16 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
             ? _msalAuthResult?.Account?.HomeAccountId?.Identifier ?? ""
             : string.IsNullOrEmpty(_options.ServiceAccountUsername) ? _options.ClientId : _options.ServiceAccountUsername;
         return new TenantAccountDescriptor(tenantId, FriendlyName(tenantId, username), kind, locator, DateTimeOffset.UtcNow, username);
+    }
+
+    /// <summary>
+    /// The tenant the token was issued for (its tid claim): a domain typed as Tenant ID signs in,
+    /// and the session and its database folder take the tenant's GUID from here.
+    /// </summary>
+    private static string? TokenTenantId(string token)
+    {
+        using var payload = FenneRia.Integration.Graph.Copilot.CopilotTokenShape.TryReadPayload(token);
+        return payload is not null && payload.RootElement.TryGetProperty("tid", out var tid) ? tid.GetString() : null;
     }
 
     /// <summary>The signed-in user's domain (e.g. contoso.onmicrosoft.com), else the tenant id.</summary>
