@@ -476,15 +476,21 @@ public sealed class TenantSessionCoordinator : ITenantSessionCoordinator, IDispo
     {
         // User and time data are projected off the UI thread before the projection is cleared, so
         // a failure here leaves the screens intact; sites and groups load only after the clear.
+        IReadOnlyList<RecoveredJobInfo> recovered = [];
         await OffUiThread.RunAsync(_ =>
         {
             _postLogin.InitializeTenantRequired(tenant.TenantId);
+            // Opening the tenant's database publishes the jobs its last run left running; that
+            // prompt belongs to this tenant and is published again after the clear.
+            recovered = _crashRecovery.Jobs;
             ProjectAuthenticatedUser();
             _displayTime.Refresh();
             return Task.CompletedTask;
         }, ct);
 
         clearProjection();
+        if (recovered.Count > 0)
+            _crashRecovery.Publish(recovered);
 
         await OffUiThread.RunAsync(_ =>
         {
