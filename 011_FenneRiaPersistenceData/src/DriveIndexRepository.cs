@@ -651,17 +651,17 @@ public class DriveIndexRepository : IDriveIndexRepository
 
         // Per-drive active crawl Job.
         var jobsByDrive = conn.Query<(string DriveId, int Status, int Progress)>(
-            $"SELECT DriveId, Status, Progress FROM Jobs WHERE Status IN ({(int)JobStatus.Running}, {(int)JobStatus.Queued}, {(int)JobStatus.Paused}) AND JobType IN ({(int)JobType.Scan}, {(int)JobType.RemeasureBaseline}) {jobDriveFilter}",
+            $"SELECT DriveId, Status, Progress FROM Jobs WHERE Status IN ({(int)JobStatus.Running}, {(int)JobStatus.Queued}, {(int)JobStatus.Paused}) AND JobType IN ({(int)JobType.IndexScope}, {(int)JobType.RemeasureBaseline}) {jobDriveFilter}",
             driveFilterParams).ToDictionary(r => r.DriveId, r => (r.Status, r.Progress));
 
         // Drives whose latest crawl-scoped Job is terminally failed.
         var failedDriveIds = conn.Query<string>(
             $"""
             SELECT j.DriveId FROM Jobs j
-            WHERE j.JobType IN ({(int)JobType.Scan}, {(int)JobType.RemeasureBaseline}) AND j.Status = {(int)JobStatus.Failed} {jobDriveFilter}
+            WHERE j.JobType IN ({(int)JobType.IndexScope}, {(int)JobType.RemeasureBaseline}) AND j.Status = {(int)JobStatus.Failed} {jobDriveFilter}
             AND NOT EXISTS (
                 SELECT 1 FROM Jobs j2 WHERE j2.DriveId = j.DriveId
-                AND j2.JobType IN ({(int)JobType.Scan}, {(int)JobType.RemeasureBaseline}) AND j2.Status = {(int)JobStatus.Completed}
+                AND j2.JobType IN ({(int)JobType.IndexScope}, {(int)JobType.RemeasureBaseline}) AND j2.Status = {(int)JobStatus.Completed}
                 AND j2.CompletedAt > j.CompletedAt
             ) GROUP BY j.DriveId
             """, driveFilterParams).ToHashSet();

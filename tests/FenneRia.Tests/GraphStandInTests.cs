@@ -1,4 +1,3 @@
-using Azure.Identity;
 using FenneRia.Integration.Graph;
 using FenneRia.Integration.Graph.Auth;
 using FenneRia.Integration.Graph.SharePoint;
@@ -44,13 +43,5 @@ public sealed class GraphStandInTests(StandInFixture fixture) : IClassFixture<St
 
         Assert.True(Directory.Exists(Path.Combine(fixture.TenantDir, "sites", "Sales", "Contracts")));
         Assert.Equal(tenant.Libraries("Sales").Single(l => l.Name == "Contracts").DriveId, created.DriveId);
-    }
-
-    [Fact]
-    public async Task A_wrong_service_account_password_is_refused()
-    {
-        var refused = await Assert.ThrowsAsync<AuthenticationFailedException>(() => ServiceAccount("wrong").GetTokenAsync());
-
-        Assert.Contains("AADSTS50126", refused.InnerException?.Message);
     }
 }

@@ -131,6 +131,7 @@ public sealed class ServicesCoreTests(TempDataRoot data, StandInFixture _) : ICl
         Assert.NotNull(state.ErrorMessage);
         Assert.Null(sp.GetRequiredService<LicenseRepository>().GetLicenseState());
         Assert.False(licence.IsFeatureAllowed(FeatureGate.DeepCleanup));
+        Assert.False(licence.IsFeatureAllowed("parallel-site-index"));
         Assert.Throws<LicenseRequiredException>(() => licence.EnsureFeature(FeatureGate.SyncBidirectional));
         Assert.True(licence.IsFeatureAllowed(FeatureGate.Pdf));
     }

@@ -66,7 +66,9 @@ public enum JobType
     [Description("Authoring")]
     AuthoringWorker,
     [Description("Remeasure Baseline")]
-    RemeasureBaseline
+    RemeasureBaseline,
+    // Second name of the crawl job type, as the index-health queries name it.
+    IndexScope = Scan
 }
 
 // String form of JobType as persisted in the Jobs.Type column (named constants keep

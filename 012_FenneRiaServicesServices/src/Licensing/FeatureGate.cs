@@ -5,7 +5,8 @@ namespace FenneRia.Services.Services.Licensing;
 /// <summary>
 /// The licence-gated feature names and the tier each needs, as the capability rows state them:
 /// applying a cleanup or remediation plan, syncing more than one folder, syncing both ways and
-/// the Connect write tools need the paid (Pro) tier; the printable report is free.
+/// the Connect write tools and fetching a scan's deltas in parallel need the paid (Pro) tier;
+/// the printable report is free.
 /// </summary>
 public static class FeatureGate
 {
@@ -13,6 +14,7 @@ public static class FeatureGate
     public const string SyncMultipleFolders = "sync-multiple-folders";
     public const string SyncBidirectional = "sync-bidirectional";
     public const string ConnectWriteTools = "connect-write-tools";
+    public const string ParallelSiteIndex = "parallel-site-index";
     public const string Pdf = "pdf";
 
     private static readonly Dictionary<string, LicenseTier> Tiers = new(StringComparer.Ordinal)
@@ -21,6 +23,7 @@ public static class FeatureGate
         [SyncMultipleFolders] = LicenseTier.Pro,
         [SyncBidirectional] = LicenseTier.Pro,
         [ConnectWriteTools] = LicenseTier.Pro,
+        [ParallelSiteIndex] = LicenseTier.Pro,
         [Pdf] = LicenseTier.Free,
     };
 
