@@ -35,12 +35,13 @@ public sealed record Req(string Method, string Origin, string Path, string RawPa
     }
 }
 
-/// <summary>An answer: JSON, a file, or a redirect.</summary>
+/// <summary>An answer: JSON, a file, a page, or a redirect.</summary>
 public sealed class Reply
 {
     public int Status { get; init; } = 200;
     public JsonNode? Json { get; init; }
     public string? File { get; init; }
+    public string? Text { get; init; }
     public string ContentType { get; init; } = "application/json";
     public string? Location { get; init; }
 
@@ -60,6 +61,11 @@ public sealed class Reply
         {
             ctx.Response.ContentType = ContentType;
             await ctx.Response.Body.WriteAsync(Encoding.UTF8.GetBytes(Json.ToJsonString()));
+        }
+        else if (Text is not null)
+        {
+            ctx.Response.ContentType = ContentType;
+            await ctx.Response.Body.WriteAsync(Encoding.UTF8.GetBytes(Text));
         }
     }
 }
