@@ -57,15 +57,10 @@ public sealed class Reply
             ctx.Response.ContentType = ContentType;
             await ctx.Response.SendFileAsync(File);
         }
-        else if (Json is not null)
+        else if ((Text ?? Json?.ToJsonString()) is { } body)
         {
             ctx.Response.ContentType = ContentType;
-            await ctx.Response.Body.WriteAsync(Encoding.UTF8.GetBytes(Json.ToJsonString()));
-        }
-        else if (Text is not null)
-        {
-            ctx.Response.ContentType = ContentType;
-            await ctx.Response.Body.WriteAsync(Encoding.UTF8.GetBytes(Text));
+            await ctx.Response.Body.WriteAsync(Encoding.UTF8.GetBytes(body));
         }
     }
 }
