@@ -83,9 +83,9 @@ public class ViewTabs : ComponentBase, IDisposable
         {
             case "/explore":
                 var fileSurfaceKind = Workspace.ActiveTab?.Kind;
-                // The Files tab does nothing when a Files or Storage surface is already active, so
-                // it does not reopen or replace that surface.
-                if (fileSurfaceKind is WorkspaceSurfaceKind.Files or WorkspaceSurfaceKind.Storage) break;
+                // The Files tab does nothing when a Files surface is already active, so it does not
+                // reopen or replace that surface.
+                if (fileSurfaceKind is WorkspaceSurfaceKind.Files) break;
                 if (State.CurrentLibrary is { } library) await Workspace.ExecuteAsync(new OpenFilesWorkspace(State.CurrentSite, library, State.CurrentPath, State.CurrentItemId));
                 else await Workspace.ExecuteAsync(new ChooseWorkspaceLocation());
                 break;
