@@ -1187,10 +1187,11 @@ public class CompareWorkspace : ComponentBase, IDisposable
             return;
         }
 
-        // With a selection, rows are taken as selected, including non-differences, and the planner
-        // decides what they need. Without one, every difference row is used.
-        var source = state.SelectedRowIds.Count > 0
-            ? state.Rows.Where(row => state.SelectedRowIds.Contains(row.RowId))
+        // When the selection includes differences, only those selected difference rows are used.
+        // Otherwise every difference row is used, matching the button label.
+        var selectedDifferences = SelectedDifferenceRows;
+        var source = selectedDifferences.Count > 0
+            ? selectedDifferences
             : state.Rows.Where(row => ComparisonStatusFilters.IsDifference(row.Status));
         // The revision is computed as PlanRevision + 1 so the new plan always supersedes whatever
         // revision the store holds. This applies even when no draft exists.
