@@ -221,7 +221,8 @@ public class FileTreeView : ComponentBase, IDisposable
         // Continue restored expansion one branch at a time. Each completion
         // triggers a render, then the next missing branch is requested.
         var missing = Items.Where(item => item.IsFolder && ExpandedIds.Contains(item.Id) &&
-                                          !_children.ContainsKey(item.Id) && !_loads.ContainsKey(item.Id) && !_evicted.Contains(item.Id)).ToArray();
+                                          !_children.ContainsKey(item.Id) && !_loads.ContainsKey(item.Id) && !_evicted.Contains(item.Id) &&
+                                          !_errors.ContainsKey(item.Id)).ToArray();
         // Only top-level Items are checked here. Nested branches that were expanded load through
         // ToggleAsync or stay collapsed until a user expands them.
         foreach (var item in missing)
