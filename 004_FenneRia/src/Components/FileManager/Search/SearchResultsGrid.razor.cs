@@ -245,6 +245,7 @@ public class SearchResultsGrid : ComponentBase, IDisposable
             // cleared below and never surfaces the old job's results.
             try { await JobSvc.CancelJobAsync(supersededJobId); }
             catch (Exception ex) { Log.Warning(ex, "SearchResultsGrid: failed to cancel superseded broad job {JobId}", supersededJobId); }
+            if (_disposed || runId != _runId) return;
         }
 
         _loading = true;
