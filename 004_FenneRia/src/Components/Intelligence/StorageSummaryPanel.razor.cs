@@ -449,6 +449,7 @@ public class StorageSummaryPanel : ComponentBase, IDisposable
             _largestFolders = [];
             _extensions = [];
             _hasScopedSummary = false;
+            _loading = false;
             StateHasChanged();
             return;
         }
