@@ -551,6 +551,10 @@ public class RecycleBin : ComponentBase, IDisposable
         {
             // With no site selected, the lists are cleared without a toast, and `BuildRenderTree`
             // shows the "Select a library" state.
+            _generation++;
+            _loading = false;
+            _loadingMore = false;
+            State.SetRecycleBinEnumerating(null);
             _tree = new();
             _allLoaded = new();
             _flatCount = 0;
