@@ -386,7 +386,7 @@ public partial class Settings
         {
             string[] keys =
             {
-                "perf.graphPageSize", "perf.workerCount",
+                "perf.graphPageSize", "perf.workerCount", "perf.transferConcurrency",
                 "perf.bulkTimeoutSeconds", "perf.browseTimeoutSeconds",
                 "perf.deltaBatchSize", "perf.maxTransientRetries",
                 "perf.healthProbeTimeoutSeconds", "perf.stalenessThresholdSeconds"
