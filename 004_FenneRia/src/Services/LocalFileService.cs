@@ -68,16 +68,18 @@ public sealed class LocalFileService(ILogger<LocalFileService> logger)
         while (true)
         {
             cancellationToken.ThrowIfCancellationRequested();
+            var created = false;
             try
             {
                 // CreateNew fails if the file already exists, which is what turns a name collision
                 // into a retry instead of an overwrite.
                 await using var stream = new FileStream(candidate, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, useAsync: true);
+                created = true;
                 await using var writer = new StreamWriter(stream);
                 await writer.WriteAsync(content.AsMemory(), cancellationToken);
                 return candidate;
             }
-            catch (IOException) when (System.IO.File.Exists(candidate))
+            catch (IOException) when (!created && System.IO.File.Exists(candidate))
             {
                 // Fallback destinations are picked before the report body exists. If another
                 // writer created the same name in that window, never overwrite it: choose a fresh suffix.
