@@ -339,6 +339,7 @@ public sealed class TenantSessionCoordinator : ITenantSessionCoordinator, IDispo
         // way in, including rollback, follow the same setting.
         var closeAllTabs = _settings.GetTenantDataGuardrails().CloseAllOpenTabs;
         var destructiveBoundaryCrossed = false;
+        var jobsResumed = false;
 
         IsSwitching = true;
         LastError = null;
@@ -381,6 +382,7 @@ public sealed class TenantSessionCoordinator : ITenantSessionCoordinator, IDispo
             // Paused work resumes only after the new tenant is projected and the tenant list
             // refreshed, so resumed jobs run against the new session.
             _jobs.ResumeTenantSession();
+            jobsResumed = true;
             _postLogin.StartBackgroundTasks();
             StartSiteSync();
             NavigationRequested?.Invoke("/explore");
@@ -412,6 +414,8 @@ public sealed class TenantSessionCoordinator : ITenantSessionCoordinator, IDispo
                 // is stopped before the outgoing session is reactivated.
                 CancelSiteSync();
                 await _postLogin.CancelAndWaitAsync();
+                if (jobsResumed && !await _jobs.QuiesceTenantSessionAsync(JobQuiesceTimeout))
+                    throw new InvalidOperationException("The new tenant's jobs could not be stopped before restoring the previous tenant.");
                 _auth.ActivatePreparedSession(outgoing);
                 // Uses CancellationToken.None because rollback must finish even if the caller's
                 // token caused the failure.
