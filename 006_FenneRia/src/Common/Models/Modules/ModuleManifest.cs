@@ -69,7 +69,7 @@ public sealed record ModuleManifest
     /// How this module is packaged and delivered. See <see cref="ModuleDistributionKind"/>.
     /// </summary>
     public ModuleDistributionKind Distribution { get; init; } =
-        ModuleDistributionKind.FirstPartyBundled;
+        ModuleDistributionKind.Bundled;
 
     /// <summary>
     /// Other modules this one depends on. May be empty. No runtime ordering or activation
