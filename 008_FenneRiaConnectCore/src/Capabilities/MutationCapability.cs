@@ -299,7 +299,10 @@ public sealed class MutationCapability : IMutationCapability
       return CapabilityResult<CopyItemResponse>.Fail(CapabilityErrorCode.Conflict, nameProblem, false);
 
     // A folder inside itself would re-enter itself on every level and never terminate.
-    if (row!.IsFolder && IsDescendantOf(request.DriveId, targetId!, request.ItemId))
+    if (row!.IsFolder && string.Equals(targetId, request.ItemId, StringComparison.Ordinal))
+      return CapabilityResult<CopyItemResponse>.Fail(CapabilityErrorCode.Conflict, "A folder cannot be copied into itself.", false);
+
+    if (row.IsFolder && IsDescendantOf(request.DriveId, targetId!, request.ItemId))
       return CapabilityResult<CopyItemResponse>.Fail(CapabilityErrorCode.Conflict, "A folder cannot be copied into one of its own subfolders.", false);
 
     if (await _drive.GetChildItemByNameAsync(request.DriveId, targetId!, targetName, cancellationToken)
