@@ -51,6 +51,7 @@ public sealed class SyncCapability : ISyncCapability
         // Every definition, enabled or not: a disabled sync still has to be
         // visible, or MCP could not show why a machine is not keeping up.
         IReadOnlyList<SyncSummary> syncs = _sync.GetDefinitions(enabledOnly: false)
+            .Where(definition => _policy.AuthorizeDrive(definition.DriveId, context) is null)
             .Select(Project)
             .ToList();
 
