@@ -604,9 +604,15 @@ internal sealed class ConnectTools(
         bool dryRun = false,
         CancellationToken cancellationToken = default)
     {
-        // Only "keepLocal", in any letter case, selects the local copy. Every other value becomes
-        // KeepRemote, including null, an empty string or a misspelling.
+        // Only "keepLocal", in any letter case, selects the local copy, and only "keepRemote" the
+        // remote one. Every other value is refused, including null, an empty string or a misspelling.
         var keepLocal = string.Equals(resolution, "keepLocal", StringComparison.OrdinalIgnoreCase);
+        if (!keepLocal && !string.Equals(resolution, "keepRemote", StringComparison.OrdinalIgnoreCase))
+        {
+            return Task.FromResult(ToolResults.Error(new CapabilityError(
+                CapabilityErrorCode.ValidationError,
+                "resolution must be one of: keepLocal, keepRemote.")));
+        }
         // The risk class follows the choice. keepLocal overwrites the SharePoint version, so it is
         // Destructive. keepRemote only replaces the local file, so it is Operational.
         return invoke.RunAsync(
