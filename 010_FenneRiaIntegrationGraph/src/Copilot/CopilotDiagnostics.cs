@@ -84,7 +84,9 @@ public sealed record CopilotGraphError(
             using JsonDocument doc = JsonDocument.Parse(raw);
             // Valid JSON without an "error" property is not an error envelope and yields null,
             // same as an unparseable body.
-            if (!doc.RootElement.TryGetProperty("error", out JsonElement root)) return null;
+            if (doc.RootElement.ValueKind != JsonValueKind.Object
+                || !doc.RootElement.TryGetProperty("error", out JsonElement root)
+                || root.ValueKind != JsonValueKind.Object) return null;
 
             string? innerCode = null;
             string? requestId = null;
