@@ -189,7 +189,7 @@ public partial class AnalysisRepository : IAnalysisRepository
             // The LIKE prefix is escaped so that '%' or '_' in folder names match literally. The
             // trailing "/%" picks up deeper descendants without matching sibling folders that
             // share the same prefix.
-            var folderPath = folderRow.ParentPath + "/" + folderRow.Name;
+            var folderPath = folderRow.ParentPath == "(root)" ? folderRow.Name : folderRow.ParentPath + "/" + folderRow.Name;
             var escaped = FenneRia.Persistence.Utility.SqlHelpers.EscapeLikePattern(folderPath);
             allRows = conn.Query<TreemapRow>(
                 """
