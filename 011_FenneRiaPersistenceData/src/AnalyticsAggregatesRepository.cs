@@ -515,15 +515,15 @@ public class AnalyticsAggregatesRepository : IAnalyticsAggregatesRepository
             MetricRefIds   = metricIds,
             FromUtc        = fromUtc?.ToString("o")
         });
-        // ToDictionary throws on a duplicate key. Each group therefore needs at most one row per
-        // metric at its newest timestamp. Rows from two drives that tie on that timestamp would
-        // break this.
+        // Rows from two drives that tie on a metric's newest timestamp are summed, so each group
+        // holds one value per metric.
         return raw
             .GroupBy(r => r.GroupByReferenceId)
             .Select(g => new FacetedReportRow
             {
                 GroupByReferenceId = g.Key,
-                Measures = g.ToDictionary(r => (AnalyticsMetric)r.Metric, r => r.Value)
+                Measures = g.GroupBy(r => r.Metric)
+                            .ToDictionary(m => (AnalyticsMetric)m.Key, m => m.Sum(r => r.Value))
             })
             .ToList();
     }
