@@ -1350,7 +1350,7 @@ public class DbConnectionFactory : IDisposable
         {
             // Check if the Jobs table has text data
             var sampleJob = conn.ExecuteScalar<string?>(
-                "SELECT JobType FROM Jobs LIMIT 1");
+                "SELECT JobType FROM Jobs LIMIT 1", transaction: tx);
             // The decision rests on one arbitrary row. A numeric first value skips the whole
             // table, while a text value converts every row. An empty table reads as null and is
             // skipped.
@@ -1358,7 +1358,7 @@ public class DbConnectionFactory : IDisposable
             {
                 // Jobs table has text values — migrate
                 var jobs = conn.Query<(string JobId, string JobType, string Status)>(
-                    "SELECT JobId, JobType, Status FROM Jobs").ToList();
+                    "SELECT JobId, JobType, Status FROM Jobs", transaction: tx).ToList();
 
                 foreach (var job in jobs)
                 {
@@ -1377,7 +1377,7 @@ public class DbConnectionFactory : IDisposable
 
             // Check if TermsAcceptance has Event column (old name) or EventType with text values
             var taCols = conn.Query<string>(
-                "SELECT name FROM pragma_table_info('TermsAcceptance')").ToList();
+                "SELECT name FROM pragma_table_info('TermsAcceptance')", transaction: tx).ToList();
 
             // SQLite needs a non-null default to add a NOT NULL column to existing rows, and
             // DEFAULT 0 supplies it until the rows are updated below. The Event column stays in
@@ -1388,7 +1388,7 @@ public class DbConnectionFactory : IDisposable
                 conn.Execute(@"ALTER TABLE TermsAcceptance ADD COLUMN EventType INTEGER NOT NULL DEFAULT 0",
                     transaction: tx);
                 var acceptances = conn.Query<(int Id, string Event)>(
-                    "SELECT Id, Event FROM TermsAcceptance").ToList();
+                    "SELECT Id, Event FROM TermsAcceptance", transaction: tx).ToList();
                 foreach (var a in acceptances)
                 {
                     conn.Execute(@"UPDATE TermsAcceptance SET EventType = @EventType WHERE Id = @Id",
@@ -1401,12 +1401,12 @@ public class DbConnectionFactory : IDisposable
             {
                 // Check if EventType has text values
                 var sample = conn.ExecuteScalar<string?>(
-                    "SELECT EventType FROM TermsAcceptance LIMIT 1");
+                    "SELECT EventType FROM TermsAcceptance LIMIT 1", transaction: tx);
                 // Numeric text such as "1" parses and is treated as already converted.
                 if (sample is not null && !int.TryParse(sample, out _))
                 {
                     var rows = conn.Query<(int Id, string EventType)>(
-                        "SELECT Id, EventType FROM TermsAcceptance").ToList();
+                        "SELECT Id, EventType FROM TermsAcceptance", transaction: tx).ToList();
                     foreach (var r in rows)
                     {
                         conn.Execute(@"UPDATE TermsAcceptance SET EventType = @EventType WHERE Id = @Id",
@@ -1468,7 +1468,7 @@ public class DbConnectionFactory : IDisposable
 
             // Read all rows, normalize status strings to integer values in
             // memory, and insert via Dapper parameter binding.
-            var rows = conn.Query<dynamic>("SELECT * FROM ExportHistory").ToList();
+            var rows = conn.Query<dynamic>("SELECT * FROM ExportHistory", transaction: tx).ToList();
             foreach (var row in rows)
             {
                 // A null status counts as "completed". Numeric text passes through, and an unknown
