@@ -652,7 +652,11 @@ public class DriveIndexRepository : IDriveIndexRepository
         // Per-drive active crawl Job.
         var jobsByDrive = conn.Query<(string DriveId, int Status, int Progress)>(
             $"SELECT DriveId, Status, Progress FROM Jobs WHERE Status IN ({(int)JobStatus.Running}, {(int)JobStatus.Queued}, {(int)JobStatus.Paused}) AND JobType IN ({(int)JobType.IndexScope}, {(int)JobType.RemeasureBaseline}) {jobDriveFilter}",
-            driveFilterParams).ToDictionary(r => r.DriveId, r => (r.Status, r.Progress));
+            driveFilterParams).GroupBy(r => r.DriveId).ToDictionary(g => g.Key, g =>
+            {
+                var r = g.FirstOrDefault(x => x.Status != (int)JobStatus.Queued, g.First());
+                return (r.Status, r.Progress);
+            });
 
         // Drives whose latest crawl-scoped Job is terminally failed.
         var failedDriveIds = conn.Query<string>(
@@ -1314,7 +1318,7 @@ public class DriveIndexRepository : IDriveIndexRepository
         foreach (var chunk in normalized.Chunk(SqliteInParamLimit))
         {
             var rows = conn.Query<(string Id, string SpUniqueId)>(
-                "SELECT Id, SpUniqueId FROM DriveItems WHERE DriveId = @DriveId AND SpUniqueId IN @Keys",
+                "SELECT Id, SpUniqueId FROM DriveItems WHERE DriveId = @DriveId AND lower(trim(trim(SpUniqueId), '{}')) IN @Keys",
                 new { DriveId = driveId, Keys = chunk });
             foreach (var row in rows)
             {
