@@ -168,9 +168,9 @@ namespace FenneRia.Persistence.Configuration
                 // Delete existing entry first
                 Delete(service, account);
 
-                // The secret is passed as a command-line argument to the security tool, so it is
-                // present in that process's arguments while it runs.
-                RunSecurity(new[]
+                // The command, secret included, is written to the security tool's standard input
+                // in interactive mode, so it never appears in process arguments.
+                RunSecurityWithInput(new[]
                 {
                     "add-generic-password",
                     "-s", service,
@@ -216,6 +216,38 @@ namespace FenneRia.Persistence.Configuration
                 catch
                 {
                     // Entry may not exist — ignore
+                }
+            }
+
+            private static void RunSecurityWithInput(string[] args)
+            {
+                var psi = new System.Diagnostics.ProcessStartInfo("security")
+                {
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    UseShellExecute = false,
+                    CreateNoWindow = true,
+                };
+                psi.ArgumentList.Add("-i");
+
+                var line = new StringBuilder();
+                foreach (string arg in args)
+                {
+                    line.Append(" \"").Append(arg.Replace("\\", "\\\\").Replace("\"", "\\\"")).Append('"');
+                }
+
+                using var process = System.Diagnostics.Process.Start(psi)!;
+                var stdoutTask = process.StandardOutput.ReadToEndAsync();
+                var stderrTask = process.StandardError.ReadToEndAsync();
+                process.StandardInput.WriteLine(line.ToString().TrimStart());
+                process.StandardInput.Close();
+                process.WaitForExit(5000);
+
+                if (process.ExitCode != 0)
+                {
+                    string stderr = stderrTask.GetAwaiter().GetResult();
+                    throw new InvalidOperationException($"security command failed (exit {process.ExitCode}): {stderr}");
                 }
             }
 
