@@ -44,7 +44,7 @@ public static class SearchPermissionMapper
                 ItemId = graphItemId,
                 PermissionId = "search:external",
                 Roles = ["read"],
-                GranteeType = GranteeType.Organization
+                GranteeType = GranteeType.ExternalUser
             };
         }
     }
