@@ -273,15 +273,16 @@ public sealed class ComparisonHierarchyMaterializer : IComparisonHierarchyMateri
     {
         var items = new List<ComparisonItem>();
         var partial = false;
+        var itemLimitReached = false;
         await _graph.EnumerateRecursiveAsync(
             root.DriveId,
             NormalizeScopeFolderId(root.ItemId),
             relativePath: string.Empty,
             onItem: item =>
             {
-                // Once a limit is hit, the remaining callbacks are ignored. The enumeration still
+                // Once the item limit is hit, the remaining callbacks are ignored. The enumeration still
                 // runs to its end, because the callback cannot stop it.
-                if (partial)
+                if (itemLimitReached)
                 {
                     return;
                 }
@@ -289,9 +290,16 @@ public sealed class ComparisonHierarchyMaterializer : IComparisonHierarchyMateri
                 // The relative path comes from the item's ParentPath, which is enumerated from an
                 // empty relativePath below the root.
                 var relativePath = CombinePath(item.ParentPath, item.Name);
-                if (PathDepth(relativePath) > profile.MaxDepth || items.Count >= profile.MaxItems)
+                if (PathDepth(relativePath) > profile.MaxDepth)
                 {
                     partial = true;
+                    return;
+                }
+
+                if (items.Count >= profile.MaxItems)
+                {
+                    partial = true;
+                    itemLimitReached = true;
                     return;
                 }
 
