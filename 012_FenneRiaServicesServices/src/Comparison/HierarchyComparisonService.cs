@@ -164,6 +164,7 @@ public sealed class HierarchyComparisonService : IHierarchyComparisonService
     // folders and type-conflicting pairs.
     var pairedFiles = rows.Where(row =>
         row.Left is not null && row.Right is not null &&
+        !row.IsExcluded && row.Status != ComparisonOverallStatus.AliasCollision &&
         (request.Profile.Kind != ComparisonProfileKind.Content || (!row.Left!.IsFolder && !row.Right!.IsFolder)))
       .ToArray();
     if (pairedFiles.Length == 0) return rows;
