@@ -76,6 +76,7 @@ internal sealed class JsonFileMetricExporter : BaseExporter<Metric>
                         // Flush first: the newline is written straight to the stream, so JSON
                         // still buffered in the writer would otherwise land after it.
                         writer.Flush();
+                        writer.Reset();
                         stream.WriteByte((byte)'\n');
                     }
                 }
@@ -141,6 +142,7 @@ internal sealed class JsonFileTraceExporter : BaseExporter<Activity>
 
                     writer.WriteEndObject();
                     writer.Flush();
+                    writer.Reset();
                     stream.WriteByte((byte)'\n');
                 }
             }
