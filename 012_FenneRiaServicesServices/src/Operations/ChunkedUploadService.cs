@@ -98,7 +98,11 @@ public class ChunkedUploadService
         {
             ct.ThrowIfCancellationRequested();
 
-            var bytesRead = await content.ReadAsync(buffer, ct);
+            var bytesRead = 0;
+            int read;
+            while (bytesRead < buffer.Length &&
+                   (read = await content.ReadAsync(buffer.AsMemory(bytesRead), ct)) > 0)
+                bytesRead += read;
             // Zero bytes means the stream is exhausted, so the loop ends even if fewer than
             // totalBytes were sent.
             if (bytesRead == 0) break;
