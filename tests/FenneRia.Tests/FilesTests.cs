@@ -58,7 +58,7 @@ public sealed class FilesTests(TempDataRoot _, StandInFixture fixture) : IClassF
     public async Task A_sites_libraries_and_every_page_of_a_folders_children_are_listed_and_the_listing_is_cached()
     {
         using var sp = await SignedIn();
-        var many = Library("Listed", Enumerable.Range(0, 205).Select(i => ($"Many/f{i:000}.txt", "x")).ToArray());
+        var many = Library("Listed", [.. Enumerable.Range(0, 205).Select(i => ($"Many/f{i:000}.txt", "x")), ("Deep/Sub/s.txt", "s")]);
         Library("Other");
         var tenant = fixture.StandIn.Tenant;
         var sites = sp.GetRequiredService<ISitesService>();
@@ -73,6 +73,13 @@ public sealed class FilesTests(TempDataRoot _, StandInFixture fixture) : IClassF
         Assert.Equal((205, true, false), (listed.Items.Select(i => i.Name).Distinct().Count(), listed.IsCompleteListing, listed.FromCache));
         var again = await browse.BrowseAsync(many.DriveId, itemId: M365StandIn.Library.ItemId("Many"));
         Assert.Equal((205, true), (again.Items.Count, again.FromCache));
+
+        // A path below the cached root that the index cannot resolve yet is listed from Graph,
+        // and the root's cached children stay as they were.
+        await browse.BrowseAsync(many.DriveId);
+        var byPath = await browse.BrowseAsync(many.DriveId, path: "Deep/Sub");
+        Assert.Equal(["s.txt"], byPath.Items.Select(i => i.Name));
+        Assert.Equal(["Deep", "Many"], (await browse.BrowseAsync(many.DriveId)).Items.Select(i => i.Name).Order());
     }
 
     [Fact]

@@ -58,11 +58,13 @@ public class FileBrowsingService : IFileBrowsingService
             }
         }
 
+        var unresolvedPath = string.IsNullOrEmpty(itemId) && !string.IsNullOrEmpty(path);
+
         // Step 2: Cache-first lookup. A present scope row is served from cache even when its
         // observed_at is stale — staleness marks the scope for proof-check, it no longer implies
-        // empty. Absence (null) is the only bypass to the network; scope-present-with-zero-children
-        // is a trustworthy hit, never a miss.
-        if (!forceRefresh)
+        // empty. Absence (null) or an unresolved path are the only bypasses to the network;
+        // scope-present-with-zero-children is a trustworthy hit, never a miss.
+        if (!forceRefresh && !unresolvedPath)
         {
             var cached = _driveIndex.QueryChildrenOfFolder(driveId, itemId);
             if (cached != null)
@@ -95,7 +97,7 @@ public class FileBrowsingService : IFileBrowsingService
             catch (Exception gex)
             {
                 _logger.LogWarning(gex, "Graph API browse failed for drive {DriveId} path {Path}, falling back to cache", driveId, path);
-                var cachedItems = _driveIndex.QueryChildrenOfFolder(driveId, itemId);
+                var cachedItems = unresolvedPath ? null : _driveIndex.QueryChildrenOfFolder(driveId, itemId);
                 // A bare throw rethrows the original Graph exception with its stack trace intact.
                 if (cachedItems == null) throw; // cache unreadable and Graph failed → propagate rather than report a false-empty success
                 result = new BrowseResult { Items = cachedItems };
@@ -129,14 +131,14 @@ public class FileBrowsingService : IFileBrowsingService
                         }
                         return i;
                     }).ToList();
-                    if (result.IsCompleteListing)
+                    if (result.IsCompleteListing && !unresolvedPath)
                     {
                         // Complete listing: reconcile the cached children of this folder.
                         _driveIndex.ReconcileFolderChildren(driveId, itemId, cleanItems);
                     }
                     else
                     {
-                        // Truncated listing: merge only — absence from a truncated listing proves
+                        // Truncated listing or unresolved folder: merge only — absence from a truncated listing proves
                         // nothing, so nothing is pruned.
                         _driveIndex.InsertItems(driveId, cleanItems);
                     }
