@@ -141,6 +141,7 @@ public sealed partial class FileTransferService : IFileTransferService
                     }
 
                     var success = false;
+                    var existedBefore = File.Exists(destPath);
                     try
                     {
                         await _ioRetry.RunAsync(item.Name, () =>
@@ -153,9 +154,9 @@ public sealed partial class FileTransferService : IFileTransferService
                                 }
 
                                 // With Skip, an existing file counts as a success without being
-                                // fetched. Because the check runs inside the retry, a partial file
-                                // left by an earlier failed attempt would be treated as existing.
-                                if (File.Exists(destPath) &&
+                                // fetched. Existence is taken before the first attempt, so a partial
+                                // file left by an earlier failed attempt is not treated as existing.
+                                if (existedBefore &&
                                     options.ConflictResolution == DownloadConflictResolution.Skip)
                                 {
                                     success = true;
