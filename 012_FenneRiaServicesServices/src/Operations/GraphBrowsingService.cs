@@ -934,6 +934,7 @@ public class GraphBrowsingService : IGraphBrowsingService
             // saves a resume token after each page. Probe items are added to its count.
             var seqResult = await RunDeltaStreamAsync(driveId, mainNextLink, onProgress, ct, cache, "main", saveResumeState: true);
             var seqTotal = seqTotal2 + seqResult;
+            await CaptureDeltaTokenAsync(driveId, cache, ct);
             FinalizeDelta(driveId, seqTotal, cache);
             return;
         }
