@@ -635,12 +635,15 @@ public sealed class SyncExecutionService : ISyncExecutionService
             return 0;
         }
 
-        // Only a null scope falls back to the drive root. An empty scope id passes through and is
-        // stopped by the check below.
-        var parentId = definition.ScopeFolderId ?? _index.GetRootFolderId(definition.DriveId);
+        // A null or empty scope falls back to the drive root. If no folder results, the check
+        // below stops the uploads.
+        var parentId = string.IsNullOrEmpty(definition.ScopeFolderId)
+            ? _index.GetRootFolderId(definition.DriveId)
+            : definition.ScopeFolderId;
         if (string.IsNullOrEmpty(parentId))
         {
             _logger.LogWarning("Sync {SyncId}: no destination folder could be resolved; {Count} upload(s) were skipped", definition.SyncId, uploads.Count);
+            Withhold(uploads, withheld, "No destination folder could be resolved, so this was not sent up.");
             return 0;
         }
 
