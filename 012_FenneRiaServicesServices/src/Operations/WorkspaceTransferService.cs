@@ -188,7 +188,7 @@ internal sealed class WorkspaceTransferJob : IJob
                 try
                 {
                     var sameLibrary = string.Equals(entry.Source.DriveId, _plan.Request.Destination.DriveId, StringComparison.Ordinal);
-                    if (_plan.Request.Operation == WorkspaceTransferOperation.Move && sameLibrary)
+                    if (_plan.Request.Operation == WorkspaceTransferOperation.Move && sameLibrary && !entry.TargetExists)
                     {
                         ctx.Report(new JobProgress(0, "items", _plan.Entries.Count, $"Moving {entry.Source.Name}…", false, null,
                             checkpoint.BytesTransferred, _plan.EstimatedBytes));
