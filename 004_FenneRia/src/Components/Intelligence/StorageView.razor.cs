@@ -374,6 +374,7 @@ public class StorageView : ComponentBase, IDisposable
             _folders = [];
             _duplicates = [];
             _emptyFolders = [];
+            _loading = false;
             StateHasChanged();
             return;
         }
