@@ -6,7 +6,7 @@ namespace FenneRia.UI.Feedback.Components;
 
 /// <summary>
 /// Visible, keyboard-focusable report-a-problem launcher for the file-first feedback
-/// framework (issue #444 Step 4), styled with the shared <c>afb-btn</c> button classes.
+/// framework, styled with the shared <c>afb-btn</c> button classes.
 ///
 /// Accessibility: the launcher names itself with <see cref="AriaLabel"/>, or falls back to
 /// <see cref="Label"/> (or a generic "Send feedback") when omitted. The optional

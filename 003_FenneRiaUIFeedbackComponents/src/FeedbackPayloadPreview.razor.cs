@@ -10,7 +10,7 @@ using FenneRia.Services.Feedback;
 namespace FenneRia.UI.Feedback.Components;
 
 /// <summary>
-/// File-first feedback framework (issue #444 Step 4): shows exactly what will be sent —
+/// File-first feedback framework: shows exactly what will be sent —
 /// each real payload item's name/type/size and per-item redaction summary, the overall
 /// itemized total, plus a sanitized assurance line.
 ///

@@ -8,7 +8,7 @@ using FenneRia.Services.Feedback;
 namespace FenneRia.UI.Feedback.Components;
 
 /// <summary>
-/// File-first feedback framework (issue #444 Step 4): the privacy/consent controls
+/// File-first feedback framework: the privacy/consent controls
 /// (include app logs, include a screenshot, include contact email, allow follow-up).
 ///
 /// Pure Blazor, no host-specific references; all state is owned by the parent and
@@ -34,7 +34,7 @@ public class FeedbackPrivacyOptions : ComponentBase
     public EventCallback<FeedbackConsent> ConsentChanged { get; set; }
 
     /// <summary>
-    /// The optional follow-up contact email (issue #444 step 5) — entered only here.
+    /// The optional follow-up contact email — entered only here.
     /// </summary>
     [Parameter]
     public string? ContactEmail { get; set; }

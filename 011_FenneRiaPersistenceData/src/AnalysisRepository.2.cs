@@ -15,7 +15,7 @@ public partial class AnalysisRepository : IAnalysisRepository
 {
     /// <summary>
     /// Queries the N largest folders, optionally scoped to a subtree.
-    /// Uses a single aggregated query to eliminate N+1 problem (4.4.1.4).
+    /// Uses a single aggregated query to eliminate N+1 problem.
     /// </summary>
     public List<LargestFolder> QueryLargestFolders(string driveId, int topN = 20, string? scopePath = null)
     {
@@ -26,7 +26,7 @@ public partial class AnalysisRepository : IAnalysisRepository
         using var conn = _db.Open();
 
         // Single aggregated query: compute total size per folder from file sizes
-        // in one pass, avoiding N+1 queries to the cache (4.4.1.4)
+        // in one pass, avoiding N+1 queries to the cache
         var scopeWhere = SqlHelpers.BuildScopeWhere(driveId, scopePath, "d");
         var scopeParams = SqlHelpers.BuildScopeParams(driveId, scopePath);
 
@@ -122,7 +122,7 @@ public partial class AnalysisRepository : IAnalysisRepository
         var parts = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0) return null;
 
-        // Bound nesting depth to prevent runaway loops (4.4.1.5)
+        // Bound nesting depth to prevent runaway loops
         const int MaxPathDepth = 20;
         // Paths deeper than 20 segments are rejected instead of being resolved. Each segment costs
         // one query.
@@ -274,7 +274,7 @@ public partial class AnalysisRepository : IAnalysisRepository
         }
         else
         {
-            // Hit depth cap — sum all descendants iteratively (4.4.1.5)
+            // Hit depth cap — sum all descendants iteratively
             var (descSize, descFileCount) = SumDescendants(childrenOf, parentId);
             node.Size = descSize;
             node.FileCount = descFileCount;
@@ -319,7 +319,7 @@ public partial class AnalysisRepository : IAnalysisRepository
 
     /// <summary>
     /// Queries summary statistics for the scoped dataset, optionally restricted to a subtree.
-    /// Combines three previous queries into one using SUM(CASE...) (4.4.1.4).
+    /// Combines three previous queries into one using SUM(CASE...).
     /// </summary>
     public (long totalSize, int fileCount, int folderCount) QuerySummary(string driveId, string? scopePath = null)
     {
@@ -438,7 +438,7 @@ public partial class AnalysisRepository : IAnalysisRepository
     }
 
     /// <summary>
-    /// Queries naming issues with pre-compiled regex patterns (4.5.2.4).
+    /// Queries naming issues with pre-compiled regex patterns.
     /// </summary>
     public NamingIssuesResult QueryNamingIssues(string driveId, string? scopePath = null)
     {

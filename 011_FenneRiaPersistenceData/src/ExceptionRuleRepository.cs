@@ -50,7 +50,7 @@ public sealed class ExceptionRuleRepository : IExceptionRuleRepository
         name = (name ?? "").Trim();
         if (string.IsNullOrEmpty(name)) throw new ArgumentException("Rule name is required", nameof(name));
         if (name.Length > MaxNameLength) throw new ArgumentException($"Rule name max {MaxNameLength} chars", nameof(name));
-        // Param JSON gets its own bound (1.16.6): a legitimate
+        // Param JSON gets its own bound: a legitimate
         // regex pattern, exempt domain list, or named group ID is
         // well under 8 KB. An unbounded JSON in ParamsJson risks
         // DoS via CPU on the preview evaluator.

@@ -3,7 +3,7 @@ using FenneRia.Persistence.Data.Migrations.Abstractions;
 namespace FenneRia.Persistence.Data.Migrations.Versions;
 
 /// <summary>
-/// PR-F70: introduces the SavedReports table that backs the Report
+/// Introduces the SavedReports table that backs the Report
 /// Explorer's save/load shelf. One row per named report; the dimension
 /// + measures + filter are stashed as JSON blobs so the schema doesn't
 /// have to evolve every time a new measure or filter predicate is

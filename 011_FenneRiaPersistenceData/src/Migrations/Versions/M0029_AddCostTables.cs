@@ -3,7 +3,7 @@ using FenneRia.Persistence.Data.Migrations.Abstractions;
 namespace FenneRia.Persistence.Data.Migrations.Versions;
 
 /// <summary>
-/// PR-Cost1: introduces the six Cost Optimization tables that back the
+/// Introduces the six Cost Optimization tables that back the
 /// Estimate layer (EPIC-COST-001) — the run/snapshot/assumption inputs and the
 /// outputs the estimator prices. Table shape, indexes, and enum int values come
 /// verbatim from the Cost Optimization spec. All tables are new and

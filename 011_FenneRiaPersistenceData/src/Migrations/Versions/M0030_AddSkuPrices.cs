@@ -3,7 +3,7 @@ using FenneRia.Persistence.Data.Migrations.Abstractions;
 namespace FenneRia.Persistence.Data.Migrations.Versions;
 
 /// <summary>
-/// PR-Cost2b: adds the <c>SkuAnnualPricesJson</c> column to <c>CostAssumptions</c>.
+/// Adds the <c>SkuAnnualPricesJson</c> column to <c>CostAssumptions</c>.
 ///
 /// Per-SKU annual prices live here as a single JSON column on the existing scoped
 /// assumption row (a JSON map keyed by <c>SkuId</c> inside) rather than a child

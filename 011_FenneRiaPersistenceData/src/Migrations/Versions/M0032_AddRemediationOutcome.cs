@@ -3,7 +3,7 @@ using FenneRia.Persistence.Data.Migrations.Abstractions;
 namespace FenneRia.Persistence.Data.Migrations.Versions;
 
 /// <summary>
-/// PR-Cost A2 — immutable Verified Savings fact ledger.
+/// Immutable Verified Savings fact ledger.
 ///
 /// <c>RemediationOutcome</c> is the APPEND-ONLY base fact the Verified Savings
 /// projection (A003) replays: one row per completed remediation OCCURRENCE.

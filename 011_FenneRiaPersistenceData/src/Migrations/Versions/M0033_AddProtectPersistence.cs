@@ -3,7 +3,7 @@ using FenneRia.Persistence.Data.Migrations.Abstractions;
 namespace FenneRia.Persistence.Data.Migrations.Versions;
 
 /// <summary>
-/// PR-Protect B2 — Protect storage: <c>ExposureFindings</c> + <c>ApiEvidence</c>
+/// Protect storage: <c>ExposureFindings</c> + <c>ApiEvidence</c>
 /// plus their enum-adoption REFERENCE tables, mirroring the B1 v0.2.0 reshape
 /// (<c>OverExposureFindings</c> -> <c>ExposureFindings</c>, <c>api_evidence</c>
 /// -> <c>ApiEvidence</c>) onto M0021 HealthFindings-era conventions.

@@ -3,7 +3,7 @@ using FenneRia.Persistence.Data.Migrations.Abstractions;
 namespace FenneRia.Persistence.Data.Migrations.Versions;
 
 /// <summary>
-/// PR-Protect B4a — Protect storage: <c>PermissionGrants</c>, a ports-pattern
+/// Protect storage: <c>PermissionGrants</c>, a ports-pattern
 /// persistence for the foundational Protect permission/sharing-link inventory
 /// captured during drive seam enumeration.
 ///

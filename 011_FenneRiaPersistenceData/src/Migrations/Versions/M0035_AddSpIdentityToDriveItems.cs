@@ -3,7 +3,7 @@ namespace FenneRia.Persistence.Data.Migrations.Versions;
 using FenneRia.Persistence.Data.Migrations.Abstractions;
 
 /// <summary>
-/// PR-Protect B4b-0: add the SharePoint↔Graph identity bridge on DriveItems.
+/// Add the SharePoint↔Graph identity bridge on DriveItems.
 /// Nullable TEXT SpUniqueId + the (DriveId, SpUniqueId) lookup index.
 /// NonDestructive additive.
 /// </summary>

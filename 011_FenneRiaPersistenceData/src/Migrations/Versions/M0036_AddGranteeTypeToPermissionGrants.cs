@@ -3,7 +3,7 @@ namespace FenneRia.Persistence.Data.Migrations.Versions;
 using FenneRia.Persistence.Data.Migrations.Abstractions;
 
 /// <summary>
-/// PR-Protect B4b-1a: add grantee provenance (who the permission was
+/// Add grantee provenance (who the permission was
 /// granted TO) to the existing PermissionGrants table — GranteeType
 /// INTEGER NOT NULL DEFAULT 0 — plus the GranteeTypeRef value table.
 /// NonDestructive.

@@ -3,7 +3,7 @@ namespace FenneRia.Persistence.Data.Migrations.Versions;
 using FenneRia.Persistence.Data.Migrations.Abstractions;
 
 /// <summary>
-/// PR-Protect B7-1: finding assignment + audit trail.
+/// Finding assignment + audit trail.
 /// ExposureFindings.Owner (nullable TEXT) plus the FindingAuditEvents
 /// ledger and its FindingAuditEventTypeRef value table. NonDestructive.
 /// </summary>

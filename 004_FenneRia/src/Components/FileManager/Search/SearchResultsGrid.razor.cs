@@ -222,7 +222,7 @@ public class SearchResultsGrid : ComponentBase, IDisposable
         // on return that it was superseded.
         int runId = ++_runId;
 
-        // ISSUE-048: every run starts with an empty facet filter, so facet state
+        // Every run starts with an empty facet filter, so facet state
         // can never outlive the result set it was defined against.
         _facets = SearchFacets.None;
 
@@ -236,7 +236,7 @@ public class SearchResultsGrid : ComponentBase, IDisposable
         _searchCts = cts;
         var token = cts.Token;
 
-        // ISSUE-151: a newer search must stop the broad job it supersedes, not merely stop
+        // A newer search must stop the broad job it supersedes, not merely stop
         // listening to it.
         string? supersededJobId = _resultWatcher.TakePendingJobId();
         if (supersededJobId is not null)

@@ -2,8 +2,8 @@ namespace FenneRia.Common.Models.Modules;
 
 /// <summary>
 /// A single entitlement that a module expects to be available before its feature surfaces
-/// are shown. Used by the S-4 module-access entitlement middleware (#453) and server
-/// provisioning service (#458).
+/// are shown. Used by the module-access entitlement middleware and server
+/// provisioning service.
 /// </summary>
 public sealed record ModuleEntitlementDescriptor
 {

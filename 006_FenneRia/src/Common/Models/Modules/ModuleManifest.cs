@@ -11,8 +11,7 @@ namespace FenneRia.Common.Models.Modules;
 /// <para>
 /// A <see cref="ModuleManifest"/> is intentionally a <em>value object</em>. It has no
 /// behavior and no I/O. Discovery, registration, and serialization are the responsibility
-/// of S-4 components that consume the manifest — issue #449 only requires the type to exist
-/// with the documented shape.
+/// of the components that consume the manifest.
 /// </para>
 /// </remarks>
 public sealed record ModuleManifest
