@@ -16,8 +16,6 @@ public enum RemediationOutcomeKind
     [System.ComponentModel.Description("Licenses unassigned")] LicenseUnassigned,
     [System.ComponentModel.Description("Files archived")] FilesArchived,
     // Names the cleanup jobs use for the same kinds.
-    Performed = DuplicatesDeleted,
-    Simulated = StaleDeleted,
     Noise = NoiseDeleted,
     Licenses = LicenseUnassigned
 }

@@ -53,7 +53,7 @@ public sealed class CleanupDuplicatesJob : IJob
         var total = _request.Actions.Count;
         var result = await _cleanup.ExecuteActionsAsync(_request,
             (count, msg) => _jobs.ReportProgress(ctx.JobId, count, msg, total),
-            ct, RemediationOutcomeKind.Performed);
+            ct, RemediationOutcomeKind.DuplicatesDeleted);
 
         // Final progress update includes failures so the persisted record shows them.
         _jobs.ReportProgress(ctx.JobId, result.Completed,

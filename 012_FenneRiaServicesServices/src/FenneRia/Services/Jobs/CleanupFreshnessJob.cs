@@ -47,7 +47,7 @@ public sealed class CleanupFreshnessJob : IJob
         // job's id.
         var result = await _cleanup.ExecuteActionsAsync(_request,
             (count, msg) => _jobs.ReportProgress(ctx.JobId, count, msg, total),
-            ct, RemediationOutcomeKind.Simulated);
+            ct, RemediationOutcomeKind.StaleDeleted);
 
         // The closing report includes the failed count, but only when it is non-zero.
         _jobs.ReportProgress(ctx.JobId, result.Completed,
