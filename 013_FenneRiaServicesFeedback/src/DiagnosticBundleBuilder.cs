@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace FenneRia.Services.Feedback;
 
 /// <summary>
-/// The bundle builder's contract; the class body stands in DiagnosticBundleBuilder.2.cs.
+/// The bundle builder's contract; the class body stands in DiagnosticBundleBuilder.Build.cs.
 /// </summary>
 public sealed partial class DiagnosticBundleBuilder : IDiagnosticBundleBuilder;
 
