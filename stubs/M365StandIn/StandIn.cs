@@ -21,6 +21,18 @@ public sealed class StandIn : IAsyncDisposable
     private static readonly string[] MachineRoots = ["/etc/ssl/certs/ca-certificates.crt", "/etc/pki/tls/certs/ca-bundle.crt", "/etc/ssl/cert.pem"];
     private const string CaName = "CN=M365 Stand-in Development CA";
 
+    // One CA for the process: .NET keeps the trust file it has read for a while, so stand-ins
+    // started one after another in one process (a test fixture per class) must sign alike.
+    private static readonly Lazy<X509Certificate2> SharedCa = new(() =>
+    {
+        using var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var caRequest = new CertificateRequest(CaName, caKey, HashAlgorithmName.SHA256);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
+        caRequest.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(caRequest.PublicKey, false));
+        return caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+    });
+
     private readonly X509Certificate2 _ca;
     private readonly ConcurrentDictionary<string, X509Certificate2> _leaves = new(StringComparer.OrdinalIgnoreCase);
     private readonly TcpListener _proxy;
@@ -48,13 +60,7 @@ public sealed class StandIn : IAsyncDisposable
     /// <summary>Listens on 127.0.0.1:<paramref name="port"/> and writes ca.pem and ca-bundle.pem to <paramref name="certDir"/>.</summary>
     public static async Task<StandIn> StartAsync(int port, string tenantDir, string certDir, bool log = false)
     {
-        using var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var caRequest = new CertificateRequest(CaName, caKey, HashAlgorithmName.SHA256);
-        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
-        caRequest.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(caRequest.PublicKey, false));
-        var ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-
+        var ca = SharedCa.Value;
         var standIn = new StandIn(port, ca, log)
         {
             CaPath = Path.Combine(certDir, "ca.pem"), BundlePath = Path.Combine(certDir, "ca-bundle.pem"), Tenant = new Tenant(tenantDir),
