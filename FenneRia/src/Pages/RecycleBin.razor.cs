@@ -682,12 +682,11 @@ public class RecycleBin : ComponentBase, IDisposable
                 if (page is null)
                 {
                     // Back off and retry the SAME continuation rather than give up.
-                    var f = failures + 1;
-                    failures = f;
+                    failures++;
                     // Retry delays are min(10, 2×failures) seconds: 2, 4, 6, 8, 10 and 10 for
                     // failures one to six, about 40 s in all. The seventh failure in a row stops
                     // the drain, leaving the partial list loaded.
-                    if (f > 6)
+                    if (failures > 6)
                     {
                         Log.Warning("Recycle bin background drain gave up after {N} failures", failures);
                         break;
