@@ -929,11 +929,10 @@ public class GraphBrowsingService : IGraphBrowsingService
             // Single-stream path: continue sequential from where the probe left off
             // Continue the probe chain to get remaining items
             onLog?.Invoke($"Single-stream mode — continuing from probe position");
-            var seqTotal2 = totalProbeItems;
             // The single stream continues from the probe's nextLink and is the only path that
             // saves a resume token after each page. Probe items are added to its count.
             var seqResult = await RunDeltaStreamAsync(driveId, mainNextLink, onProgress, ct, cache, "main", saveResumeState: true);
-            var seqTotal = seqTotal2 + seqResult;
+            var seqTotal = totalProbeItems + seqResult;
             await CaptureDeltaTokenAsync(driveId, cache, ct);
             FinalizeDelta(driveId, seqTotal, cache);
             return;
