@@ -98,11 +98,9 @@ public class ChunkedUploadService
         {
             ct.ThrowIfCancellationRequested();
 
-            var bytesRead = 0;
-            int read;
-            while (bytesRead < buffer.Length &&
-                   (read = await content.ReadAsync(buffer.AsMemory(bytesRead), ct)) > 0)
-                bytesRead += read;
+            // A stream may return fewer bytes than asked before its end; every chunk but the last
+            // must be full, so the buffer is filled until it is full or the stream ends.
+            var bytesRead = await content.ReadAtLeastAsync(buffer, buffer.Length, throwOnEndOfStream: false, ct);
             // Zero bytes means the stream is exhausted, so the loop ends even if fewer than
             // totalBytes were sent.
             if (bytesRead == 0) break;
