@@ -1190,9 +1190,7 @@ public class CompareWorkspace : ComponentBase, IDisposable
         // When the selection includes differences, only those selected difference rows are used.
         // Otherwise every difference row is used, matching the button label.
         var selectedDifferences = SelectedDifferenceRows;
-        var source = selectedDifferences.Count > 0
-            ? selectedDifferences
-            : state.Rows.Where(row => ComparisonStatusFilters.IsDifference(row.Status));
+        var source = selectedDifferences.Count > 0 ? selectedDifferences : DifferenceRows;
         // The revision is computed as PlanRevision + 1 so the new plan always supersedes whatever
         // revision the store holds. This applies even when no draft exists.
         var plan = Planner.Build(state.SessionId, source, _preset, state.PlanRevision + 1);
