@@ -170,14 +170,8 @@ namespace FenneRia.Persistence.Configuration
 
                 // The command, secret included, is written to the security tool's standard input
                 // in interactive mode, so it never appears in process arguments.
-                RunSecurityWithInput(new[]
-                {
-                    "add-generic-password",
-                    "-s", service,
-                    "-a", account,
-                    "-w", password,
-                    "-U"
-                });
+                string[] command = ["add-generic-password", "-s", service, "-a", account, "-w", password, "-U"];
+                RunSecurity(["-i"], string.Join(' ', command.Select(arg => "\"" + arg.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")));
             }
 
             public static string? Load(string service, string account)
@@ -219,45 +213,14 @@ namespace FenneRia.Persistence.Configuration
                 }
             }
 
-            private static void RunSecurityWithInput(string[] args)
-            {
-                var psi = new System.Diagnostics.ProcessStartInfo("security")
-                {
-                    RedirectStandardInput = true,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                    UseShellExecute = false,
-                    CreateNoWindow = true,
-                };
-                psi.ArgumentList.Add("-i");
-
-                var line = new StringBuilder();
-                foreach (string arg in args)
-                {
-                    line.Append(" \"").Append(arg.Replace("\\", "\\\\").Replace("\"", "\\\"")).Append('"');
-                }
-
-                using var process = System.Diagnostics.Process.Start(psi)!;
-                var stdoutTask = process.StandardOutput.ReadToEndAsync();
-                var stderrTask = process.StandardError.ReadToEndAsync();
-                process.StandardInput.WriteLine(line.ToString().TrimStart());
-                process.StandardInput.Close();
-                process.WaitForExit(5000);
-
-                if (process.ExitCode != 0)
-                {
-                    string stderr = stderrTask.GetAwaiter().GetResult();
-                    throw new InvalidOperationException($"security command failed (exit {process.ExitCode}): {stderr}");
-                }
-            }
-
             /// <summary>
             /// Throws when the tool exits non-zero; callers above decide whether that is ignored.
             /// </summary>
-            private static string RunSecurity(params string[] args)
+            private static string RunSecurity(string[] args, string? input = null)
             {
                 var psi = new System.Diagnostics.ProcessStartInfo("security")
                 {
+                    RedirectStandardInput = input is not null,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
                     UseShellExecute = false,
@@ -270,6 +233,11 @@ namespace FenneRia.Persistence.Configuration
                 }
 
                 using var process = System.Diagnostics.Process.Start(psi)!;
+                if (input is not null)
+                {
+                    process.StandardInput.WriteLine(input);
+                    process.StandardInput.Close();
+                }
                 // Stderr is read asynchronously while stdout is read to the end, so neither pipe
                 // can fill and stall the child process.
                 var stderrTask = process.StandardError.ReadToEndAsync();
