@@ -84,3 +84,11 @@ window.fileDrop = (function () {
 
     return { init, dispose };
 })();
+
+// Grids and trees: a key that the focused host's handler takes has its browser default (such as
+// scrolling) prevented as it is pressed. The host lists those keys in data-prevent-keys, split by
+// "|", a chord as "Ctrl+<key>"; any other key, such as Tab, keeps its default.
+document.addEventListener("keydown", e => {
+    const keys = e.target instanceof Element ? e.target.closest("[data-prevent-keys]")?.dataset.preventKeys.split("|") : null;
+    if (keys && (keys.includes(e.key) || ((e.ctrlKey || e.metaKey) && keys.includes("Ctrl+" + e.key)))) e.preventDefault();
+});

@@ -47,7 +47,6 @@ public class CompareWorkspace : ComponentBase, IDisposable
     private bool _executionConfirmed;
     private string? _executionError;
     private ReconciliationExecutionPreview? _executionPreview;
-    private bool _preventKeyDefault;
     private readonly RenderCoalescer _render;
     private IReadOnlyList<ComparisonRow> DifferenceRows =>
         State?.Rows.Where(row => ComparisonStatusFilters.IsDifference(row.Status)).ToArray()
@@ -543,9 +542,11 @@ public class CompareWorkspace : ComponentBase, IDisposable
             builder.AddAttribute(165, "aria-activedescendant", ActiveRowDomId);
             builder.AddAttribute(166, "tabindex", "0");
             builder.AddAttribute(167, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, HandleKeyDownAsync));
-            // The flag is read from the last handler run, so an unhandled key re-enables defaults
-            // for the next keydown.
-            builder.AddEventPreventDefaultAttribute(168, "onkeydown", _preventKeyDefault);
+            // The keys HandleKeyDownAsync takes (Right, Left and Enter only on a folder row): app.js
+            // prevents their browser default as each is pressed, while other keys pass through.
+            builder.AddAttribute(168, "data-prevent-keys", VisibleRows is { Count: > 0 } keyRows
+                ? "ArrowDown|ArrowUp|Home|End" + ((keyRows.FirstOrDefault(row => row.RowId == State?.SelectedRowIds.FirstOrDefault()) ?? keyRows[0]).IsFolder ? "|ArrowRight|ArrowLeft|Enter" : "")
+                : null);
             builder.OpenElement(169, "div");
             builder.AddAttribute(170, "class", "compare-grid-body explorer-scroll-surface");
             builder.OpenElement(171, "div");
@@ -1035,10 +1036,6 @@ public class CompareWorkspace : ComponentBase, IDisposable
 
         var selectedId = State?.SelectedRowIds.FirstOrDefault();
         var index = Math.Max(0, visible.ToList().FindIndex(row => row.RowId == selectedId));
-        // Default is prevented for handled keys only. The flag is read in the next render, so it
-        // applies from the following keydown on. For example, scrolling on arrows is suppressed
-        // after the first handled key.
-        _preventKeyDefault = true;
         switch (args.Key)
         {
             case "ArrowDown":
@@ -1055,8 +1052,8 @@ public class CompareWorkspace : ComponentBase, IDisposable
             case "End":
                 await Workspace.ExecuteAsync(new SetWorkspaceComparisonSelection([visible[^1].RowId]));
                 break;
-            // Right and Left expand or collapse folders only. For files these keys fall to the
-            // default branch and are not intercepted.
+            // Right and Left expand or collapse folders only. For files these keys match no case
+            // and are not intercepted.
             case "ArrowRight" when visible[index].IsFolder:
                 await Workspace.ExecuteAsync(new SetWorkspaceComparisonExpansion(visible[index].RowId, true));
                 break;
@@ -1065,9 +1062,6 @@ public class CompareWorkspace : ComponentBase, IDisposable
                 break;
             case "Enter" when visible[index].IsFolder:
                 await ToggleExpandedAsync(visible[index]);
-                break;
-            default:
-                _preventKeyDefault = false;
                 break;
         }
     }

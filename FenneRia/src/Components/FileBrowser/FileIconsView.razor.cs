@@ -34,7 +34,6 @@ public class FileIconsView : ComponentBase, IAsyncDisposable
     private DotNetObjectReference<FileIconsView>? _self;
     private string? _focusedId;
     private int _columns = 1;
-    private bool _preventDefault;
     private string? ActiveDescendant => string.IsNullOrEmpty(_focusedId) ? null : CardDomId(_focusedId);
     /// <summary>
     /// Rebuilt on every read, so each render re-chunks Items; with 10 items and 4 columns this
@@ -52,9 +51,9 @@ public class FileIconsView : ComponentBase, IAsyncDisposable
         builder.AddAttribute(5, "aria-activedescendant", ActiveDescendant);
         builder.AddAttribute(6, "tabindex", "0");
         builder.AddAttribute(7, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, HandleKeyDown));
-        // Read at render time, so the value HandleKeyDown set for one key applies to the next
-        // keydown; handled keys suppress browser scrolling while other keys pass through.
-        builder.AddEventPreventDefaultAttribute(8, "onkeydown", _preventDefault);
+        // The keys HandleKeyDown takes: app.js prevents their browser default (scrolling) as each
+        // is pressed, while other keys pass through.
+        builder.AddAttribute(8, "data-prevent-keys", Items.Count == 0 ? null : "ArrowRight|ArrowLeft|ArrowDown|ArrowUp|Home|End|Enter| ");
         builder.AddElementReferenceCapture(9, value => _host = value);
         builder.OpenComponent<Virtualize<IReadOnlyList<DriveItemInfo>>>(10);
         builder.AddComponentParameter(11, "Items", Rows);
@@ -204,7 +203,6 @@ public class FileIconsView : ComponentBase, IAsyncDisposable
         if (Items.Count == 0) return;
         // An unknown or null focus id gives -1, clamped to 0 so keys act on the first item.
         var currentIndex = Math.Max(0, Items.ToList().FindIndex(item => item.Id == _focusedId));
-        _preventDefault = true;
         switch (args.Key)
         {
             case "ArrowRight": await SetFocus(Items[Math.Min(Items.Count - 1, currentIndex + 1)].Id); break;
@@ -217,7 +215,6 @@ public class FileIconsView : ComponentBase, IAsyncDisposable
             case "End": await SetFocus(Items[^1].Id); break;
             case "Enter": await OnActivate.InvokeAsync(Items[currentIndex]); break;
             case " ": await Toggle(Items[currentIndex]); break;
-            default: _preventDefault = false; break;
         }
     }
 

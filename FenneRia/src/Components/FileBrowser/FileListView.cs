@@ -28,7 +28,6 @@ public class FileListView : ComponentBase
 
     private string? _focusedId;
     private string? ActiveDescendant => !string.IsNullOrEmpty(_focusedId) ? RowDomId(_focusedId) : null;
-    private bool _preventDefault;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -40,10 +39,9 @@ public class FileListView : ComponentBase
         builder.AddAttribute(5, "aria-activedescendant", ActiveDescendant);
         builder.AddAttribute(6, "tabindex", "0");
         builder.AddAttribute(7, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, HandleKeyDown));
-        // The preventDefault flag is read at render time, so it applies to the next keydown rather
-        // than the one that set it; after a navigation key, the following key's default action is
-        // suppressed too.
-        builder.AddEventPreventDefaultAttribute(8, "onkeydown", _preventDefault);
+        // The keys HandleKeyDown takes: app.js prevents their browser default as each is pressed,
+        // while other keys, such as Tab, keep working.
+        builder.AddAttribute(8, "data-prevent-keys", Items.Count == 0 ? null : "ArrowDown|ArrowUp|Home|End|Enter| ");
 
         builder.OpenComponent<Virtualize<DriveItemInfo>>(9);
         builder.AddComponentParameter(10, "Items", VirtualItems);
@@ -215,7 +213,6 @@ public class FileListView : ComponentBase
         // An unknown or missing focus id gives -1 from FindIndex, which is clamped to 0 so Enter
         // and Space act on the first row instead of indexing out of range.
         var currentIdx = Math.Max(0, Items.ToList().FindIndex(item => item.Id == _focusedId));
-        _preventDefault = true;
         switch (args.Key)
         {
             case "ArrowDown":
@@ -236,11 +233,6 @@ public class FileListView : ComponentBase
             // The key value for the space bar is a single space character.
             case " ":
                 await Toggle(Items[currentIdx]);
-                break;
-            default:
-                // Only the keys handled above suppress the browser default; other keys, such as
-                // Tab, keep working.
-                _preventDefault = false;
                 break;
         }
     }

@@ -41,7 +41,6 @@ public class FileTreeView : ComponentBase, IDisposable
     private string? _lastDriveId;
     private string? _lastRootPath;
     private bool _disposed;
-    private bool _preventDefault;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -72,7 +71,11 @@ public class FileTreeView : ComponentBase, IDisposable
         builder.AddAttribute(21, "aria-activedescendant", ActiveDescendant);
         builder.AddAttribute(22, "tabindex", "0");
         builder.AddAttribute(23, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, args => HandleKeyDown(args)));
-        builder.AddEventPreventDefaultAttribute(24, "onkeydown", _preventDefault);
+        // The keys HandleKeyDown takes (Right only on a folder row): app.js prevents their browser
+        // default as each is pressed, while other keys pass through.
+        builder.AddAttribute(24, "data-prevent-keys", VisibleRows is { Count: > 0 } rows
+            ? "ArrowDown|ArrowUp|ArrowLeft|Enter| |Home|End" + ((rows.FirstOrDefault(row => row.Item.Id == _focusedId) ?? rows[0]).Item.IsFolder ? "|ArrowRight" : "")
+            : null);
         builder.OpenComponent<Virtualize<TreeDisplayRow>>(25);
         builder.AddComponentParameter(26, "Items", VirtualRows);
         builder.AddComponentParameter(27, "ItemSize", 32f);
@@ -375,9 +378,6 @@ public class FileTreeView : ComponentBase, IDisposable
         var index = Math.Max(0, rows.ToList().FindIndex(a => a.Item.Id == _focusedId));
         var row = rows[index];
         var before = _focusedId;
-        // The default browser action, such as scrolling, is suppressed only for handled keys. The
-        // flag is read when the next render writes the preventDefault attribute.
-        _preventDefault = true;
         switch (args.Key)
         {
             case "ArrowDown": _focusedId = rows[Math.Min(rows.Count - 1, index + 1)].Item.Id; break;
@@ -398,7 +398,6 @@ public class FileTreeView : ComponentBase, IDisposable
                 break;
             case "Home": _focusedId = rows[0].Item.Id; break;
             case "End": _focusedId = rows[^1].Item.Id; break;
-            default: _preventDefault = false; break;
         }
         if (!string.Equals(before, _focusedId, StringComparison.Ordinal)) await FocusChanged.InvokeAsync(_focusedId);
     }

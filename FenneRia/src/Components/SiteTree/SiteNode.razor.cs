@@ -127,9 +127,9 @@ public class SiteNode : ComponentBase, IDisposable
         builder.AddAttribute(5, "onmouseenter", EventCallback.Factory.Create<MouseEventArgs>(this, ShowTooltip));
         builder.AddAttribute(6, "onmouseleave", EventCallback.Factory.Create<MouseEventArgs>(this, HideTooltip));
         builder.AddAttribute(7, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, HandleKeyDown));
-        // The preventDefault flag is the value HandleKeyDown set on the previous key event, so
-        // handled keys stay prevented while any other key keeps its default behaviour.
-        builder.AddEventPreventDefaultAttribute(8, "onkeydown", _preventDefaultKey);
+        // The keys HandleKeyDown takes: app.js prevents their browser default as each is pressed,
+        // while any other key keeps its default behaviour.
+        builder.AddAttribute(8, "data-prevent-keys", "Enter| |ArrowRight|ArrowLeft|ArrowDown|ArrowUp");
         builder.AddAttribute(9, "onfocusin", EventCallback.Factory.Create<FocusEventArgs>(this, HandleFocusIn));
         builder.AddAttribute(10, "role", "treeitem");
         builder.AddAttribute(11, "aria-expanded", IsExpanded ? "true" : "false");
@@ -402,13 +402,8 @@ public class SiteNode : ComponentBase, IDisposable
         }
     }
 
-    private bool _preventDefaultKey;
-
     private async Task HandleKeyDown(KeyboardEventArgs e)
     {
-        // Assume the key is handled; only the default branch sets this back to false so the
-        // browser keeps normal behaviour for unhandled keys.
-        _preventDefaultKey = true;
         switch (e.Key)
         {
             case "Enter" or " ":
@@ -432,9 +427,6 @@ public class SiteNode : ComponentBase, IDisposable
                 break;
             case "ArrowUp":
                 await OnCursorMove.InvokeAsync("up");
-                break;
-            default:
-                _preventDefaultKey = false;
                 break;
         }
     }
