@@ -193,6 +193,14 @@ public sealed class WorkspaceCapability : IWorkspaceCapability
                 problemWithName));
         }
 
+        // The library is checked before its index is read, so a refusal reveals nothing of what
+        // its folders hold.
+        var driveDenied = _policy.AuthorizeDrive(request.DriveId, context);
+        if (driveDenied is not null)
+        {
+            return CapabilityResult<PushResponse>.Fail(driveDenied);
+        }
+
         if (!TryResolveTargetFolder(request.DriveId, request.TargetFolderId, request.TargetPath,
                 out var folderId, out var folderError))
         {
@@ -209,12 +217,6 @@ public sealed class WorkspaceCapability : IWorkspaceCapability
         if (denied is not null)
         {
             return CapabilityResult<PushResponse>.Fail(denied);
-        }
-
-        var driveDenied = _policy.AuthorizeDrive(request.DriveId, context);
-        if (driveDenied is not null)
-        {
-            return CapabilityResult<PushResponse>.Fail(driveDenied);
         }
 
         var size = new FileInfo(source).Length;
