@@ -77,8 +77,8 @@ public sealed class CleanupExecutionService : ICleanupExecutionService
             await throttle.WaitAsync(ct);
             try
             {
-                // A fillMetadata action with no field or a null value is not skipped; it falls
-                // through to the delete branch below, as does any unrecognised type.
+                // Only a delete action deletes. A fillMetadata action with no field or a null value,
+                // a rename with no name, or an unrecognised type is skipped and counted as failed.
                 if (action.Type == "fillMetadata" && !string.IsNullOrEmpty(action.Field) && action.Value != null)
                 {
                     var fields = new Dictionary<string, string?> { [action.Field] = action.Value };
@@ -95,6 +95,10 @@ public sealed class CleanupExecutionService : ICleanupExecutionService
                     _driveIndex.UpdateItemName(request.DriveId, action.ItemId, action.Value);
                     var c = Interlocked.Increment(ref completed);
                     onProgress?.Invoke(c, $"Renamed {c}/{total}");
+                }
+                else if (action.Type != "delete")
+                {
+                    throw new NotSupportedException($"Skipped: \"{action.Type}\" is not a complete action this cleanup can apply.");
                 }
                 else
                 {
