@@ -4,7 +4,7 @@ namespace FenneRia.Models;
 public static class CleanupMoveTargets
 {
     /// <summary>A folder identified by id.</summary>
-    public const string FolderId = "";
+    public const string FolderId = "folderId";
 
     /// <summary>A folder named under the drive root.</summary>
     public const string FolderNameUnderRoot = "folderNameUnderRoot";

@@ -227,7 +227,7 @@ public sealed class ArchiveExecutionService : IArchiveExecutionService
                 // An empty prior parent id means the file sat at the drive root.
                 Type = "move_item",
                 ItemId = r.ItemId,
-                Field = string.IsNullOrEmpty(r.PriorParent.ParentId) ? "driveRoot" : string.Empty,
+                Field = string.IsNullOrEmpty(r.PriorParent.ParentId) ? "driveRoot" : "folderId",
                 Value = r.PriorParent.ParentId ?? string.Empty,
             }).ToList(),
         };
