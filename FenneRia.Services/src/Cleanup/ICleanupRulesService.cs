@@ -11,9 +11,9 @@ public interface ICleanupRulesService
     List<CleanupRule> GetAll();
     CleanupRule? GetById(long id);
     /// <summary>
-    /// New rules default to the Delete action and start enabled.
+    /// New rules default to no action and start enabled.
     /// </summary>
-    long Create(string name, CleanupRuleKind kind, string paramsJson, CleanupRuleAction action = CleanupRuleAction.Delete, bool enabled = true);
+    long Create(string name, CleanupRuleKind kind, string paramsJson, CleanupRuleAction action = CleanupRuleAction.None, bool enabled = true);
     bool Update(long id, string name, CleanupRuleKind kind, string paramsJson, CleanupRuleAction action, bool enabled);
     bool Delete(long id);
     /// <summary>
