@@ -33,6 +33,6 @@ public sealed record ReconciliationPlan(
     /// add nothing, and an entry with no source counts as zero bytes.
     /// </summary>
     public long EstimatedBytes => Entries
-        .Where(entry => entry.Action is ReconciliationAction.Copy or ReconciliationAction.Replace)
+        .Where(entry => entry.Action is ReconciliationAction.Copy or ReconciliationAction.Replace or ReconciliationAction.Update)
         .Sum(entry => entry.Source?.Size ?? 0L);
 }
