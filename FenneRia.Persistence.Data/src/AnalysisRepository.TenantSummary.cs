@@ -388,16 +388,14 @@ public partial class AnalysisRepository : IAnalysisRepository
         var coveragePct = allSites.Count > 0 ? Math.Round(sitesWithScans / (double)allSites.Count * 100, 1) : 0;
 
         // Annotate TopIssues with affectedFileCount (files impacted by each issue)
-        var totalDuplicateReclaimable = driveAnalytics.Values.Sum(v => v.FileDuplicateReclaimableBytes);
+        var totalDuplicateFileCount = driveAnalytics.Values.Sum(v => v.FileDuplicateFileCount);
         foreach (var issue in topIssues)
         {
-            // The Duplicates and Index Noise entries add byte totals into a field named for file
-            // counts.
             issue.AffectedFileCount = issue.Category switch
             {
-                "Duplicates" => totalDuplicateReclaimable, // Bytes reclaimable as proxy for duplicate impact
+                "Duplicates" => totalDuplicateFileCount,
                 "Freshness" => totalStaleFileCount,
-                "Index Noise" => totalStaleFileCount + totalDuplicateReclaimable,
+                "Index Noise" => totalStaleFileCount + totalDuplicateFileCount,
                 _ => 0L
             };
         }
