@@ -1049,11 +1049,18 @@ public class AuthService : IAuthService, IGraphAccessTokenProvider, IResourceSco
 
         if (account is not null)
         {
-            var result = await _msalApp.AcquireTokenSilent(graphScopes, account)
-                .ExecuteAsync(ct);
-            _msalAuthResult = result;
-            _cachedInteractiveToken = new AccessToken(result.AccessToken, result.ExpiresOn);
-            return result.AccessToken;
+            try
+            {
+                var result = await _msalApp.AcquireTokenSilent(graphScopes, account)
+                    .ExecuteAsync(ct);
+                _msalAuthResult = result;
+                _cachedInteractiveToken = new AccessToken(result.AccessToken, result.ExpiresOn);
+                return result.AccessToken;
+            }
+            catch (MsalUiRequiredException)
+            {
+                // An expired refresh token or a revoked consent needs the interactive flow below.
+            }
         }
 
         // Fallback: interactive prompt.
