@@ -162,5 +162,9 @@ public sealed class FilesTests(TempDataRoot _, StandInFixture fixture) : IClassF
         Assert.Equal((1, 0, 0), (result.Completed, result.Skipped, result.Failed));
         Assert.Equal(("alpha", "beta"), (File.ReadAllText(Path.Combine(to.Dir, "Specs", "a.txt")), File.ReadAllText(Path.Combine(to.Dir, "Specs", "deep", "b.txt"))));
         Assert.True(File.Exists(Path.Combine(from.Dir, "Specs", "deep", "b.txt")));
+
+        // Copying it again with Replace overwrites what is there, so the plan waits for confirmation.
+        var replace = await workspace.PlanAsync(plan.Request with { ConflictStrategy = WorkspaceConflictStrategy.Replace });
+        Assert.Equal((false, true), (replace.CanExecute, replace.RequiresConfirmation));
     }
 }

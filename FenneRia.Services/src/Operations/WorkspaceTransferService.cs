@@ -71,10 +71,12 @@ public sealed class WorkspaceTransferService : IWorkspaceTransferService
             var sameLibrary = request.Operation == WorkspaceTransferOperation.Move
                 && string.Equals(source.DriveId, request.Destination.DriveId, StringComparison.Ordinal);
             // Order matters: a type conflict under Replace is High, any clash under Ask blocks
-            // execution, then any move is Medium because sources are removed.
+            // execution, then any move, or a replace of an existing item, is Medium because data is
+            // removed.
             var risk = conflict && request.ConflictStrategy == WorkspaceConflictStrategy.Replace ? WorkspaceTransferRisk.High
                 : existing.HasValue && request.ConflictStrategy == WorkspaceConflictStrategy.Ask ? WorkspaceTransferRisk.Blocked
-                : request.Operation == WorkspaceTransferOperation.Move ? WorkspaceTransferRisk.Medium
+                : request.Operation == WorkspaceTransferOperation.Move
+                    || existing.HasValue && request.ConflictStrategy == WorkspaceConflictStrategy.Replace ? WorkspaceTransferRisk.Medium
                 : WorkspaceTransferRisk.Low;
             entries.Add(new WorkspaceTransferPlanEntry(source, source.Name, existing.HasValue, conflict, risk,
                 !existing.HasValue ? (sameLibrary ? "Ready to move in the same library." : "Destination name is available.")
