@@ -66,7 +66,10 @@ public sealed class CompareSyncTests(TempDataRoot _, StandInFixture fixture) : I
             ("left-only.txt", ReconciliationAction.Copy, ReconciliationDirection.LeftToRight)], plan.Entries.Select(e => (e.Source!.Name, e.Action, e.Direction)).Order());
         var validator = sp.GetRequiredService<IReconciliationValidator>();
         var execution = sp.GetRequiredService<IReconciliationExecutionService>();
-        var preview = await execution.PrepareAsync(validator.Validate(plan, result.Rows, false), Root("Left"), Root("Right"), result.Rows, confirm: false);
+        // Replacing changed.txt overwrites the right's content, so the run waits for the user's confirmation.
+        var unconfirmed = await execution.PrepareAsync(validator.Validate(plan, result.Rows, false), Root("Left"), Root("Right"), result.Rows, confirm: false);
+        Assert.Equal((false, true), (unconfirmed.CanExecute, unconfirmed.RequiresConfirmation));
+        var preview = await execution.PrepareAsync(validator.Validate(plan, result.Rows, false), Root("Left"), Root("Right"), result.Rows, confirm: true);
         foreach (var transfer in await execution.QueueAsync(preview))
             await transfer.Completion.WaitAsync(TimeSpan.FromMinutes(1));
         Assert.Equal(("old text", "L", "R"), (File.ReadAllText(lib.Full("Right/changed.txt")), File.ReadAllText(lib.Full("Right/left-only.txt")),
